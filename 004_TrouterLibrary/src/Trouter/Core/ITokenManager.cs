@@ -1,0 +1,14 @@
+using System;
+
+namespace TrouterLibrary.Trouter.Core
+{
+    public interface ITokenManager : IDisposable
+    {
+        /// <summary>
+        /// Builds a token from an id and a username hash.
+        /// </summary>
+        string GenerateToken(string inputId, byte[] usernameHash);
+        string GenerateId();
+        (string value, byte[] hash, bool valid) ExtractId(string token);
+    }
+}

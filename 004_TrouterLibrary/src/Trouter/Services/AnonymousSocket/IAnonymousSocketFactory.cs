@@ -1,0 +1,7 @@
+namespace TrouterLibrary.Trouter.Services.AnonymousSocket
+{
+    public interface IAnonymousSocketFactory
+    {
+        IAnonymousSocket Build();
+    }
+}

@@ -1,0 +1,11 @@
+namespace Common.DataStructures
+{
+    /// <summary>
+    /// Says where a response that was not expected came from.
+    /// </summary>
+    public enum UnexpectedResponseType
+    {
+        OtherNode,
+        MessageStore
+    }
+}

@@ -1,0 +1,7 @@
+namespace Common.WebSocketTunnel
+{
+    /// <summary>
+    /// Called after each try; attemptNum counts retries of the same requestId.
+    /// </summary>
+    public delegate void AfterSendingCallback(int requestId, int status, int attemptNum);
+}
