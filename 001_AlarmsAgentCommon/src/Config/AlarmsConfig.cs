@@ -634,13 +634,13 @@ namespace AlarmsAgent.Common.Config
 
     /// <summary>
     /// XmlSerializer stores enum members by name, so renaming or removing a member breaks existing
-    /// files. An absent value reads as Above.
+    /// files. An absent value reads as BiggerThanThreshold.
     /// </summary>
     public enum EAlertWhen
     {
-        Above,
-        Below,
-        Not
+        BiggerThanThreshold,
+        SmallerThanThreshold,
+        NoMatter
     }
 
     /// <summary>

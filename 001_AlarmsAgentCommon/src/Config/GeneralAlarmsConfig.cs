@@ -47,21 +47,22 @@ namespace AlarmsAgent.Common.Config
 
     public enum GeneralAlarmAlarmCond
     {
-        Above,
-        Below,
-        Equal,
-        Diff,
-        HasError
+        IntHigher,
+        IntLower,
+        StringEqual,
+        StringDiffer,
+        AlwaysAlert
     }
 
     /// <summary>
-    /// The names stand for alarm kinds. Their order fixes their numeric values, with DiskSpace = 0.
+    /// The names stand for alarm kinds. Their order fixes their numeric values, with
+    /// DISK_USED_PCT_OS = 0.
     /// </summary>
     public enum GeneralAlarmType
     {
-        DiskSpace,
-        CertificateExpired,
-        DiskSpaceD,
-        DiskSpaceOther
+        DISK_USED_PCT_OS,
+        CERT_EXPIRATION_IN_DAYS,
+        DISK_USED_PCT_INSTALL,
+        DISK_USED_PCT_DATA
     }
 }

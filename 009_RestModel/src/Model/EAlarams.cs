@@ -9,6 +9,13 @@ namespace RestModel.Model
        EventLogs,
        EventLogsPastHours,
        Services,
-       GeneralAlarms
+       GeneralAlarms,
+
+       // The names the agent keys its alarm managers by.
+       PerformanceCounter = PerformanceCounters,
+       EventViewer = EventLogs,
+       EventViewerPastHours = EventLogsPastHours,
+       ServiceAlarm = Services,
+       GeneralAlarmMonitor = GeneralAlarms
     }
 }

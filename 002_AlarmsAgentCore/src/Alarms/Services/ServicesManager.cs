@@ -1,5 +1,4 @@
 using AlarmsAgent.Common.Config;
-using AlarmsAgent.Core.Controller;
 using AlarmsAgent.Core.RestClient;
 using NLog;
 using RestModel.Model;
@@ -67,17 +66,17 @@ namespace AlarmsAgent.Core.Alarms.Services
 
         public void SetOnOff(bool isOn)
         {
-            AlarmsConfig.services.isOn = isOn;
+            Controller.AlarmsConfig.services.isOn = isOn;
         }
 
         public bool IsOn()
         {
-            return AlarmsConfig.services.isOn;
+            return Controller.AlarmsConfig.services.isOn;
         }
 
         public void Init()
         {
-            InitDic(this._servicesWhiteList, AlarmsConfig.services.servicesWhiteList);
+            InitDic(this._servicesWhiteList, Controller.AlarmsConfig.services.servicesWhiteList);
             InitServicesSeverity();
             InitTimer();
 
@@ -339,7 +338,7 @@ namespace AlarmsAgent.Core.Alarms.Services
         {
             try
             {
-                alarmsServicesService[] temp = AlarmsConfig.services.severityList;
+                alarmsServicesService[] temp = Controller.AlarmsConfig.services.severityList;
                 if (temp != null)
                 {
                     foreach (alarmsServicesService mode in temp)
@@ -351,7 +350,7 @@ namespace AlarmsAgent.Core.Alarms.Services
                     }
                     // The default is added only when severityList exists. Without it, unlisted
                     // services fall back to Good.
-                    this._servicesSeverity.Add(c_defaultSeverity, AlarmsConfig.services.defaultSeverity);
+                    this._servicesSeverity.Add(c_defaultSeverity, Controller.AlarmsConfig.services.defaultSeverity);
                 }
             }
             catch (Exception ex)
@@ -363,7 +362,7 @@ namespace AlarmsAgent.Core.Alarms.Services
         private void InitTimer()
         {
             // Seconds are converted to milliseconds. For example, 60 becomes 60000.
-            this._timer = new Timer(new TimeSpan(0, 0, AlarmsConfig.services.checkIntervalSeconds).TotalMilliseconds);
+            this._timer = new Timer(new TimeSpan(0, 0, Controller.AlarmsConfig.services.checkIntervalSeconds).TotalMilliseconds);
             this._timer.Elapsed += new ElapsedEventHandler(_timer_Elapsed);
             this._timer.Start();
         }
