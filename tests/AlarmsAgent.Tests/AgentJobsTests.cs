@@ -109,10 +109,11 @@ namespace AlarmsAgent.Tests
         [Fact]
         public async Task NewEventLogEntryIsPostedAndMissedOnesAreReturnedOnce()
         {
+            EventLog.WriteEntry("Application Error", "suppressed by the ignore list", EventLogEntryType.Error, 1000);
             EventLog.WriteEntry("TestApp", "disk is failing", EventLogEntryType.Error, 7);
             EventLog.WriteEntry("TestApp", "just information", EventLogEntryType.Information, 8);
             Assert.True(await AgentFixture.WaitFor(() => _agent.Manager.Posted("/api/alarms/eventLog/").Any(b => (string)b["Description"] == "disk is failing")));
-            Assert.DoesNotContain(_agent.Manager.Posted("/api/alarms/eventLog/"), b => (string)b["Description"] == "just information");
+            Assert.DoesNotContain(_agent.Manager.Posted("/api/alarms/eventLog/"), b => (string)b["Description"] == "just information" || (string)b["Description"] == "suppressed by the ignore list");
 
             // While the manager refuses the posts, the record id stays and the entries wait for the poll.
             _agent.Manager.StatusCode = HttpStatusCode.InternalServerError;
