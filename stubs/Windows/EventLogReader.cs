@@ -6,6 +6,7 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
 using System.Linq;
+using System.Security.Principal;
 using System.Text.RegularExpressions;
 using System.Xml;
 using System.Xml.Linq;
@@ -213,7 +214,7 @@ namespace System.Diagnostics.Eventing.Reader
 
         /// <summary>
         /// The framework's SecurityIdentifier throws on Linux (even its != operator), so the SID
-        /// comes in a stand-in type with the same Value.
+        /// comes in the stand-in SecurityIdentifier (SecurityIdentifier.cs) with the same Value.
         /// </summary>
         public SecurityIdentifier UserId
         {

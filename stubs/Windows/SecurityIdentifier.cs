@@ -1,7 +1,7 @@
 // Stand-in for System.Security.Principal.SecurityIdentifier as EventRecord.UserId returns it: the
 // framework type throws PlatformNotSupportedException on Linux, even when compared with null.
 
-namespace WindowsHost
+namespace System.Security.Principal
 {
     public sealed class SecurityIdentifier
     {

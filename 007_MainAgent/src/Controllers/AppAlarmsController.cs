@@ -1,6 +1,6 @@
 using MainAgent.Model.Rest;
 using MainAgent.ServerLogic;
-using MainAgent.WebServerForAgents.Validation;
+using TeamsSbaConfig.WebServer.Validation;
 using NLog;
 using RestModel.Model;
 using System;

@@ -2,7 +2,7 @@ using MainAgent.Model.DBObjects;
 using MainAgent.Model.Rest;
 using MainAgent.SmtpLayer;
 using MainAgent.SQLiteDBAccessLayer;
-using MainAgent.WebServerForACS.Validation;
+using TeamsSbaConfig.WebServer.Validation;
 using NLog;
 using RestModel.Model;
 using System.Net;

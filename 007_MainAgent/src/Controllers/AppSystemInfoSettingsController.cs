@@ -4,7 +4,7 @@ using MainAgent.Model.Rest;
 using MainAgent.ServerLogic;
 using MainAgent.SnmpLayer;
 using MainAgent.SQLiteDBAccessLayer;
-using MainAgent.WebServerForAgents.Validation;
+using TeamsSbaConfig.WebServer.Validation;
 using NLog;
 using RestModel.Model;
 using System;

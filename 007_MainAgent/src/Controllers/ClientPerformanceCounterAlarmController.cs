@@ -1,5 +1,5 @@
 using MainAgent.ServerLogic;
-using MainAgent.WebServerForAgents.Validation;
+using TeamsSbaConfig.WebServer.Validation;
 using NLog;
 using Newtonsoft.Json;
 using RestModel.Model;

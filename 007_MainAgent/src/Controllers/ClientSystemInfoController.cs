@@ -1,6 +1,6 @@
 using MainAgent.SnmpLayer;
 using MainAgent.SQLiteDBAccessLayer;
-using MainAgent.WebServerForAgents.Validation;
+using TeamsSbaConfig.WebServer.Validation;
 using NLog;
 using RestModel.Model;
 using System;

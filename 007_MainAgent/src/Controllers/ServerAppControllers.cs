@@ -1,5 +1,4 @@
 using MainAgent.Config;
-using MainAgent.Config.Model;
 using MainAgent.LicenseManager;
 using MainAgent.Model.DBObjects;
 using MainAgent.Model.Rest;
@@ -7,7 +6,7 @@ using MainAgent.ServerLogic;
 using MainAgent.SnmpLayer;
 using MainAgent.SQLiteDBAccessLayer;
 using MainAgent.WebServerForAgents;
-using MainAgent.WebServerForAgents.Validation;
+using TeamsSbaConfig.WebServer.Validation;
 using NLog;
 using System;
 using System.Linq;

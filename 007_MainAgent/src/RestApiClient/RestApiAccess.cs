@@ -21,7 +21,7 @@ namespace MainAgent.RestApiClient
     public class RestApiAccess
     {
         private static NLog.Logger log = NLog.LogManager.GetCurrentClassLogger();
-        public static string SendRestRequest(string url, string method, string body, string cred)
+        public static string SendRestRequest(string url, string method, string body, string cred = null)
         {
             var foundError = false;
             HttpStatusCode statusCode = HttpStatusCode.OK;

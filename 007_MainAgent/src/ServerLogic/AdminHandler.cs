@@ -1,4 +1,3 @@
-using MainAgent.ApiLayer;
 using MainAgent.Config;
 using MainAgent.Model.Cache;
 using MainAgent.Model.Rest;
@@ -307,7 +306,7 @@ namespace MainAgent.ServerLogic
                 }
                 bool isAlarm = (alarm.Type == "Alarm");
                 log.Info("AdminHandler: HandleAdminAlarms {0} {1}/{2} {3} at {4}", alarm.Type, alarm.Name, alarm.Source ?? "", alarm.Severity,  alarm.AlarmTime.ToString());
-                if (alarm.Severity == Model.Cache.ESeverityType.cleared)
+                if (alarm.Severity == RestModel.Model.ESeverityType.Cleared)
                 {
                     if(isAlarm)
                     {

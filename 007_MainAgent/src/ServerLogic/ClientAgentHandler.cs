@@ -183,11 +183,9 @@ namespace MainAgent.ServerLogic
                         string body = null;
 
                         bool currentStatus = true;
-                        // TryGetValue writes false into currentStatus when the fqdn has no entry
-                        // yet, so an agent that is down on its first ping raises no unreachable
-                        // alarm here, and the first success after that sends a Cleared alarm for
-                        // an agent that was never marked down.
-                        _components_status.TryGetValue(component.fqdn, out currentStatus);
+                        // An agent without an entry yet counts as reachable, so its first failed
+                        // ping raises the unreachable alarm and a first success sends no clear.
+                        if (!_components_status.TryGetValue(component.fqdn, out currentStatus)) { currentStatus = true; }
 
                         try {
                             RestApiAccess.SendRestRequest(url, method, body, _credentials);

@@ -134,7 +134,7 @@ namespace MainAgent.SmtpLayer
         {
             try
             {
-                SmtpClient client = new SmtpClient(_smtpDetails.Host);
+                SmtpClient client = new SmtpClient(_smtpDetails.Host, _smtpDetails.Port);
                 client.UseDefaultCredentials = false;
                 client.Credentials = new NetworkCredential(_smtpDetails.Email, _smtpDetails.Passward);
 

@@ -138,7 +138,7 @@ namespace MainAgent.SmtpLayer
                     AdditionalInfo1 = _trap.AdditionalInfo1,
                     AdditionalInfo2 = _trap.AdditionalInfo2,
                     DeviceFqdn = DBUtils.GetSettingByName(DbDefs.SystemNameKey),
-                    SbcVersion = DBUtils.GetSettingByName(DbDefs.ProductTypeKey),
+                    SbcVersion = DBUtils.GetSettingByName(DbDefs.ProductVerKey),
                     SbcSn = DBUtils.GetSettingByName(DbDefs.SerialNumberKey)
                 };
 

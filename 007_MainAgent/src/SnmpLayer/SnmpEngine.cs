@@ -10,7 +10,6 @@ using System.IO;
 using RestModel.Model;
 using System.ComponentModel;
 using MainAgent.Model.DBObjects;
-using MainAgent.Model.Utils;
 using System.Security.Cryptography;
 using System.Text;
 using System.Linq;

@@ -162,7 +162,7 @@ namespace MainAgent.SnmpLayer
             try
             {
                 mibName = "acSysStateGWSeverity";
-                snmpAgent.Variables.Add(new Variable(snmpAgent.Mib[mibName].GetIid(), new SimpleType.Integer((int)ESeverityType.Clear))); // alarm state
+                snmpAgent.Variables.Add(new Variable(snmpAgent.Mib[mibName].GetIid(), new SimpleType.Integer((int)ESeverityType.Cleared))); // alarm state
 
                 mibName = SnmpDefs.SerialNumberMib;
                 snmpAgent.Variables.Add(new Variable(snmpAgent.Mib[SnmpDefs.SerialNumberMib], DBUtils.GetSettingByName(DbDefs.SerialNumberKey)));

@@ -1,5 +1,6 @@
 using Dart.Snmp;
 using MainAgent.Model.Cache;
+using AlarmSeverity = RestModel.Model.ESeverityType;
 using MainAgent.SQLiteDBAccessLayer;
 using NLog;
 using System;

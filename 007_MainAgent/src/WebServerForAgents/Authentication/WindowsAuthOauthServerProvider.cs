@@ -8,7 +8,8 @@ using MainAgent.Extensions;
 using Microsoft.Owin.Security;
 using Microsoft.Owin.Security.OAuth;
 using NLog;
-using MainAgent.NativeWin32;
+using TeamsSbaConfig.NativeWin32;
+using TeamsSbaConfig.WebServer.Authentication;
 
 namespace MainAgent.WebServerForAgents.Authentication
 {
