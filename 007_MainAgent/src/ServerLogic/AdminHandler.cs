@@ -337,16 +337,9 @@ namespace MainAgent.ServerLogic
                     trapData.IsSBC = alarm.IsBoardAlarm;
                     trapData.Name = alarm.Name;
                     trapData.Severity = alarm.Severity;
-                    if(_productType.Length > 0)
-                    {
-                        // With a product type, the source is "type\source" or just the type;
-                        // without one, the raw source or empty.
-                        trapData.Source = alarm.Source != null ? string.Format("{0}\\{1}", _productType, alarm.Source) : _productType;
-                    }
-                    else
-                    {
-                        trapData.Source = alarm.Source != null ? alarm.Source : "";
-                    }
+                    // AlarmsHandler and EventsHandler put the product type before the source
+                    // when they send the alarm or event on.
+                    trapData.Source = alarm.Source != null ? alarm.Source : "";
                     trapData.Text = alarm.Text;
                     trapData.Type = Model.Cache.EAlarmType.other;
                     // -1 marks traps that have no unique or source id.
