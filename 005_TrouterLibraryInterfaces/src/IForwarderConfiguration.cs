@@ -24,6 +24,10 @@ namespace TrouterLibrary.Interfaces
         /// </summary>
         double ConnectionCloseProbability { get; }
         bool BigDataEnabled { get; }
+        /// <summary>
+        /// When set, the nodes found for a connection are tried in random order.
+        /// </summary>
+        bool ShuffleDiscoveredTrouters { get; }
         TimeSpan RedisOperationTimeout { get; }
     }
 }

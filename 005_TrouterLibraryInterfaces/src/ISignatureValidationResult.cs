@@ -19,7 +19,11 @@ namespace TrouterLibrary.Interfaces
             InvalidExpiration,
             Expired,
             UnknownSigner,
-            InvalidSignature
+            InvalidSignature,
+            MissingContent,
+            WrongPermissions,
+            UnknownIssuer,
+            ExpiringSoon
         }
     }
 }

@@ -31,5 +31,17 @@ namespace TrouterLibrary.Interfaces
         /// This indicator shows that client is failing on response from forwarder.
         /// </summary>
         Forwarder = 6,
+        /// <summary>
+        /// The node answered itself, without reaching a client.
+        /// </summary>
+        Trouter = 7,
+        ClientDisconnect = 8,
+        ClientTimeout = 9,
+        ClientError = 10,
+        ClientBadRequest = 11,
+        /// <summary>
+        /// The client's answer was meant for the caller as it is.
+        /// </summary>
+        ClientIntended = 12,
     }
 }

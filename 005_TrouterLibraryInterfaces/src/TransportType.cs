@@ -10,6 +10,11 @@ namespace TrouterLibrary.Interfaces
         /// </summary>
         Unknown = 0,
         WebSocket = 1,
-        XhrPolling = 2
+        XhrPolling = 2,
+
+        /// <summary>
+        /// Another name that callers use for the websocket transport, which here always runs over HTTPS.
+        /// </summary>
+        WebsocketHttps = WebSocket,
     }
 }

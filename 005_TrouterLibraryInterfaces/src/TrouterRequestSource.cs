@@ -12,6 +12,31 @@ namespace TrouterLibrary.Interfaces
         /// <summary>
         /// Trouter requests that come from Message Store
         /// </summary>
-        MessageStore = 1
+        MessageStore = 1,
+
+        /// <summary>
+        /// Requests that come from a client.
+        /// </summary>
+        TrouterClient = 2,
+
+        /// <summary>
+        /// Requests the forwarder sends straight to the node that holds the connection.
+        /// </summary>
+        DirectForwarderRequest = 3,
+
+        /// <summary>
+        /// Requests sent in-process by a forwarder that runs in the same host.
+        /// </summary>
+        LiveSend = 4,
+
+        /// <summary>
+        /// Requests replayed from the message store by the node itself.
+        /// </summary>
+        MStore = 5,
+
+        /// <summary>
+        /// Any other source.
+        /// </summary>
+        Other = 6,
     }
 }

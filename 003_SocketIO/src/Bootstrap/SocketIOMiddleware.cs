@@ -7,7 +7,6 @@ using Common.Owin;
 using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Options;
 using Microsoft.Owin;
-using Microsoft.R9.Extensions.Options;
 
 namespace SocketIO.Bootstrap
 {

@@ -7,12 +7,12 @@ using System.Threading;
 using System.Threading.Tasks;
 using Microsoft.Extensions.Logging;
 using Microsoft.R9.Extensions.Diagnostics;
-using Microsoft.Skype.EDF.Trouter.Common;
-using Microsoft.Skype.EDF.Trouter.Common.Awaiting;
-using Microsoft.Skype.EDF.Trouter.Common.DataStructures;
-using Microsoft.Skype.EDF.Trouter.Common.Tasks;
-using Microsoft.Skype.EDF.Trouter.Common.Tracking;
-using Microsoft.Skype.EDF.Trouter.TrouterLibrary.Interfaces;
+using Common;
+using Common.Awaiting;
+using Common.DataStructures;
+using Common.Tasks;
+using Common.Tracking;
+using TrouterLibrary.Interfaces;
 using SocketIO.Exceptions;
 using SocketIO.Transports;
 using SocketIO.Utils;
@@ -119,7 +119,7 @@ namespace SocketIO.Sockets
 
         public object Extension { get; set; }
 
-        public TransportType TransportType => _transport?.Type ?? TransportType.None;
+        public TransportType TransportType => _transport?.Type ?? TransportType.Unknown;
 
         public SocketDisconnectReason DisconnectReason
         {
@@ -904,10 +904,11 @@ namespace SocketIO.Sockets
             var eventID = Interlocked.Increment(ref _nextEventID);
             var str = _socketManager.Tlsb.Get(128);
             var notifierKey = str.Append(SecretId).Append(':').Append(eventID).ToString();
+            ResponseNotifyCompletion<IEventArguments> result = null;
             if (!_socketManager.EventNotifiers.TryCreate(
                     notifierKey,
                     token,
-                    out ResponseNotifyCompletion<IEventArguments> result))
+                    ref result))
             {
                 Throws.ArgumentException(nameof(notifierKey), "Non-unique event ID");
             }

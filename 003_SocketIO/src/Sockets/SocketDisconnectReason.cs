@@ -69,5 +69,22 @@ namespace SocketIO.Sockets
         /// No specific reason for disconnection was identified.
         /// </summary>
         Unspecified,
+
+        /// <summary>
+        /// Not set by <see cref="Socket" />; callers count it as server initiated.
+        /// </summary>
+        BadConnection,
+
+        /// <summary>
+        /// Not set by <see cref="Socket" />, which tells a duplicate by the "0:::dup" frame and
+        /// <see cref="ServerInitiated" />.
+        /// </summary>
+        Duplicate,
+
+        /// <summary>
+        /// Other names that callers use for <see cref="ServerInitiated" /> and <see cref="ConnectTimeout" />.
+        /// </summary>
+        ServerInitiatedDisconnect = ServerInitiated,
+        ConnectionTimeout = ConnectTimeout,
     }
 }

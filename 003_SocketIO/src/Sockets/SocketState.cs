@@ -48,5 +48,17 @@ namespace SocketIO.Sockets
         ///     The socket has been fully terminated, and may be removed from internal data structures.
         /// </summary>
         Terminated,
+
+        /// <summary>
+        ///     Never set by <see cref="Socket"/>; callers check for it beside the closing states.
+        /// </summary>
+        Error,
+
+        /// <summary>
+        ///     Other names that callers use for <see cref="Disconnecting"/> and for the closed state
+        ///     they can see, <see cref="Terminated"/>.
+        /// </summary>
+        Closing = Disconnecting,
+        Closed = Terminated,
     }
 }

@@ -30,7 +30,7 @@ namespace SocketIO.Transports
 			Name = name;
 		}
 
-		public virtual TransportType Type { get { return TransportType.None; } }
+		public virtual TransportType Type { get { return TransportType.Unknown; } }
 
 		public TransportCloseReason CloseReason { get { return TransportCloseReason.Unknown; } }
 

@@ -115,15 +115,15 @@ namespace SocketIO.Transports
         public Task Post(IOwinContext context) => _doneTask;
 
         /// <summary>
-        /// All outgoing data is sent as LocalHttpText regardless of content.
+        /// All outgoing data is sent as Text regardless of content.
         /// </summary>
         [MethodImpl(MethodImplOptions.AggressiveInlining)]
         public Task Send(ArraySegment<byte> data, RequestDetails details) =>
-            _wsc.Send(data, WebsocketDataType.LocalHttpText, details);
+            _wsc.Send(data, WebsocketDataType.Text, details);
 
         [MethodImpl(MethodImplOptions.AggressiveInlining)]
         public void Received(ArraySegment<byte> data, TimingDetails timing = null) =>
-            _wsc.Received(data, WebsocketDataType.LocalHttpText, timing);
+            _wsc.Received(data, WebsocketDataType.Text, timing);
 
         public Action<ITransport, ArraySegment<byte>, TimingDetails> OnDataReceived
         {

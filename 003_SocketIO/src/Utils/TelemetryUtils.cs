@@ -2,7 +2,7 @@ namespace SocketIO.Utils
 {
 	public static class TelemetryUtils
 	{
-		public static string ScrubSocketSecretId(string sid)
+		public static string ScrubSocketSecretId(this string sid)
 		{
 			// Keeps the first and last 4 characters, e.g. a 12-character id becomes
 			// "abcd****wxyz"; ids of 8 or fewer characters are returned unchanged, and a null id

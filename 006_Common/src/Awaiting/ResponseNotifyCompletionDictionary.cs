@@ -23,7 +23,7 @@ namespace Common.Awaiting
             get => _notifiers.Count;
         }
 
-        public bool TryCreate(TKey key, CancellationToken cancellation, out ResponseNotifyCompletion<TResponse> notifier)
+        public bool TryCreate(TKey key, CancellationToken cancellation, ref ResponseNotifyCompletion<TResponse> notifier)
         {
             var newNotifier = new ResponseNotifyCompletion<TResponse>();
             // A duplicate key returns false, and the new notifier is discarded.

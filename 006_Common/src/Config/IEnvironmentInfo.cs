@@ -22,6 +22,11 @@ namespace Common.Config
     public enum InstanceEndpoint
     {
         Mtls,
-        NonMtls
+        NonMtls,
+        Ssl,
+        SslIncoming,
+        SslCp,
+        Secondary,
+        WssNonAuthExternal
     }
 }

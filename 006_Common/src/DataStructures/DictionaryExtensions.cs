@@ -24,7 +24,7 @@ namespace Common.DataStructures
             }
         }
 
-        public static TValue GetValueOrDefault<TKey,TValue>(this IDictionary<TKey, TValue>dict, TKey key, TValue defaultValue)
+        public static TValue GetValueOrDefault<TKey,TValue>(this Dictionary<TKey, TValue>dict, TKey key, TValue defaultValue)
         {
             return dict.TryGetValue(key, out var result)
                 ? result

@@ -48,7 +48,13 @@ namespace Common.DataStructures
             Sync,
             
             // Don't forward the message synchronously.  Just persist it and return immediately.
-            Async
+            Async,
+
+            // Like Sync, these wait for the clients' responses. The delivery-control header does not
+            // name them, so only callers that set Mode themselves use them.
+            Broadcast,
+
+            Cast
         }
 
         public DeliveryMode Mode { get; private set; }
@@ -171,6 +177,11 @@ namespace Common.DataStructures
                 {
                     _logger.LogInformation($"{LogPrefix()}Try-sync-ttl was changed from {incomingTrySyncTtl} to {TrySyncTtl}");
                 }
+            }
+            else
+            {
+                // The other modes wait for the clients for as long as the request lasts.
+                TrySyncTtl = RequestTtl;
             }
 
             return true;

@@ -6,6 +6,9 @@ namespace Common.DataStructures
     public enum UnexpectedResponseType
     {
         OtherNode,
-        MessageStore
+        MessageStore,
+        Normal,
+        Duplicate,
+        TrouterResponse
     }
 }

@@ -10,7 +10,7 @@ namespace Common.Json
         /// The builders are per thread, so Encode and Decode can run concurrently. Each call takes
         /// the builder back through Get.
         /// </summary>
-        private static readonly ThreadLocalStringBuilder _strBuilder = new ThreadLocalStringBuilder(capacity: 128, largestBuilderSize: 512);
+        private static readonly ThreadLocalStringBuilder _strBuilder = new ThreadLocalStringBuilder(initialCapacity: 128, maxRetainedCapacity: 512);
 
         /// <summary>
         /// Escapes quote, backslash and control characters below U+0020, without surrounding

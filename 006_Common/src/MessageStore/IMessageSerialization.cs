@@ -6,7 +6,7 @@ namespace Common.MessageStore
     public interface IMetadataSerialization
     {
         byte[] Serialize(MessageControl control, MessageContext context);
-        (MessageControl, MessageContext) Deserialize(byte[] data);
+        (MessageControl control, MessageContext context) Deserialize(byte[] data);
     }
 
     public interface IPayloadSerialization

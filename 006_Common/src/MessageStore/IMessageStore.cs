@@ -15,7 +15,7 @@ namespace Common.MessageStore
         /// The outer Status covers the whole query; each message comes with its own Status, so one
         /// bad entry need not fail the batch.
         /// </summary>
-        Task<(Status, IList<(Status, Message)>)> QueryMessagesAsync(string connectionId, uint count, OperationContext context);
+        Task<(Status Status, IList<(Status Status, Message Message)> Results)> QueryMessagesAsync(string connectionId, uint count, OperationContext context);
         Task<Status> DeleteMessageAsync(string connectionId, Message message, OperationContext context);
 
         Task<Status> SetMessageDroppedIndicatorAsync(string connectionId, string flowTag, OperationContext context);
@@ -23,7 +23,7 @@ namespace Common.MessageStore
         /// Dropped indicators record, per flow tag, that messages were lost so the client can be
         /// told.
         /// </summary>
-        Task<(Status, IList<(Status, DroppedIndicator)>)> GetMessageDroppedIndicatorsAsync(string connectionId, OperationContext context);
+        Task<(Status Status, IList<(Status Status, DroppedIndicator DroppedIndicator)> Results)> GetMessageDroppedIndicatorsAsync(string connectionId, OperationContext context);
         Task<Status> DeleteMessageDroppedIndicatorAsync(string connectionId, DroppedIndicator droppedIndicator, OperationContext context);
         Task<Status> ClearQueueObservationFlagsAsync(string connectionId, OperationContext context);
     }

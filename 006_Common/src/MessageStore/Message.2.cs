@@ -10,6 +10,9 @@ namespace Common.MessageStore
         DeliveredNoResponse = 3,
         Undeliverable = 4,
         Expired = 5,
+        Scheduled = 6,
+        Unconfirmed = 7,
+        Invalid = 8,
     }
 
     /// <summary>
@@ -26,6 +29,17 @@ namespace Common.MessageStore
         BadMessage = 7,
         InternalError = 8,
         StorageBackendError = 9,
+        Success = 10,
+        Stored = 11,
+        NoContent = 12,
+        EntityNotFound = 13,
+        ExpiredLifetime = 14,
+        MessageExpired = 15,
+        QueueLimitReached = 16,
+        RestrictedQueue = 17,
+        NotSupported = 18,
+        Failed = 19,
+        ServiceFailure = 20,
     }
 
     public enum Priority
@@ -35,5 +49,6 @@ namespace Common.MessageStore
         /// </summary>
         Normal = 5,
         High = 10,
+        Critical = 15,
     }
 }

@@ -26,6 +26,10 @@ namespace Common.MessageStore
 
             //To make room in queue and free space for another message
             MakeRoom = 3,
+
+            ClientResponseReceived = 4,
+
+            UnknownDeadLetter = 5,
         };
     }
 }

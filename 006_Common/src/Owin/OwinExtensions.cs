@@ -68,7 +68,8 @@ namespace Common.Owin
             response.Headers["Connection"] = "close";
         }
 
-        public static Task WriteAsyncStatusCode(this IOwinContext context, HttpStatusCode statusCode, bool closeConnection = false)
+        /// <param name="logLtsvTitle">Callers pass false to keep the status line out of the logs; nothing is logged here either way.</param>
+        public static Task WriteAsyncStatusCode(this IOwinContext context, HttpStatusCode statusCode, bool closeConnection = false, bool logLtsvTitle = false)
         {
             IOwinResponse response = context.Response;
             response.ContentType = "text/plain; charset=UTF-8";
@@ -127,7 +128,7 @@ namespace Common.Owin
             IDisposableArraySegment<byte> compressed = null;
             if (encoding != null)
             {
-                using (Stream stream = new SlabOutputStream())
+                using (var stream = new SlabOutputStream())
                 {
                     // compressed stays alive after the using block, because its buffer is written
                     // out later and disposed only once the write task finishes.

@@ -1,5 +1,4 @@
 using Microsoft.Owin;
-using Microsoft.R9.Extensions.Essentials;
 using System;
 using System.Net;
 using System.Runtime.ExceptionServices;

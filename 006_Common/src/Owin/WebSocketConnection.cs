@@ -4,12 +4,10 @@ using System.Diagnostics.CodeAnalysis;
 using System.Net.WebSockets;
 using System.Threading;
 using System.Threading.Tasks;
-using Common.OpenTelemetry;
 using Common.Pooling;
 using Common.Tasks;
 using Common.Timeouts;
 using Common.Tracking;
-using Common.AzureInstrumentation;
 using Microsoft.Extensions.Logging;
 
 namespace Common.Owin
@@ -301,9 +299,11 @@ namespace Common.Owin
 
             Disconnected();
             
-            // Cancellation means Disconnect went down the abort branch. The HTTP connection is
-            // then aborted and this method blocks until the client drops it.
-            if (_cancelTokenSource.IsCancellationRequested)
+            // Cancellation means Disconnect went down the abort branch. Under HttpListener, the only
+            // server that offers its context, the HTTP connection is then aborted and this method
+            // blocks until the client drops it; other servers abort the socket when the accept
+            // callback returns.
+            if (_cancelTokenSource.IsCancellationRequested && hlc != null)
             {
                 hlc.Abort();
                 hlc.WaitForDisconnect();

@@ -47,6 +47,13 @@ namespace Common.Owin
                 // The field is declared on the base type of the concrete WebSocket, so the lookup
                 // is made there and not on ws.GetType().
                 s_innerStream = ws.GetType().BaseType.GetField("m_InnerStreamAsWebSocketStream", BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public);
+                if (s_innerStream == null)
+                {
+                    // A managed WebSocket (not the HttpListener one) has no native operations to
+                    // reach: none is ever pending, and Dispose cleans everything up.
+                    s_inited = true;
+                    return;
+                }
 
                 object innerStream = s_innerStream.GetValue(ws);
 
@@ -152,6 +159,11 @@ namespace Common.Owin
                 Init(ws);
             }
 
+            if (s_innerStream == null)
+            {
+                return false;
+            }
+
             object innerStream = s_innerStream.GetValue(ws);
             object eventArgs = (readWrite == 'r' ? s_readEventArgs : s_writeEventArgs).GetValue(innerStream);
 
@@ -165,6 +177,11 @@ namespace Common.Owin
             if (!s_inited)
             {
                 Init(ws);
+            }
+
+            if (s_innerStream == null)
+            {
+                return true;
             }
 
             object innerStream = s_innerStream.GetValue(ws);

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Threading;
 using System.Threading.Tasks;
 using Common.Util;
@@ -15,8 +16,15 @@ namespace Common.RoutingTable
     /// </summary>
     public interface IMappingGetter : IDisposable
     {
-        UniqueQueue<(string endpoint, string connectTimestamp, string connectionId, string username)> StartFetchMapping(string connectionId,
+        UniqueQueue<(string buid, string buidInstance, string connectTs, string endpointId)> StartFetchMapping(string connectionId,
            SendGetMappingTelemetry telemetry, CancellationToken token, Action<bool> onDiscoveryIterationStatusChange = null);
+
+        /// <summary>
+        /// Looks the connection up in every mapping store and returns one result per store: the
+        /// nodes registered for the connection, and whether the store finished the lookup before
+        /// the token was cancelled.
+        /// </summary>
+        Task<IReadOnlyList<MappingResult>> GetMappingAsync(string connectionId, CancellationToken token);
 
         /// <summary>
         /// True when any paired mapping store cannot be used.

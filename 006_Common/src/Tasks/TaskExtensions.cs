@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using System.Runtime.CompilerServices;
 using System.Threading;
 using System.Threading.Tasks;
@@ -28,8 +29,9 @@ namespace Common.Tasks {
         /// </summary>
         /// <param name="task">Task to wait for exceptions from.</param>
         /// <param name="logger">Logger.</param>
+        /// <returns>A task that ends with the given one and never faults, so callers may drop it.</returns>
         [MethodImpl(MethodImplOptions.AggressiveInlining)]
-        public static void ContinueAsynchronously(this Task task, ILogger logger, [CallerMemberName] string caller = null, [CallerLineNumber] int line = 0)
+        public static Task ContinueAsynchronously(this Task task, ILogger logger, [CallerMemberName] string caller = null, [CallerLineNumber] int line = 0)
         {
             // Fast path for immediate results
             if (task.IsCanceled)
@@ -37,16 +39,18 @@ namespace Common.Tasks {
                 // A task already cancelled is only logged at information level and never awaited,
                 // so no exception is raised here.
                 logger.LogInformation("Cancelled async call from {Caller} at line {Line}", caller, line);
-                return;
+                return Task.CompletedTask;
             }
 
             // Only await and log the incomplete or failed
             if (!task.IsCompleted || task.IsFaulted)
             {
-                // The returned task is deliberately dropped; the async method observes its own
-                // exceptions, so failures reach the log instead of going unobserved.
-                WaitAndLogExceptionsAsync(task, logger, caller, line);
+                // The async method observes its own exceptions, so failures reach the log instead
+                // of going unobserved.
+                return WaitAndLogExceptionsAsync(task, logger, caller, line);
             }
+
+            return Task.CompletedTask;
         }
         
         /// <summary>
@@ -77,13 +81,32 @@ namespace Common.Tasks {
         }
 
         /// <summary>
+        /// Waits for all the tasks and returns those that ran to completion; faulted and cancelled
+        /// ones are left out, so their exceptions are never thrown here.
+        /// </summary>
+        public static async Task<List<Task<T>>> WhenAllSuppressExceptions<T>(this IEnumerable<Task<T>> tasks)
+        {
+            List<Task<T>> all = tasks.ToList();
+            try
+            {
+                await Task.WhenAll(all).ConfigureAwait(false);
+            }
+            catch (Exception)
+            {
+                // The failed tasks are dropped below.
+            }
+
+            return all.Where(t => t.IsCompletedSuccessfully).ToList();
+        }
+
+        /// <summary>
         /// Wait for duration and cancellation. This version never throws if cancelled.
         /// </summary>
         /// <param name="duration">time to wait other than cancellation.</param>
         /// <param name="cancel">cancellation.</param>
         /// <returns>Delay task that never throws after this on cancel.</returns>
         public static Task<bool> DelayDontThrow(
-            TimeSpan duration, CancellationToken cancel) =>
+            this TimeSpan duration, CancellationToken cancel) =>
             Task.Delay(duration, cancel).ContinueWith(
                  t => !t.IsCanceled,
                  TaskContinuationOptions.ExecuteSynchronously);
@@ -271,50 +294,6 @@ namespace Common.Tasks {
                 : CancellationTokenSource.CreateLinkedTokenSource(cancellationToken);
 
         /// <summary>
-        /// Completed, TimedOut or Failed task result.
-        /// </summary>
-        public enum TimeoutableAsyncCallResult
-        {
-            /// <summary>
-            /// Task completed within timeout.
-            /// </summary>
-            Ok,
-
-            /// <summary>
-            /// Timeout reached first.
-            /// </summary>
-            TimedOut,
-
-            /// <summary>
-            /// Task died before timeout.
-            /// </summary>
-            Failed
-        }
-
-        /// <summary>
-        /// Task execution result.
-        /// 
-        /// Since we didn't include timeout, we can't include TimedOut here.
-        /// </summary>
-        public enum CancellableAsyncCallResult
-        {
-            /// <summary>
-            /// Task completed.
-            /// </summary>
-            Ok,
-
-            /// <summary>
-            /// Task cancelled.
-            /// </summary>
-            Canceled,
-
-            /// <summary>
-            /// Task died.
-            /// </summary>
-            Failed
-        }
-
-        /// <summary>
         /// Contains Task execution result that never throws.
         /// </summary>
         public struct CancellableAsyncCallResult<T>
@@ -336,12 +315,12 @@ namespace Common.Tasks {
         }
 
         /// <summary>
-        /// Turn a try into a task that can be CancellableAyncCallResult Canceled, Failed or produce the result.
+        /// Turn a try into a task that can be CancellableAyncCallResult Cancelled, Exception or produce the result.
         /// </summary>
         /// <typeparam name="T">Task result type.</typeparam>
         /// <param name="task">Task with possibility to fail result.</param>
         /// <returns>Wrapped result that never throws when queried/awaited.</returns>
-        public static Task<CancellableAsyncCallResult<T>> NonThrowingAwaitAsync<T>(Task<T> task)
+        public static Task<CancellableAsyncCallResult<T>> NonThrowingAwaitAsync<T>(this Task<T> task)
         {
             // Use safe callback-only interface
             var tcs = new TaskCompletionSource<CancellableAsyncCallResult<T>>();
@@ -362,7 +341,7 @@ namespace Common.Tasks {
                 .ContinueWith(t =>
                     {
                         // Cancellation
-                        var r = new CancellableAsyncCallResult<T>() { Status = CancellableAsyncCallResult.Canceled };
+                        var r = new CancellableAsyncCallResult<T>() { Status = CancellableAsyncCallResult.Cancelled };
                         // A cancelled input leaves Result and Exception at their defaults.
                         tcs.TrySetResult(r);
                     },
@@ -372,7 +351,7 @@ namespace Common.Tasks {
                 .ContinueWith(t =>
                 {
                     // Failure
-                    var r = new CancellableAsyncCallResult<T>() { Status = CancellableAsyncCallResult.Failed, Exception = t.Exception.InnerException };
+                    var r = new CancellableAsyncCallResult<T>() { Status = CancellableAsyncCallResult.Exception, Exception = t.Exception.InnerException };
                     // Only the first inner exception is kept; others in the aggregate are dropped.
                     tcs.TrySetResult(r);
                 },
@@ -489,5 +468,49 @@ namespace Common.Tasks {
                 timeoutCancellationTokenSource?.Dispose();
             }
         }
+    }
+
+    /// <summary>
+    /// Completed, TimedOut or Failed task result.
+    /// </summary>
+    public enum TimeoutableAsyncCallResult
+    {
+        /// <summary>
+        /// Task completed within timeout.
+        /// </summary>
+        Ok,
+
+        /// <summary>
+        /// Timeout reached first.
+        /// </summary>
+        TimedOut,
+
+        /// <summary>
+        /// Task died before timeout.
+        /// </summary>
+        Failed
+    }
+
+    /// <summary>
+    /// Task execution result.
+    /// 
+    /// Since we didn't include timeout, we can't include TimedOut here.
+    /// </summary>
+    public enum CancellableAsyncCallResult
+    {
+        /// <summary>
+        /// Task completed.
+        /// </summary>
+        Ok,
+
+        /// <summary>
+        /// Task cancelled.
+        /// </summary>
+        Cancelled,
+
+        /// <summary>
+        /// Task died.
+        /// </summary>
+        Exception
     }
 }

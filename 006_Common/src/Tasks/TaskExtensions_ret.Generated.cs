@@ -16,7 +16,7 @@ namespace Common.Tasks
         private static volatile int __ToInvariantString_ApproximateCacheCount = 0;
 
         [System.CodeDom.Compiler.GeneratedCode("Microsoft.R9.Generators", "1.25.0.0")]
-        public static string ToInvariantString(this TaskExtensions.TimeoutableAsyncCallResult value)
+        public static string ToInvariantString(this TimeoutableAsyncCallResult value)
         {
             uint index = (uint)value;
             if (index < (uint)__ToInvariantString_LookupArray.Length)
@@ -56,7 +56,7 @@ namespace Common.Tasks
     public static class CancellableAsyncCallResultExtensions
     {
         [System.CodeDom.Compiler.GeneratedCode("Microsoft.R9.Generators", "1.25.0.0")]
-        private static readonly string[] __ToInvariantString_LookupArray = new string[] { "Ok", "Canceled", "Failed" };
+        private static readonly string[] __ToInvariantString_LookupArray = new string[] { "Ok", "Cancelled", "Exception" };
 
         [System.CodeDom.Compiler.GeneratedCode("Microsoft.R9.Generators", "1.25.0.0")]
         private static System.Collections.Concurrent.ConcurrentDictionary<int, string> __ToInvariantString_CacheDictionary = null;
@@ -64,7 +64,7 @@ namespace Common.Tasks
         private static volatile int __ToInvariantString_ApproximateCacheCount = 0;
 
         [System.CodeDom.Compiler.GeneratedCode("Microsoft.R9.Generators", "1.25.0.0")]
-        public static string ToInvariantString(this TaskExtensions.CancellableAsyncCallResult value)
+        public static string ToInvariantString(this CancellableAsyncCallResult value)
         {
             uint index = (uint)value;
             if (index < (uint)__ToInvariantString_LookupArray.Length)

@@ -17,7 +17,7 @@ namespace Common.Tracking
         /// <summary>
         /// Cached <see cref="StringBuilder"/>.
         /// </summary>
-        private static readonly ThreadLocalStringBuilder _tlsb = new ThreadLocalStringBuilder(capacityInitialCtorArgument: 512, maxCapacity: 8 * 1024);
+        private static readonly ThreadLocalStringBuilder _tlsb = new ThreadLocalStringBuilder(initialCapacity: 512, maxRetainedCapacity: 8 * 1024);
 
         /// <summary>
         /// Owin Key to use in context environment to store this TimingDetails instance
@@ -98,7 +98,7 @@ namespace Common.Tracking
         {
             // The builder is thread-local and reused, so the string must be produced before this
             // thread builds another one.
-            var sb = _tlsb.Get(resetIt: 0);
+            var sb = _tlsb.Get(capacity: 0);
             bool isFirst = true;
             sb.Append('{');
             foreach (var kv in this._timings)

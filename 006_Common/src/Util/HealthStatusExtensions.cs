@@ -27,6 +27,7 @@ namespace Common.Util
                 case 0U: return nameof(HealthStatus.Offline);
                 case 1U: return nameof(HealthStatus.NotEnoughResources);
                 case 2U: return nameof(HealthStatus.Online);
+                case 3U: return nameof(HealthStatus.Unhealthy);
             }
 
             if (__ToInvariantString_CacheDictionary == null)
@@ -55,7 +56,7 @@ namespace Common.Util
         /// </summary>
         [GeneratedCode("Microsoft.R9.Generators", "1.25.0.0")]
         private static readonly string[] __ToInvariantString_LookupArray = new string[] {
-            nameof(HealthStatus.Offline), nameof(HealthStatus.NotEnoughResources), nameof(HealthStatus.Online),
+            nameof(HealthStatus.Offline), nameof(HealthStatus.NotEnoughResources), nameof(HealthStatus.Online), nameof(HealthStatus.Unhealthy),
         };
 
         /// <summary>

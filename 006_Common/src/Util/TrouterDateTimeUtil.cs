@@ -32,7 +32,7 @@ namespace Common.Util
         /// </summary>
         /// <param name="millisecsSinceEpoch">Time in Unix epoch in milliseconds</param>
         /// <returns>Time in standard <see cref="DateTime"/> UTC representation</returns>
-        public static DateTime UnixTimestampToDateTime(long millisecsSinceEpoch)
+        public static DateTime UnixTimestampToDateTime(this long millisecsSinceEpoch)
         {
             // Out-of-range input saturates to MinValue or MaxValue rather than failing.
             if (millisecsSinceEpoch <= _minTimestamp)
@@ -50,7 +50,7 @@ namespace Common.Util
         }
 
         // Extension version
-        public static DateTime ToDateTime(this long? unixTimestamp, DateTime defValue) => unixTimestamp.HasValue ? UnixTimestampToDateTime(unixTimestamp.Value) : defValue;
+        public static DateTime ToDateTime(this long? unixTimestamp, DateTime defValue = default) => unixTimestamp.HasValue ? UnixTimestampToDateTime(unixTimestamp.Value) : defValue;
 
         /// <summary>
         /// Converts UTC timestamp to milliseconds since the Unix epoch.

@@ -10,6 +10,6 @@ namespace Common.WebSocketTunnel
         /// <summary>
         /// Sends straight to the target without a tunnel, honouring cancellation.
         /// </summary>
-        Task<TrouterResponseContext> SendDirectlyAsync(Uri targetUri, TrouterRequestContext request, RequestParameters reqParams, CancellationToken cancellationToken);
+        Task<TrouterResponseContext> SendDirectlyAsync(Uri targetUri, TrouterRequestContext request, RequestParameters reqParams, CancellationToken cancellationToken = default);
     }
 }

@@ -34,7 +34,7 @@ namespace Common.WebSocketTunnel
             _tunnelFactory = tunnelFactory;
         }
 
-        public async Task<TrouterResponseContext> SendDirectlyAsync(Uri targetUri, TrouterRequestContext request, RequestParameters reqParams, CancellationToken cancellationToken)
+        public async Task<TrouterResponseContext> SendDirectlyAsync(Uri targetUri, TrouterRequestContext request, RequestParameters reqParams, CancellationToken cancellationToken = default)
         {
             TimeSpan outgoingStartedAfter = request.RequestStopwatch.Elapsed;
             Boolean isReceivedFromNetwork = false;

@@ -11,10 +11,9 @@ namespace Common.WebSocketTunnel
     {
         public static void ReadFully([NotNull] this Stream s, [NotNull] byte[] bytes)
         {
-            if (s.Read(bytes, 0, bytes.Length) != bytes.Length)
-            {
-                throw new EndOfStreamException(string.Format("Could not read all {0} bytes", bytes.Length));
-            }
+            // Streams such as GZipStream return fewer bytes than asked for before their end, so
+            // reading goes on until all bytes are in; EndOfStreamException when the stream ends first.
+            s.ReadExactly(bytes, 0, bytes.Length);
         }
 
         [SuppressMessage("Microsoft.Naming", "CA1720:IdentifiersShouldNotContainTypeNames", MessageId = "bool", Justification = "Reviewed.")]

@@ -25,7 +25,7 @@ namespace Common.WebSocketTunnel
         public bool TryGetValidTunnelUri(
             TrouterRequestHeader header,
             string path,
-            [CanBeNull, NotNullWhen(true)] out Uri tunnelUri)
+            [CanBeNull, NotNullWhen(true)] ref Uri tunnelUri)
         {
             if (!IsSourceInRequestValid(header))
             {

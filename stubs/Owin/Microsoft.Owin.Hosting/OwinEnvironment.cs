@@ -62,7 +62,15 @@ namespace Microsoft.Owin.Hosting
             {
                 _values["ssl.ClientCertificate"] = connection.ClientCertificate;
             }
+            if (http.WebSockets.IsWebSocketRequest)
+            {
+                WebSocket = new OwinWebSocket(http);
+                _values["websocket.Accept"] = new Action<IDictionary<string, object>, Func<IDictionary<string, object>, System.Threading.Tasks.Task>>(WebSocket.Accept);
+            }
         }
+
+        /// <summary>The websocket of an upgrade request (null for other requests); the request lasts until its Completion.</summary>
+        public OwinWebSocket WebSocket { get; }
 
         public object this[string key]
         {

@@ -99,7 +99,17 @@ namespace Microsoft.Owin.Hosting
                     }
                 });
                 app = web.Build();
-                ((IApplicationBuilder)app).Run(http => appFunc(new OwinEnvironment(http)));
+                app.UseWebSockets();
+                ((IApplicationBuilder)app).Run(async http =>
+                {
+                    var environment = new OwinEnvironment(http);
+                    await appFunc(environment).ConfigureAwait(false);
+                    if (environment.WebSocket != null)
+                    {
+                        // An accepted websocket outlives the middleware that accepted it.
+                        await environment.WebSocket.Completion.ConfigureAwait(false);
+                    }
+                });
                 app.StartAsync().GetAwaiter().GetResult();
 
                 ICollection<string> addresses = app.Services.GetRequiredService<IServer>().Features.Get<IServerAddressesFeature>()?.Addresses;
