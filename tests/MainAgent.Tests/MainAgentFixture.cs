@@ -82,7 +82,7 @@ namespace MainAgent.Tests
   <System listeningUrlForACS=""http://127.0.0.1:{acsPort}/"" listeningUrlForClientAgents=""http://127.0.0.1:{agentsPort}/""
           clientAgentAccessPort=""{agentPort}"" httpClientMode=""http"" adminAccessUrl=""{Admin.BaseUrl}"" adminRefreshInterval=""1000""
           sbcInternalIP=""{Sbc.HostAndPort}"" sbcPollingInterval=""1000"" httpLicenseMode=""http"" localSnmpPort=""{SnmpPort}""
-          agentKAInterval=""1000"" useEventViewer=""true"" publicOvocInternalIp=""127.0.0.1"" ovocConnectorAccessUrl=""http://127.0.0.1:1/api/"" />
+          agentKAInterval=""1000"" emsKAInterval=""1000"" useEventViewer=""true"" publicOvocInternalIp=""127.0.0.1"" ovocConnectorAccessUrl=""http://127.0.0.1:1/api/"" />
   <connectionStrings>
     <add name=""MainAgentDbContext"" connectionString=""Data Source={Path.Combine(Folder, "MainAgent.db")}"" providerName=""System.Data.SQLite.EF6"" />
   </connectionStrings>

@@ -233,7 +233,8 @@ namespace MainAgent.SnmpLayer
             else
             {
                 log.Info("SnmpLayer: Using SNMP V3");
-                _snmpAgent.Security.AuthoritativeEngine.Users.Remove(emsSnmpSettings.SecurityName);
+                // The traps go out as the first user, so the user of the new settings is the only one.
+                _snmpAgent.Security.AuthoritativeEngine.Users.Clear();
                 _snmpAgent.Security.AuthoritativeEngine.Users.Add(emsSnmpSettings.SecurityName ,new User(emsSnmpSettings.SecurityName, emsSnmpSettings.AuthenticationKey, (Dart.Snmp.AuthenticationProtocolType)emsSnmpSettings.AuthenticationProtocol, emsSnmpSettings.PrivateKey, (Dart.Snmp.PrivateProtocolType)emsSnmpSettings.PrivateProtocol));
                 log.Info("SnmpLayer: Removing SNMP V2 definitions");
                 _communityRead = "";
