@@ -48,7 +48,7 @@ namespace MainAgent.Tests
         }
 
         [Fact]
-        public async Task AlarmsBecomeTrapsToTheEmsAndTheKeepAliveRepeats()
+        public async Task AlarmsAndEventsBecomeTrapsToTheEmsAndTheKeepAliveRepeats()
         {
             using NetSnmp.TrapReceiver ems = new NetSnmp.TrapReceiver();
             await UseEms(ems.Port);
@@ -63,6 +63,10 @@ namespace MainAgent.Tests
             await RaiseAgentAlarm("snmp disk", "Cleared");
             string clear = await ems.WaitFor(t => t.Contains("\"snmp disk\"") && t.Contains($"{Enterprise}.4.1.4.0 = INTEGER: 0"));
             Assert.Contains("STRING: \"SBA\\\\Virtual_AGENT5/E:\"", clear);
+
+            await _main.Send(_main.Agents, HttpMethod.Post, "api/alarms/eventLog/agent5.test",
+                new { TimeCreated = DateTime.Now.ToString("MM/dd/yyyy HH:mm:ss"), EventId = 9, Description = "snmp event", Level = "Error", Source = "app", LogName = "System" });
+            Assert.Contains($"OID: {Enterprise}.3.16", await ems.WaitFor(t => t.Contains("\"snmp event\"")));
 
             int keepAlives = ems.Traps.Count(t => t.Contains($"OID: {Enterprise}.3.1\t"));
             Assert.NotNull(await ems.WaitFor(t => t.Contains($"OID: {Enterprise}.3.1\t"), skip: keepAlives));
