@@ -119,9 +119,7 @@ namespace PublicOvocConnectorService.ServerLogic.Handler
                 string deviceIdForOpen = GetDeviceGuid();
 
                 Console.WriteLine(HumanName(deviceIdForOpen));
-                // Needs FILE_FLAG_OVERLAPPED, because the FileStream below is opened with isAsync
-                // true for BeginRead and BeginWrite. The return value is not checked against an
-                // invalid handle.
+                // The return value is not checked against an invalid handle.
                 IntPtr p = CreateFile("\\\\.\\Global\\" + deviceIdForOpen + ".tap", FileAccess.ReadWrite, FileShare.ReadWrite, 0, FileMode.Open, FILE_ATTRIBUTE_SYSTEM | FILE_FLAG_OVERLAPPED, IntPtr.Zero);
 
                 int bytesReturned = 0;
@@ -165,8 +163,10 @@ namespace PublicOvocConnectorService.ServerLogic.Handler
 
 
                 // The FileStream takes ownership of the handle through SafeFileHandle and closes
-                // it on _Tun.Close.
-                _Tun = new FileStream(handle, FileAccess.ReadWrite, ServerLogicDefs.TunReadBuffSize, true);
+                // it on _Tun.Close. Synchronous and unbuffered: off Windows a handle can't back an
+                // asynchronous FileStream, and a buffered one holds every BeginWrite until the
+                // pending BeginRead ends.
+                _Tun = new FileStream(handle, FileAccess.ReadWrite, 0, false);
                 _isRunning = true;
 
                 //Start n threads to dequeue the jobs.

@@ -196,7 +196,7 @@ namespace MainAgent.ServerLogic
             log.Info("OvocConnectorHandler: HandleAssignedIp save assignedIp {0} ", ipSettings.IpAddress);
 
             String loginURL = DBUtils.GetSettingByName(DbDefs.LoginUrlKey);
-            if (loginURL != null)
+            if (!string.IsNullOrEmpty(loginURL))
             {
                 UriBuilder newUri = new UriBuilder(loginURL);
                 newUri.Host = ipSettings.IpAddress;

@@ -2,8 +2,6 @@ using System;
 using System.Configuration;
 using NLog;
 using TeamsSbaConfig.WebServer.Authentication;
-using Autofac;
-using Autofac.Integration.WebApi;
 using TeamsSbaConfig.Controllers;
 
 namespace TeamsSbaConfig.Config

@@ -31,6 +31,8 @@ namespace TeamsSbaConfig.Config
         private const string s_logonType = "logonType";
         private const string s_selfsignedCertThumbprint = "selfsignedCertThumbprint";
         private const string s_useCertWhiteList = "useCertWhiteList";
+        private const string s_teamsSbaServiceUrl = "teamsSbaServiceUrl";
+        private const string s_teamsSbaServiceSecureUrl = "teamsSbaServiceSecureUrl";
 
         [ConfigurationProperty(s_listeningUrl, IsRequired = false, DefaultValue = "http://127.0.0.1:7777/")]
         public string listeningUrl
@@ -151,6 +153,23 @@ namespace TeamsSbaConfig.Config
         {
             get { return (bool)this[s_useCertWhiteList]; }
             set { this[s_useCertWhiteList] = value; }
+        }
+
+        /// <summary>
+        /// The Teams SBA service's REST API on this computer: plain, and with mutual TLS.
+        /// </summary>
+        [ConfigurationProperty(s_teamsSbaServiceUrl, IsRequired = false, DefaultValue = "http://localhost:8081/")]
+        public string teamsSbaServiceUrl
+        {
+            get { return (string)this[s_teamsSbaServiceUrl]; }
+            set { this[s_teamsSbaServiceUrl] = value; }
+        }
+
+        [ConfigurationProperty(s_teamsSbaServiceSecureUrl, IsRequired = false, DefaultValue = "https://localhost:8443/")]
+        public string teamsSbaServiceSecureUrl
+        {
+            get { return (string)this[s_teamsSbaServiceSecureUrl]; }
+            set { this[s_teamsSbaServiceSecureUrl] = value; }
         }
 
         /// <summary>

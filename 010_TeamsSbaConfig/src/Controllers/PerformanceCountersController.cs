@@ -14,7 +14,6 @@ using TeamsSbaConfig.Model.Responses;
 using TeamsSbaConfig.PowerShellHosting;
 using TeamsSbaConfig.Util;
 using TeamsSbaConfig.NativeWin32;
-using TeamsSbaConfig.NativeWin32.ServiceManagement;
 
 namespace TeamsSbaConfig.Controllers
 {

@@ -270,7 +270,7 @@ namespace TeamsSbaConfig.Controllers
                 if (bIsmTls)
                 {
                     System.Net.ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls | SecurityProtocolType.Tls11 | SecurityProtocolType.Tls12;
-                    baseAddress = new Uri("https://localhost:8443/");
+                    baseAddress = new Uri(AppConfig.Instance.SystemConfig.teamsSbaServiceSecureUrl);
                     if (_selfSignedCert == null)
                     {
                         X509Store store = new X509Store(StoreName.My, StoreLocation.LocalMachine);
@@ -287,7 +287,7 @@ namespace TeamsSbaConfig.Controllers
                 }
                 else
                 {
-                    baseAddress = new Uri("http://localhost:8081/");
+                    baseAddress = new Uri(AppConfig.Instance.SystemConfig.teamsSbaServiceUrl);
                 }
                 using (var client = new HttpClient(handler))
                 {

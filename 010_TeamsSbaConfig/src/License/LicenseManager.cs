@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Management.Automation;
 using System.Threading;
 using NLog;
-using TeamsSbaConfig.Helpers;
 using TeamsSbaConfig.Model.Responses;
 using TeamsSbaConfig.PowerShellHosting;
 

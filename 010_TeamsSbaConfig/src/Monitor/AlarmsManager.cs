@@ -1,6 +1,5 @@
 using NLog;
 using System;
-using System.Configuration.Install;
 using System.IO;
 using TeamsSbaConfig.Model;
 using TeamsSbaConfig.Model.Cache;

@@ -33,7 +33,7 @@ namespace TeamsSbaConfig.PowerShellHosting
         /// </summary>
         static PowerShellHost()
         {
-            ScriptsDirPath = Path.Combine(Environment.CurrentDirectory, ScriptDirName);
+            ScriptsDirPath = Path.Combine(Environment.CurrentDirectory, ScriptDirName.Replace('\\', Path.DirectorySeparatorChar));
             s_commonEnvScriptPath = Path.Combine(ScriptsDirPath, CommonEnvScriptName);
         }
         
@@ -153,7 +153,7 @@ namespace TeamsSbaConfig.PowerShellHosting
                 // This path is relative to the current directory, while the common script uses the
                 // absolute ScriptsDirPath; both only agree while the working directory stays the
                 // same.
-                var scriptPath = Path.Combine(ScriptDirName, scriptName);
+                var scriptPath = Path.Combine(ScriptDirName, scriptName).Replace('\\', Path.DirectorySeparatorChar);
                 using (StreamReader scriptReader = new StreamReader(scriptPath))
                 {
                     string scriptText = await scriptReader.ReadToEndAsync();

@@ -3,7 +3,6 @@ using System.Management.Automation;
 using System.Management.Automation.Runspaces;
 using TeamsSbaConfig.Model.Responses;
 using System.Threading.Tasks;
-using TeamsSbaConfig.Transforms;
 using System.Net.Http;
 using NLog;
 using TeamsSbaConfig.Config;

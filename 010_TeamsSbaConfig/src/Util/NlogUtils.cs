@@ -2,7 +2,6 @@ using NLog;
 using NLog.Config;
 using NLog.Layouts;
 using NLog.Targets;
-using NLog.Targets.Syslog;
 using NLog.Targets.Wrappers;
 using TeamsSbaConfig.Config;
 

@@ -6,9 +6,9 @@ namespace TeamsSbaConfig.Model.Requests.Validators
     using Model;
     using Model.Requests;
     /// <summary>
-    /// Validates CertificateSignRequest but adds nothing, so only the output path is checked.
+    /// Validates CertificateRetrieveRequest but adds nothing, so only the output path is checked.
     /// </summary>
-    public class CertificateRetrieveRequestValidator : CertificateSignRequestBaseValidator<CertificateSignRequest>
+    public class CertificateRetrieveRequestValidator : CertificateSignRequestBaseValidator<CertificateRetrieveRequest>
     {
         public CertificateRetrieveRequestValidator() : base()
         {            

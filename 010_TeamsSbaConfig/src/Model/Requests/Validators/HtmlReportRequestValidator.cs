@@ -21,7 +21,7 @@ namespace TeamsSbaConfig.Model.Requests.Validators
             // The report must be a non-empty full path into an existing directory and end in .html
             // in any letter case, so report.HTML is accepted.
             RuleFor(x => x.Report).NotEmpty().ValidFilePath().FullPath().DirectoryExists()
-                .Must(x => x.EndsWith(".html", StringComparison.OrdinalIgnoreCase))
+                .Must(x => x != null && x.EndsWith(".html", StringComparison.OrdinalIgnoreCase))
                 .WithMessage("Must have '.html' suffix");
         }
     }

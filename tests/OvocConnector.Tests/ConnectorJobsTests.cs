@@ -1,0 +1,108 @@
+using Newtonsoft.Json.Linq;
+using PublicOvocConnectorService.ServerLogic;
+using Stubs.OvocServer;
+using System;
+using System.Collections.Concurrent;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Threading.Tasks;
+using Xunit;
+
+namespace OvocConnector.Tests
+{
+    [Collection("OvocConnector")]
+    public class ConnectorJobsTests
+    {
+        private readonly ConnectorFixture _fixture;
+
+        public ConnectorJobsTests(ConnectorFixture fixture)
+        {
+            _fixture = fixture;
+        }
+
+        [Fact]
+        public async Task TunnelCarriesPacketsBetweenTheTunDeviceAndTheOvocServer()
+        {
+            string assigned = _fixture.AssignedIp();
+            Assert.StartsWith("198.18.", assigned);
+            Assert.Contains(assigned, ConnectorFixture.TunAddresses());
+
+            // A ping to the OVOC's tunnel address goes from the tun device over the websocket to
+            // the OVOC stand-in, and its reply comes back out of the tun device.
+            var received = new ConcurrentQueue<byte[]>();
+            Action<string, byte[]> record = (serial, packet) => received.Enqueue(packet);
+            _fixture.Ovoc.PacketReceived += record;
+            try
+            {
+                byte[] request = await ConnectorFixture.PingThroughTun(OvocServer.Address);
+                Assert.NotNull(request);
+                Assert.Contains(received, p => p[9] == 1 && new IPAddress(p.AsSpan(12, 4)).ToString() == assigned && p.AsSpan(20).SequenceEqual(request));
+            }
+            finally
+            {
+                _fixture.Ovoc.PacketReceived -= record;
+            }
+        }
+
+        [Fact]
+        public async Task LostConnectionRaisesTheWebsocketAlarmInMainAgentAndTheReconnectClearsIt()
+        {
+            _fixture.Ovoc.Refuse = true;
+            _fixture.Ovoc.Drop();
+            try
+            {
+                Assert.True(await ConnectorFixture.WaitFor(async () => (await ConnectorAlarms()).Any(a => (string)a["Source"] == "WebSocket" && (int)a["Severity"] == 4)));
+                Assert.True(await ConnectorFixture.WaitFor(async () => (await _fixture.MainAgent.Alarms()).Any(IsWebSocketAlarm)));
+            }
+            finally
+            {
+                _fixture.Ovoc.Refuse = false;
+            }
+
+            Assert.True(await ConnectorFixture.WaitFor(async () => !(await _fixture.MainAgent.Alarms()).Any(IsWebSocketAlarm)));
+            Assert.DoesNotContain(await ConnectorAlarms(), a => (string)a["Source"] == "WebSocket");
+            // The tun device came back with the address.
+            Assert.True(await ConnectorFixture.WaitFor(() => Task.FromResult(ConnectorFixture.TunAddresses().Contains(_fixture.AssignedIp()))));
+        }
+
+        [Fact]
+        public async Task RestApiAnswersStatusAndSavesThePublicOvocInfo()
+        {
+            DateTime upTime = (DateTime)(await ConnectorFixture.Get(_fixture.Connector, "api/status/ping"))["ServiceUpTime"];
+            Assert.Equal(_fixture.Service.ServiceUpTime, upTime.ToLocalTime());
+            Assert.Equal(_fixture.AssignedIp(), (string)(await ConnectorFixture.Get(_fixture.Connector, "api/status/assignedIp"))["IpAddress"]);
+            Assert.NotNull((await ConnectorFixture.Get(_fixture.Connector, "api/alarms"))["Alarms"]);
+
+            // New credentials: saved in the exe config and used by the reconnect.
+            _fixture.Ovoc.Password = "secret2";
+            Assert.Equal(HttpStatusCode.OK, await ConnectorFixture.Post(_fixture.Connector, "api/ovocPublicInfo",
+                new { PublicIP = _fixture.Ovoc.HostAndPort, WsUserName = _fixture.Ovoc.User, WsPassword = "secret2", SerialNumber = ConnectorFixture.Serial }));
+            JToken info = await ConnectorFixture.Get(_fixture.Connector, "api/ovocPublicInfo");
+            Assert.Equal("secret2", (string)info["WsPassword"]);
+            Assert.Equal(ConnectorFixture.Serial, (string)info["SerialNumber"]);
+            Assert.Contains("websocketPassword=\"secret2\"", File.ReadAllText(_fixture.ConfigFile));
+            Assert.True(await ConnectorFixture.WaitFor(TunnelAnswers), "no tunnel with the new credentials");
+
+            Assert.Equal(HttpStatusCode.BadRequest, await ConnectorFixture.Post(_fixture.Connector, "api/ovocPublicInfo", null));
+        }
+
+        /// <summary>
+        /// Whether a ping to the OVOC's tunnel address gets its reply through the tunnel.
+        /// </summary>
+        private static async Task<bool> TunnelAnswers()
+        {
+            return await ConnectorFixture.PingThroughTun(OvocServer.Address, 1000) != null;
+        }
+
+        private async Task<JArray> ConnectorAlarms()
+        {
+            return (JArray)(await ConnectorFixture.Get(_fixture.Connector, "api/alarms"))["Alarms"];
+        }
+
+        private static bool IsWebSocketAlarm(JToken alarm)
+        {
+            return (string)alarm["Component"] == ServerLogicDefs.OvocConnectorComponentName && ((string)alarm["Source"]).EndsWith("WebSocket");
+        }
+    }
+}
