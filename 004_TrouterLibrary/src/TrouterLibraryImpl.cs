@@ -1,5 +1,4 @@
 using Common.Certificate;
-using Common.Certificate.Acs;
 using Common.Config;
 using Common.DataStructures;
 using Common.Logging;
@@ -30,16 +29,12 @@ using System.Runtime;
 using System.Threading.Tasks;
 using System.ComponentModel.DataAnnotations;
 using TrouterLibrary.Forwarder;
-using TrouterLibrary.Forwarder.Filters;
 using TrouterLibrary.Forwarder.PeriodicTrouterInstanceChecks;
 using TrouterLibrary.Interfaces;
 using TrouterLibrary.Singlehost;
 using TrouterLibrary.Trouter.BigData;
 using TrouterLibrary.Trouter.Bootstrap;
 using TrouterLibrary.Trouter.Core;
-using TrouterLibrary.Trouter.ECS;
-using TrouterLibrary.Trouter.ECS.Internal;
-using TrouterLibrary.Trouter.Filters;
 using TrouterLibrary.Trouter.Model;
 using TrouterLibrary.Trouter.PolicyController;
 using TrouterLibrary.Trouter.PolicyController.Authentication;
@@ -47,6 +42,8 @@ using TrouterLibrary.Trouter.Services;
 using TrouterLibrary.Trouter.Stats;
 using TrouterLibrary.Trouter.Throttlers;
 using AnonymousSocketAuthenticationContext = TrouterLibrary.Trouter.Model.AnonymousSocketAuthenticationContext;
+using TrouterRequestSender = TrouterLibrary.Singlehost.TrouterRequestSender;
+using ForwarderRequestSender = TrouterLibrary.Singlehost.ForwarderRequestSender;
 
 #pragma warning disable CA1724 // Type name conflicts with namespace name
 
@@ -139,7 +136,7 @@ public class TrouterLibraryImpl
         // Trouter drains existing connections without waiting for new ones or forcing shutdown;
         // _allServices is cleared only after this returns.
         await TrouterLibrary.Trouter.Bootstrap.Startup
-            .WaitForActiveRequestsAsync(_logger, _allServices, _programStatus, waitForNewConnections: false, forceShutdown: false).ConfigureAwait(false);
+            .WaitForActiveRequestsAsync(_logger, _allServices, _programStatus, isHostedOnAzure: false, isPause: false).ConfigureAwait(false);
         _allServices = null;
         _trouterApp?.Dispose();
         _trouterApp = null;
@@ -161,6 +158,7 @@ public class TrouterLibraryImpl
         // Links the Trouter sender to the forwarder processor after both exist; the forwarder
         // startup is always set by the previous call.
         _trouterRequestSender?.SetForwarderRequestProcessor(_forwarderStartup!.ForwarderRequestProcessor);
+        _trouterRequestSender?.SetUserActivityProcessor(_forwarderStartup.UserActivityProcessor);
 
         // Marked running only after both endpoints started; a throw above leaves it false.
         _programStatus.IsRunning = true;
@@ -186,7 +184,7 @@ public class TrouterLibraryImpl
         var pipelineThrottler = new PipelineThrottler(_trouterConfig);
         var environmentInfo = new LocalEnvironmentInfo(_trouterConfig.PortMtls, _trouterConfig.PortSslInternal);
         var allStats = new AllStats(_trouterConfig, environmentInfo);
-        var bigDataClient = new BigDataClient(_telemetrySender, _loggerFactory, environmentInfo);
+        var bigDataClient = new Trouter.BigData.BigDataClient(_telemetrySender, _loggerFactory, environmentInfo);
         // Created before the default policy controller, which takes it as a dependency; StopAsync
         // disposes it.
         _throttlingCache = new InMemoryThrottlingCache(_trouterConfig, _loggerFactory);
@@ -214,7 +212,7 @@ public class TrouterLibraryImpl
         _trouterApp = WebApp.Start(trouterOptions.GetStartOptions(), appBuilder =>
         {
             new TrouterLibrary.Trouter.Bootstrap.Startup(_loggerFactory, _meter,
-                    null, _trouterMetrics,
+                    new NullHealthProbe(), _trouterMetrics,
                     environmentInfo, allStats,
                     trouterConfigMonitor, _allServices, notary, policyController,
                     _mappingStorage, _trouterRequestSender, socketIOEvents, bigDataClient, _trouterPerfCounters,
@@ -237,7 +235,7 @@ public class TrouterLibraryImpl
         var forwarderRequestSender = new ForwarderRequestSender(_allServices);
         // Port 0 for the internal SSL port, since the forwarder side has no such Trouter port of
         // its own.
-        var localInfo = new LocalEnvironmentInfo(_forwarderConfig.PortMtls, trouterPortSslInternal: 0);
+        var localInfo = new LocalEnvironmentInfo(_forwarderConfig.PortMtls, portSslInternal: 0);
         // The validator is null when bypass is configured, so forwarded requests skip mTLS
         // certificate validation.
         ICertificateValidator? certificateValidator = !_forwarderConfig.BypassForwardRequestMtlsCertValidator

@@ -101,6 +101,11 @@ namespace MainAgent.Tests
                 }
             }
 
+            // MainAgent asks the admin application for its alarms once, at its start: the stand-in answers a first time before.
+            using (HttpClient warmUp = new HttpClient())
+            {
+                warmUp.GetStringAsync(Admin.BaseUrl + "activeAlarms").Wait();
+            }
             ServerLogicDefs.waitBeforeGetAlarmsSecs = 2;
             ServerLogicDefs.TimerRefreshOnError = 1000;
             Agent.WaitUntilAnswering();

@@ -1,8 +1,12 @@
 using System;
+using System.Collections.Generic;
+using System.Diagnostics;
 using System.Linq;
 using System.Threading;
 using System.Threading.Channels;
 using Common.DataStructures;
+using Common.RoutingTable;
+using Microsoft.Extensions.Logging;
 using Microsoft.Owin;
 
 namespace TrouterLibrary.Forwarder
@@ -16,6 +20,20 @@ namespace TrouterLibrary.Forwarder
 
         private string? _clientCName;
         private string? _cv;
+
+        /// <summary>
+        /// A forwarded request of the given delivery id for the given connection; its responses
+        /// are written to <see cref="ResponseChannel"/> until <see cref="FinishedToken"/> fires.
+        /// </summary>
+        public ForwarderContext(ILoggerFactory loggerFactory, string deliveryId, string connectionId)
+            : base(loggerFactory)
+        {
+            DeliveryID = deliveryId;
+            ConnectionId = connectionId;
+            ResponseChannel = Channel.CreateUnbounded<TrouterResponseContext>();
+            FinishedToken = new CancellationTokenSource();
+            UpdateLogPrefix();
+        }
 
         public string ApiVersion { get; set; } = _DefaultApiVersion;
 
@@ -63,6 +81,22 @@ namespace TrouterLibrary.Forwarder
         public Channel<TrouterResponseContext>? ResponseChannel { get; private set; }
 
         public CancellationTokenSource FinishedToken { get; }
+
+        /// <summary>
+        /// Runs from the creation of the request until its discovery results are stored.
+        /// </summary>
+        public Stopwatch GetMappingStopwatch { get; } = Stopwatch.StartNew();
+
+        /// <summary>
+        /// What each mapping store answered for the connection; null until discovery ran.
+        /// </summary>
+        public IReadOnlyList<MappingResult>? DiscoveryResults { get; private set; }
+
+        public void StoreDiscoveryParameters(IReadOnlyList<MappingResult> mappingResults)
+        {
+            GetMappingStopwatch.Stop();
+            DiscoveryResults = mappingResults;
+        }
 
         private void UpdateLogPrefix()
         {

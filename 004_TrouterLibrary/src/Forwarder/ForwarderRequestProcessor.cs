@@ -21,7 +21,6 @@ namespace TrouterLibrary.Forwarder
     using Microsoft.Extensions.Options;
     using PeriodicTrouterInstanceChecks;
     using Microsoft.Skype.Identity.CertificateValidation;
-    using global::TrouterLibrary.Common.Management;
     using Microsoft.Extensions.Logging;
     using Microsoft.Owin;
     using Microsoft.R9.Extensions.Diagnostics;
@@ -642,7 +641,7 @@ namespace TrouterLibrary.Forwarder
             ForwarderContext fwdCtx,
             CancellationTokenSource forwardingCts)
         {
-            var allMappingsFinished = await this._mappingGetter.GetMappingAsync(fwdCtx.ShortUrl, forwardingCts.Token);
+            var allMappingsFinished = await this._mappingGetter.GetMappingAsync(fwdCtx.ConnectionId, forwardingCts.Token);
 
             var atLeastOneFinished = allMappingsFinished.Any(a => a.AllResultsFinished);
             // Uses OR, so a finished lookup from an earlier call is never reset to false.

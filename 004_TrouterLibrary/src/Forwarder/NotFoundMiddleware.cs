@@ -1,7 +1,7 @@
 using System.Net;
 using System.Threading.Tasks;
 using Microsoft.Owin;
-using TrouterLibrary.Common.Owin;
+using Common.Owin;
 using Owin;
 using TrouterLibrary.Interfaces;
 

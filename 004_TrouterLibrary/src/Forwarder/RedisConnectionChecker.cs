@@ -2,7 +2,7 @@ using System;
 using System.Threading;
 using System.Threading.Tasks;
 
-using TrouterLibrary.Common.RoutingTable;
+using Common.RoutingTable;
 
 namespace TrouterLibrary.Forwarder
 {

@@ -12,16 +12,16 @@ using Newtonsoft.Json.Linq;
 using Owin;
 
 using Microsoft.CommonSchema.Services.Logging;
-using TrouterLibrary.Common.Config;
-using TrouterLibrary.Common.Owin;
-using TrouterLibrary.Common.Outbound;
-using TrouterLibrary.Common.RoutingTable;
-using TrouterLibrary.Common.WebSocketTunnel;
-using TrouterLibrary.Common.Logging;
+using Common.Config;
+using Common.Owin;
+using Common.Outbound;
+using Common.RoutingTable;
+using Common.WebSocketTunnel;
+using Common.Logging;
 using TrouterLibrary.Forwarder.UserActivity;
 using TrouterLibrary.Interfaces;
-using TrouterLibrary.Common.MessageStore;
-using TrouterLibrary.Common.Util;
+using Common.MessageStore;
+using Common.Util;
 using Microsoft.Skype.Identity.CertificateValidation;
 using TrouterLibrary.Forwarder.PeriodicTrouterInstanceChecks;
 
@@ -51,6 +51,9 @@ namespace TrouterLibrary.Forwarder
         private readonly UserActivityProcessor _userActivityProcessor;
 
         public IForwarderRequestProcessor ForwarderRequestProcessor { get; }
+
+        /// <summary>Null when there is no user activity store.</summary>
+        public IUserActivityProcessor UserActivityProcessor => _userActivityProcessor;
 
         public Startup(
             string currentRoleInstanceId,
@@ -174,7 +177,7 @@ namespace TrouterLibrary.Forwarder
             {
                 // Runs before health checks so that their responses carry the security headers as
                 // well.
-                Microsoft.Skype.EDF.Trouter.Common.Owin.SecurityHeaders.AddSecurityHeaders(context);
+                global::Common.Owin.SecurityHeaders.AddSecurityHeaders(context);
                 return next();
             }));
 

@@ -11,7 +11,6 @@ using Microsoft.Extensions.Logging;
 using Common.MessageStore;
 using Common.RoutingTable;
 using Common.Tasks;
-using Common.Time;
 using Common.Util;
 
 using TrouterLibrary.Forwarder.UserActivity;
@@ -217,6 +216,22 @@ namespace TrouterLibrary.Singlehost
             return true;
         }
 
+        /// <summary>
+        /// The one store of the single host answers at once: this node ("localhost", instance "0",
+        /// as in discovery) when the connection has an endpoint, no node otherwise.
+        /// </summary>
+        public Task<IReadOnlyList<MappingResult>> GetMappingAsync(string connectionId, CancellationToken token)
+        {
+            bool connected;
+            var shard = GetShard(connectionId, _connectedUsers);
+            lock (shard)
+            {
+                connected = shard.ContainsKey(connectionId);
+            }
+            var result = new MappingResult(true, connected ? new[] { ("localhost", "0") } : null);
+            return Task.FromResult<IReadOnlyList<MappingResult>>(new[] { result });
+        }
+
         public Task<bool> StoreMappingAsync(string connectionId, string connectTimestamp, byte[] usernameHash, string endpointId, SendUpdateMappingTelemetry telemetry)
         {
             _logger.LogTrace("Storing connected connectionId {connectionId}", connectionId);
@@ -291,6 +306,11 @@ namespace TrouterLibrary.Singlehost
         /// critical messages ahead of the others.
         /// </summary>
         private readonly Dictionary<string, List<Message>> _messagesForConnectionId = new Dictionary<string, List<Message>>();
+        /// <summary>
+        /// The flows of each connection that lost messages, kept under the same lock until the
+        /// client confirms the loss it was told of.
+        /// </summary>
+        private readonly Dictionary<string, Dictionary<string, DroppedIndicator>> _droppedIndicators = new Dictionary<string, Dictionary<string, DroppedIndicator>>();
         private readonly Task<(Status, IList<(Status, Message)>)> _notFoundResult = Task.FromResult((Status.EntityNotFound, (IList<(Status, Message)>)Array.Empty<(Status, Message)>()));
 
         public InMemoryMessageStore(int maxNumberOfPendingMessages)
@@ -321,9 +341,27 @@ namespace TrouterLibrary.Singlehost
             return Task.FromResult(num == 0 ? Status.EntityNotFound : Status.Success);
         }
 
+        /// <summary>
+        /// Removes the flow's indicator only when it is the one the client was told of (same
+        /// update time), so a loss recorded since then is still reported.
+        /// </summary>
         public Task<Status> DeleteMessageDroppedIndicatorAsync(string connectionId, DroppedIndicator droppedIndicator, OperationContext context)
         {
-            return Task.FromResult(Status.Success);
+            lock (_lock)
+            {
+                if (_droppedIndicators.TryGetValue(connectionId, out var indicators)
+                    && indicators.TryGetValue(droppedIndicator.FlowTag ?? string.Empty, out var stored)
+                    && stored.UpdateTime == droppedIndicator.UpdateTime)
+                {
+                    indicators.Remove(stored.FlowTag);
+                    if (indicators.Count == 0)
+                    {
+                        _droppedIndicators.Remove(connectionId);
+                    }
+                    return Task.FromResult(Status.Success);
+                }
+            }
+            return Task.FromResult(Status.EntityNotFound);
         }
 
         public Task<Status> ClearQueueObservationFlagsAsync(string connectionId, OperationContext context)
@@ -337,6 +375,16 @@ namespace TrouterLibrary.Singlehost
 
         public Task<(Status Status, IList<(Status Status, DroppedIndicator DroppedIndicator)> Results)> GetMessageDroppedIndicatorsAsync(string connectionId, OperationContext context)
         {
+            lock (_lock)
+            {
+                if (_droppedIndicators.TryGetValue(connectionId, out var indicators))
+                {
+                    IList<(Status, DroppedIndicator)> results = indicators.Values
+                        .Select(i => (Status.Success, new DroppedIndicator { FlowTag = i.FlowTag, UpdateTime = i.UpdateTime }))
+                        .ToList();
+                    return Task.FromResult((Status.Success, results));
+                }
+            }
             return Task.FromResult((Status.Success, (IList<(Status, DroppedIndicator)>)Array.Empty<(Status, DroppedIndicator)>()));
         }
 
@@ -366,6 +414,16 @@ namespace TrouterLibrary.Singlehost
 
         public Task<Status> SetMessageDroppedIndicatorAsync(string connectionId, string flowTag, OperationContext context)
         {
+            lock (_lock)
+            {
+                if (!_droppedIndicators.TryGetValue(connectionId, out var indicators))
+                {
+                    indicators = new Dictionary<string, DroppedIndicator>();
+                    _droppedIndicators.Add(connectionId, indicators);
+                }
+                flowTag ??= string.Empty;
+                indicators[flowTag] = new DroppedIndicator { FlowTag = flowTag, UpdateTime = DateTime.UtcNow };
+            }
             return Task.FromResult(Status.Success);
         }
 
@@ -422,17 +480,17 @@ namespace TrouterLibrary.Singlehost
                         if (messages[i].Control.Priority != Priority.Critical)
                         {
                             messages.Insert(i, message);
-                            return Task.FromResult(Status.Success);
+                            return Task.FromResult(Status.Stored);
                         }
                     }
                 }
                 messages.Add(message);
-                return Task.FromResult(Status.Success);
+                return Task.FromResult(Status.Stored);
             }
         }
     }
 
-    public class InMemoryThrottlingCache : PolicyController.IThrottlingCache, IDisposable
+    public class InMemoryThrottlingCache : Trouter.PolicyController.IThrottlingCache, IDisposable
     {
         /// <summary>
         /// Created is set when the first attempt is recorded, and it never moves. The window is
@@ -443,7 +501,7 @@ namespace TrouterLibrary.Singlehost
             public int Attempts;
             public readonly DateTime Created = DateTime.UtcNow;
         }
-        private readonly Dictionary<string, PolicyController.ThrottlingConfig> _configuration;
+        private readonly Dictionary<string, Trouter.PolicyController.ThrottlingConfig> _configuration;
         private readonly TimeSpan _delay = TimeSpan.FromSeconds(1);
         
         private readonly CancellationTokenSource _stopSource = new CancellationTokenSource();
@@ -454,11 +512,11 @@ namespace TrouterLibrary.Singlehost
         {
             var logger = loggerFactory.CreateLogger("InMemoryThrottlingCache");
 
-            _configuration = new Dictionary<string, PolicyController.ThrottlingConfig>
+            _configuration = new Dictionary<string, Trouter.PolicyController.ThrottlingConfig>
             {
                 {
                     "Sign",
-                    new PolicyController.ThrottlingConfig
+                    new Trouter.PolicyController.ThrottlingConfig
                     {
                         LimitResetPeriod = TimeSpan.FromHours(1),
                         Limit = configuration.PolicyControllerLimitPerHour
@@ -466,7 +524,7 @@ namespace TrouterLibrary.Singlehost
                 },
                 {
                     "Request",
-                    new PolicyController.ThrottlingConfig
+                    new Trouter.PolicyController.ThrottlingConfig
                     {
                         LimitResetPeriod = TimeSpan.FromMinutes(1),
                         Limit = configuration.Client2ClientLimitPerMinute
@@ -542,7 +600,7 @@ namespace TrouterLibrary.Singlehost
             {
                 // The same record object is shared by concurrent callers, so the counter is
                 // incremented atomically.
-                _ = Interlocked.Increment(ref currentValue.Attempts);
+                Interlocked.Increment(ref currentValue.Attempts);
                 return currentValue;
             });
             // The attempt that exceeds the limit is already counted. For example, with a limit of

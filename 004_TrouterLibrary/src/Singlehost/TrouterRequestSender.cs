@@ -1,11 +1,16 @@
 using System;
+using System.Collections.Generic;
+using System.Diagnostics;
 using System.Diagnostics.CodeAnalysis;
 using System.IO;
 using System.Threading;
 using System.Threading.Tasks;
 using Common.DataStructures;
 using Common.WebSocketTunnel;
+using Microsoft.CommonSchema.Services.Logging;
+using Newtonsoft.Json;
 using TrouterLibrary.Forwarder;
+using TrouterLibrary.Forwarder.UserActivity;
 using TrouterLibrary.Interfaces;
 
 namespace TrouterLibrary.Singlehost
@@ -17,6 +22,7 @@ namespace TrouterLibrary.Singlehost
     internal sealed class TrouterRequestSender : IRequestSender
     {
         private IForwarderRequestProcessor? _forwarderMiddleware;
+        private IUserActivityProcessor? _userActivityProcessor;
         private readonly ITrouterConfiguration _config;
 
         public TrouterRequestSender(ITrouterConfiguration trouterConfiguration)
@@ -25,8 +31,9 @@ namespace TrouterLibrary.Singlehost
         }
 
         /// <summary>
-        /// Only the two response URLs are accepted; any other target throws, so this sender cannot
-        /// deliver ordinary requests.
+        /// The two response URLs go to the forwarder's request processor and the two user
+        /// activity URLs to its user activity processor; any other target throws, so this sender
+        /// cannot deliver ordinary requests.
         /// </summary>
         public Task<TrouterResponseContext?> SendDirectlyAsync(Uri targetUri, TrouterRequestContext request, RequestParameters reqParams, CancellationToken cancellationToken)
         {
@@ -60,12 +67,66 @@ namespace TrouterLibrary.Singlehost
                 return Task.FromResult<TrouterResponseContext?>(null);
             }
 
+            if (targetUri.AbsolutePath is "/useractivity/activity" or "/useractivity/disconnection")
+            {
+                return ProcessUserActivityAsync(targetUri.AbsolutePath, request);
+            }
+
             throw new ArgumentException($"Unexpected URL in SendDirectlyAsync - '{targetUri}'");
+        }
+
+        /// <summary>
+        /// Answers as the forwarder's /useractivity routes do: 503 without a processor, 400 without
+        /// a product context or with an invalid body, else 200 once the processor took it.
+        /// </summary>
+        private async Task<TrouterResponseContext?> ProcessUserActivityAsync(string path, TrouterRequestContext request)
+        {
+            var stopwatch = Stopwatch.StartNew();
+            int statusCode;
+            if (_userActivityProcessor == null)
+            {
+                statusCode = 503;
+            }
+            else if (!request.RequestHeaders.TryGetValue("MS-IC3-Product", out string? productContext))
+            {
+                statusCode = 400;
+            }
+            else
+            {
+                CorrelationVector cv = CorrelationVector.Extend(request.RequestHeaders.GetValueOrDefault("MS-CV"));
+                try
+                {
+                    if (path == "/useractivity/activity")
+                    {
+                        await _userActivityProcessor.ProcessUserActivity(JsonConvert.DeserializeObject<UserActivityUpdate>(request.RequestBodyAsString), productContext, cv).ConfigureAwait(false);
+                    }
+                    else
+                    {
+                        await _userActivityProcessor.ProcessDisconnectionHint(JsonConvert.DeserializeObject<UserActivityDisconnection>(request.RequestBodyAsString), productContext, cv).ConfigureAwait(false);
+                    }
+                    statusCode = 200;
+                }
+                catch (Exception ex) when (ex is ArgumentException or JsonException)
+                {
+                    statusCode = 400;
+                }
+            }
+
+            return new TrouterResponseContext(0, ForwarderRequestProcessor.ForwarderResponder, statusCode)
+            {
+                IsReceivedFromNetwork = true,
+                OutgoingDuration = stopwatch.Elapsed,
+            };
         }
 
         public void SetForwarderRequestProcessor(IForwarderRequestProcessor forwarderMiddleware)
         {
             _forwarderMiddleware = forwarderMiddleware;
+        }
+
+        public void SetUserActivityProcessor(IUserActivityProcessor? userActivityProcessor)
+        {
+            _userActivityProcessor = userActivityProcessor;
         }
     }
 }

@@ -146,7 +146,9 @@ namespace Common.Owin
 
         private static bool IsClientCertificate(X509Certificate2 cert)
         {
-            return cert.Extensions.OfType<X509EnhancedKeyUsageExtension>().FirstOrDefault()?.EnhancedKeyUsages["Client Authentication"] != null;
+            // Looked up by the OID of "Client Authentication": the friendly name differs between
+            // platforms ("TLS Web Client Authentication" with OpenSSL).
+            return cert.Extensions.OfType<X509EnhancedKeyUsageExtension>().FirstOrDefault()?.EnhancedKeyUsages["1.3.6.1.5.5.7.3.2"] != null;
         }
     }
 }

@@ -73,6 +73,8 @@ namespace Microsoft.Owin.Hosting
             var builder = new AppBuilder();
             builder.Properties["host.OnAppDisposing"] = appDisposing.Token;
             builder.Properties["host.AppName"] = AppDomain.CurrentDomain.FriendlyName;
+            var listener = new Microsoft.Owin.Host.HttpListener.OwinHttpListener();
+            builder.Properties[typeof(Microsoft.Owin.Host.HttpListener.OwinHttpListener).FullName] = listener;
             WebApplication app = null;
             try
             {
@@ -93,6 +95,7 @@ namespace Microsoft.Owin.Hosting
                 web.WebHost.ConfigureKestrel(kestrel =>
                 {
                     kestrel.AllowSynchronousIO = true;
+                    listener.Apply(kestrel);
                     foreach (Binding binding in bindings)
                     {
                         binding.Listen(kestrel, certificate);

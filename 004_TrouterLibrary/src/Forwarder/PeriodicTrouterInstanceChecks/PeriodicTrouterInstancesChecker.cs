@@ -8,6 +8,7 @@ using Microsoft.Extensions.Options;
 using Microsoft.R9.Extensions.Diagnostics;
 using Microsoft.R9.Extensions.Logging;
 using Microsoft.R9.Extensions.Time;
+using ITimer = Microsoft.R9.Extensions.Time.ITimer;
 
 namespace TrouterLibrary.Forwarder.PeriodicTrouterInstanceChecks
 {

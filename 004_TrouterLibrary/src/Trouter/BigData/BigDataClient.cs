@@ -5,7 +5,6 @@ using Common.Tracking;
 using Microsoft.Extensions.Logging;
 using SocketIO.Sockets;
 using TrouterLibrary.Interfaces;
-using TrouterLibrary.Trouter.Exceptions;
 using TrouterLibrary.Trouter.Model;
 
 namespace TrouterLibrary.Trouter.BigData

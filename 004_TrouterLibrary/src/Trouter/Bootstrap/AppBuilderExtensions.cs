@@ -1,22 +1,19 @@
 using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Options;
 using Microsoft.Owin;
-using Microsoft.Skype.EDF.Trouter.Common.Owin;
+using Common.Owin;
 using Owin;
 using System;
 using System.Security.Cryptography.X509Certificates;
 using System.Threading.Tasks;
 using TrouterLibrary.Interfaces;
 using TrouterLibrary.Trouter.BigData;
-using TrouterLibrary.Trouter.Common.Owin;
 using TrouterLibrary.Trouter.Core;
 using TrouterLibrary.Trouter.PolicyController;
 using TrouterLibrary.Trouter.PolicyController.Authentication;
 using TrouterLibrary.Trouter.Services.AnonymousSocket;
 using TrouterLibrary.Trouter.Throttlers;
-using Common = TrouterLibrary.Trouter.Common;
-using SocketIO = Microsoft.Skype.EDF.Trouter.SocketIO;
-using SocketIOSockets = Microsoft.Skype.EDF.Trouter.SocketIO.Sockets;
+using SocketIOSockets = SocketIO.Sockets;
 using Trouter = TrouterLibrary.Trouter;
 
 namespace TrouterLibrary.Trouter.Bootstrap

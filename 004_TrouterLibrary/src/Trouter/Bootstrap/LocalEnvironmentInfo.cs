@@ -1,4 +1,4 @@
-using TrouterLibrary.Trouter.Common.Config;
+using Common.Config;
 using TrouterLibrary.Trouter.Core;
 using System;
 using System.Net;
@@ -44,16 +44,20 @@ namespace TrouterLibrary.Trouter.Bootstrap
         }
 
         /// <summary>
-        /// Only SslIncoming and SslCp are mapped; any other endpoint throws.
+        /// The mTLS endpoints map to the mTLS port and the TLS endpoints to the internal SSL port;
+        /// any other endpoint throws.
         /// </summary>
         public int PublicPort(InstanceEndpoint endpoint)
         {
             switch (endpoint)
             {
                 case InstanceEndpoint.SslIncoming:
+                case InstanceEndpoint.Mtls:
                     return this._portMtls;
 
                 case InstanceEndpoint.SslCp:
+                case InstanceEndpoint.Ssl:
+                case InstanceEndpoint.WssNonAuthExternal:
                     return this._portNonMTLS;
 
                 default:

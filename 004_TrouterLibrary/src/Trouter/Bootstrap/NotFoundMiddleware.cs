@@ -3,7 +3,7 @@ using System;
 using System.Net;
 using System.Threading.Tasks;
 using TrouterLibrary.Interfaces;
-using TrouterLibrary.Trouter.Common.Owin;
+using Common.Owin;
 
 namespace TrouterLibrary.Trouter.Bootstrap
 {

@@ -2,7 +2,7 @@ using System;
 using System.Threading.Tasks;
 using Microsoft.Extensions.Logging;
 using Microsoft.Owin;
-using TrouterLibrary.Trouter.Common.Owin;
+using Common.Owin;
 using TrouterLibrary.Trouter.Core;
 
 namespace TrouterLibrary.Trouter.Bootstrap

@@ -39,7 +39,6 @@ using static SocketIO.Bootstrap.AppBuilderExtension;
 using static TrouterLibrary.Trouter.Services.AnonymousSocket.AnonymousSocketMiddlewareService;
 using static TrouterLibrary.Trouter.Root.AppBuilderExtensions;
 using static TrouterLibrary.Trouter.Services.ServiceControllerMiddleware;
-using ConnectionRequestOwinContext = Common.WebSocketTunnel.ConnectionRequestOwinContext;
 
 namespace TrouterLibrary.Trouter.Bootstrap
 {
@@ -165,7 +164,7 @@ namespace TrouterLibrary.Trouter.Bootstrap
 
             // The same path serves pause and shutdown; only the reason passed to each service and
             // the log text differ.
-            var why = isPause ? ServerInitiatedDisconnectReason.Pause : ServerInitiatedDisconnectReason.Shutdown;
+            var why = isPause ? ServerInitiatedDisconnectReason.VMPause : ServerInitiatedDisconnectReason.ShutDown;
             await Task.WhenAll(allServices.Services.Select(s => s.Stop(isHostedOnAzure, why))
                 .ToArray()).ConfigureAwait(false);
 

@@ -3,12 +3,6 @@ using System;
 
 namespace TrouterLibrary.Trouter.Core
 {
-    public enum NotarizedPermission
-    {
-        Connect,
-        UnitTest
-    }
-
     /// <summary>
     /// Signs signature data and validates signatures for a given permission.
     /// </summary>

@@ -9,6 +9,6 @@ namespace TrouterLibrary.Trouter.Core
         /// </summary>
         string GenerateToken(string inputId, byte[] usernameHash);
         string GenerateId();
-        (string value, byte[] hash, bool valid) ExtractId(string token);
+        (string inputId, byte[] usernameHash, bool isWrongNode) ExtractId(string token);
     }
 }

@@ -1,8 +1,8 @@
 namespace TrouterLibrary.Trouter.Core
 {
-    using global::Trouter.Common.DataStructures;
-    using global::Trouter.Common.Text;
-    using global::Trouter.Common.Util;
+    using global::Common.DataStructures;
+    using global::Common.Text;
+    using global::Common.Util;
     using Microsoft.R9.Extensions.Diagnostics;
     using TrouterLibrary.Interfaces;
     using TrouterLibrary.Trouter.Model;

@@ -1,6 +1,6 @@
 namespace TrouterLibrary.Trouter.Core
 {
-    using global::Trouter.Common.DataStructures;
+    using global::Common.DataStructures;
     using Microsoft.Extensions.Logging;
     using System.Collections.Concurrent;
     using System.Collections.Generic;

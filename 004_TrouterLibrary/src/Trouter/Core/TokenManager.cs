@@ -4,16 +4,14 @@ using System.Linq;
 using System.Security.Cryptography;
 using System.Threading;
 using Newtonsoft.Json;
-using TrouterLibrary.Trouter.Common;
-
-using TrouterLibrary.Trouter.Common.Pooling;
-using TrouterLibrary.Trouter.Common.Text;
-using TrouterLibrary.Trouter.Common.Util;
+using Common.Pooling;
+using Common.Text;
+using Common.Util;
 
 using System.Text;
 using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Options;
-using TrouterLibrary.Trouter.Common.DataStructures;
+using Common.DataStructures;
 using TrouterLibrary.Interfaces;
 
 namespace TrouterLibrary.Trouter.Core

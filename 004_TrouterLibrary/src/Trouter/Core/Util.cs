@@ -6,11 +6,11 @@ using System.Net.Sockets;
 using System.Reflection;
 using System.Runtime.InteropServices;
 using System.Text.RegularExpressions;
-using Microsoft.Skype.EDF.Trouter.SocketIO.Sockets;
+using SocketIO.Sockets;
 using TrouterLibrary.Trouter.BigData;
-using TrouterLibrary.Trouter.Common.Sys;
-using TrouterLibrary.Trouter.Common.Text;
-using TrouterLibrary.Trouter.Common.Util;
+using Common.Sys;
+using Common.Text;
+using Common.Util;
 using TrouterLibrary.Trouter.Model;
 
 namespace TrouterLibrary.Trouter.Core

@@ -4,7 +4,6 @@ using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Options;
 using Microsoft.Owin;
 using Microsoft.R9.Extensions.Diagnostics;
-using Microsoft.R9.Extensions.Metering.Abstractions;
 using SocketIO.Bootstrap;
 using SocketIO.Sockets;
 using System;
@@ -12,7 +11,6 @@ using System.Net;
 using System.Text;
 using System.Threading.Tasks;
 using TrouterLibrary.Interfaces;
-using TrouterLibrary.Trouter.Authentication;
 using TrouterLibrary.Trouter.Core;
 using TrouterLibrary.Trouter.Model;
 
@@ -220,7 +218,7 @@ namespace TrouterLibrary.Trouter.PolicyController
                 return false;
             }
 
-            (string connectionId, byte[] sigTokenOid) = _tokenManager.ExtractId(validSignature.SignedResource);
+            (string connectionId, byte[] sigTokenOid, _) = _tokenManager.ExtractId(validSignature.SignedResource);
             // An empty oid is rejected so that an empty hash on both sides can never count as a
             // match.
             if (sigTokenOid == null || socketExtension.UsernameHash == null || sigTokenOid.Length == 0)
@@ -322,7 +320,7 @@ namespace TrouterLibrary.Trouter.PolicyController
             string connectionIdFromSignature = "";
             if (sigAndValidation != null)
             {
-                (connectionIdFromSignature, _) = _tokenManager.ExtractId(sigAndValidation.Value.SignatureData.SignedResource);
+                (connectionIdFromSignature, _, _) = _tokenManager.ExtractId(sigAndValidation.Value.SignatureData.SignedResource);
             }
 
             string connectionIdFromSocket = "";

@@ -14,7 +14,7 @@ using System.Linq;
 using System.Security.Cryptography.X509Certificates;
 using System.Threading.Tasks;
 using TrouterLibrary.Interfaces;
-using TrouterLibrary.Trouter.Authentication;
+using TrouterLibrary.Trouter.PolicyController.Authentication;
 
 namespace TrouterLibrary.Trouter.PolicyController
 {

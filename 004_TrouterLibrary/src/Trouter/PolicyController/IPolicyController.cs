@@ -5,17 +5,6 @@ using SocketIO.Sockets;
 
 namespace TrouterLibrary.Trouter.PolicyController
 {
-    /// <summary>
-    /// Names the step being authorized; throttling receives it as a string, so renaming a member
-    /// changes the throttling key.
-    /// </summary>
-    public enum ActionType
-    {
-        Sign,
-        Request,
-        Connect
-    }
-    
     public interface IThrottlingCache
     {
         Task<bool> IsUserActionThrottledAsync(string userId, string tenantId, string actionType);
@@ -37,6 +26,6 @@ namespace TrouterLibrary.Trouter.PolicyController
         /// Returns the status to reply with plus the resolved user names and whether the resource
         /// is anonymous.
         /// </summary>
-        Task<(HttpStatusCode statusCode, string username, string upn, bool anonResource)> AuthorizeAsync(IHandshakeRequest handshakeRequest, string ccid, ActionType actionType);
+        Task<(HttpStatusCode httpCode, string skypeId, string tenantId, bool enforceCae)> AuthorizeAsync(IHandshakeRequest handshakeRequest, string ccid, ActionType actionType);
     }
 }

@@ -4,7 +4,7 @@ using Microsoft.R9.Extensions.Diagnostics;
 using System;
 using System.Security.Cryptography.X509Certificates;
 using System.Threading.Tasks;
-using TrouterLibrary.Trouter.Service;
+using TrouterLibrary.Trouter.Services;
 
 namespace TrouterLibrary.Trouter.Root
 {

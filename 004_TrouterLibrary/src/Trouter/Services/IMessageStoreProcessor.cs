@@ -4,7 +4,7 @@ using SocketIO.Sockets;
 
 namespace TrouterLibrary.Trouter.Services
 {
-    using Microsoft.Skype.EDF.Trouter.Common.MessageStore;
+    using global::Common.MessageStore;
 
     public interface IMessageStoreProcessor
     {

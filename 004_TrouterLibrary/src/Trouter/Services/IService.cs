@@ -5,7 +5,7 @@ using SocketIO.Sockets;
 using TrouterLibrary.Interfaces;
 using TrouterLibrary.Trouter.Core;
 using TrouterLibrary.Trouter.Model;
-using Microsoft.Skype.EDF.Trouter.Common.DataStructures;
+using Common.DataStructures;
 
 namespace TrouterLibrary.Trouter.Services
 {

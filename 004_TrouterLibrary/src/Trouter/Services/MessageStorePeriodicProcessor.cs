@@ -3,7 +3,7 @@ using System.Collections.Concurrent;
 using System.Threading.Tasks;
 using Microsoft.Extensions.Logging;
 
-using TrouterLibrary.Trouter.Common.Timeouts;
+using Common.Timeouts;
 
 using SocketIO.Sockets;
 

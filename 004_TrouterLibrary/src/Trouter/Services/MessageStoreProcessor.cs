@@ -537,7 +537,7 @@ namespace TrouterLibrary.Trouter.Services
                             {
                                 _logger.LogInformation($"Sending response from client for mstore request {requestHeader.DeliveryId}:{result.RequestID} for connection {connectionId} with status code {result.Status}");
                                 _service
-                                    .SendUnexpectedResponseAsync(connectionId, result, UnexpectedResponseType.TrouterResponse, requestHeader)
+                                    .SendUnexpectedResponseAsync(connectionId, result, UnexpectedResponseType.MessageStore, requestHeader)
                                     .ContinueAsynchronously(_logger, nameof(WaitResponsesAsync));
                             }
                             else
@@ -639,11 +639,11 @@ namespace TrouterLibrary.Trouter.Services
                 // there are no listeners, hence the ?. calls.
                 activity = TracingUtils.TryGetParentActivityContext(request.RequestHeaders, out ActivityContext parentContext)
                     ? MessageStoreProcessorActivitySource.StartActivity(
-                        name: "HandleMsgStoreMessage",
+                        "HandleMsgStoreMessage",
                         kind: ActivityKind.Producer,
                         parentContext: parentContext)
                     : MessageStoreProcessorActivitySource.StartActivity(
-                        name: "HandleMsgStoreMessage",
+                        "HandleMsgStoreMessage",
                         kind: ActivityKind.Producer);
                 var s = Stopwatch.StartNew();
                 var result = await _service.Forward(

@@ -38,6 +38,7 @@ using TrouterLibrary.Trouter.Model;
 using TrouterLibrary.Trouter.PolicyController;
 using TrouterLibrary.Trouter.Throttlers;
 using TrouterLibrary.Trouter.UserActivity;
+using LogContext = TrouterLibrary.Trouter.Logging.LogContext;
 
 namespace TrouterLibrary.Trouter.Services
 {
@@ -331,7 +332,7 @@ namespace TrouterLibrary.Trouter.Services
             if (request == null)
             {
                 _logger.LogInformation("Forward - request failed, header Trouter-Request not found. Server: 400 Bad request");
-                return new UpstreamResponse(upRequest.RequestID).UpdateResponseWithStatusCode(HttpStatusCode.BadRequest,
+                return new UpstreamResponse(upRequest.RequestID, requestHeader).UpdateResponseWithStatusCode(HttpStatusCode.BadRequest,
                                                                                               "400 Bad request",
                                                                                               ResponseGeneratedBy.Server);
             }

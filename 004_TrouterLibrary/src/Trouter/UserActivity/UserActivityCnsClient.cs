@@ -8,9 +8,9 @@ namespace TrouterLibrary.Trouter.UserActivity
     using System.Net;
     using System.Net.Http;
     using System.Threading.Tasks;
-    using TrouterLibrary.Common.Outbound;
-    using TrouterLibrary.Common.Pooling;
-    using TrouterLibrary.Common.Util;
+    using global::Common.Outbound;
+    using global::Common.Pooling;
+    using global::Common.Util;
     using TrouterLibrary.Interfaces;
 
     /// <summary>

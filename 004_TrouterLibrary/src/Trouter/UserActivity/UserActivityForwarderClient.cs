@@ -11,7 +11,6 @@ using Microsoft.CommonSchema.Services.Logging;
 using Microsoft.Extensions.Logging;
 using Microsoft.R9.Extensions.Diagnostics;
 using Newtonsoft.Json;
-using TrouterCommon.Interfaces;
 using TrouterLibrary.Forwarder.UserActivity;
 using TrouterLibrary.Interfaces;
 

@@ -9,7 +9,6 @@ using Common.Pooling;
 using Common.WebSocketTunnel;
 using Microsoft.Extensions.Logging;
 using Microsoft.R9.Extensions.Diagnostics;
-using TrouterCommon.Interfaces;
 using TrouterLibrary.Interfaces;
 
 #nullable enable

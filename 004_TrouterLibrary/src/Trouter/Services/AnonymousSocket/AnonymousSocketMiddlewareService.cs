@@ -1,6 +1,7 @@
 using Microsoft.Extensions.Logging;
 using Microsoft.Owin;
 using Microsoft.R9.Extensions.Diagnostics;
+using SocketIO.Sockets;
 using System.Threading.Tasks;
 using TrouterLibrary.Interfaces;
 using TrouterLibrary.Trouter.Model;
@@ -41,12 +42,12 @@ namespace TrouterLibrary.Trouter.Services.AnonymousSocket
 
                 TrouterClientMetadata clientMetadata = _trouterClientMetadataParser.Parse(context.Request);
 
-                (string ConnectionId, string NewAnonymousSocketId, string AnonymousSocketId) authenticationResult = await anonymousSocket.AuthenticateAsync(context, clientMetadata)
+                (ISocketInternal socket, IClientIdentity identity, SignatureData signatureData) authenticationResult = await anonymousSocket.AuthenticateAsync(context, clientMetadata)
                     .ConfigureAwait(false);
 
-                // A null AnonymousSocketId means the client sent no earlier socket id, so this is
-                // treated as a first connection rather than a reconnect.
-                if (authenticationResult.AnonymousSocketId == null)
+                // No signature data means the client showed no valid signature of an earlier
+                // connection, so this is treated as a first connection rather than a reconnect.
+                if (authenticationResult.signatureData == null)
                 {
                     HandleNewConnection();
                 }
