@@ -20,9 +20,15 @@ namespace TeamsSbaConfig
         private readonly List<IAppComponent> _components = new List<IAppComponent>();
         private IDisposable _webApp;
 
+        /// <summary>
+        /// Whether this process runs the service: from the service start to its stop.
+        /// </summary>
+        public static bool IsRunningAsService { get; private set; }
+
         public void Start()
         {
             log.Info("Application: starting");
+            IsRunningAsService = true;
             NlogUtils.InitSyslogTarget();
 
             string url = AppConfig.Instance.SystemConfig.listeningUrl;
@@ -31,6 +37,10 @@ namespace TeamsSbaConfig
 
             StartComponent(new AlarmsComponent());
             StartComponent(new LicenseComponent());
+            StartComponent(new ExternalNicsTeam());
+            StartComponent(new ExternalIPConfig());
+            StartComponent(new InternalPrivateNetwork());
+            StartComponent(new SelfSignedCertificateConfig());
             log.Info("Application: started");
         }
 
@@ -51,6 +61,7 @@ namespace TeamsSbaConfig
             _components.Clear();
             _webApp?.Dispose();
             _webApp = null;
+            IsRunningAsService = false;
             log.Info("Application: stopped");
         }
 

@@ -1,6 +1,9 @@
 // Stand-in for System.DirectoryServices.AccountManagement (local and domain users and groups; the package works
-// on Windows only and is left out of the compile, see Directory.Build.targets). This host is in no domain: a
-// domain context can't be reached. The local accounts and their groups are those of <state>/users.txt.
+// on Windows only and is left out of the compile, see Directory.Build.targets). The local accounts and their groups
+// are those of <state>/users.txt; the domain groups that are members of a local group are listed in
+// <state>/localgroups.json (local group name -> domain group names). The domain this host reaches is
+// <state>/domain.json ({ "Name": "corp.example", "Groups": [ "SBA Admins", ... ] }); without it a domain context
+// can't be reached.
 
 using System;
 using System.Collections;
@@ -38,13 +41,21 @@ namespace System.DirectoryServices.AccountManagement
     public class PrincipalContext : IDisposable
     {
         public PrincipalContext(ContextType contextType)
+            : this(contextType, true)
         {
-            if (contextType != ContextType.Machine)
+        }
+
+        private PrincipalContext(ContextType contextType, bool connect)
+        {
+            if (connect && contextType != ContextType.Machine && Domain.Read() == null)
             {
                 throw new PrincipalServerDownException("The server could not be contacted.");
             }
             ContextType = contextType;
         }
+
+        /// <summary>The domain's context of the domain groups a local group lists, reached or not.</summary>
+        internal static PrincipalContext DomainOfMembers { get; } = new PrincipalContext(ContextType.Domain, false);
 
         public ContextType ContextType { get; }
 
@@ -97,24 +108,47 @@ namespace System.DirectoryServices.AccountManagement
 
         public PrincipalCollection Members { get; }
 
-        /// <summary>The local group a users.txt account belongs to, with those accounts as its members; null when none does.</summary>
+        /// <summary>
+        /// A domain group of domain.json, or the local group users.txt accounts or localgroups.json domain groups
+        /// belong to, with them as its members; null when there is none.
+        /// </summary>
         public static GroupPrincipal FindByIdentity(PrincipalContext context, IdentityType identityType, string identityValue)
         {
+            if (context.ContextType != ContextType.Machine)
+            {
+                Domain domain = Domain.Read();
+                return domain?.Groups?.Contains(identityValue, StringComparer.OrdinalIgnoreCase) == true ? new GroupPrincipal(context) { Name = identityValue } : null;
+            }
             List<LogonAccount> members = LocalAccounts().Where(account => account.Groups.Contains(identityValue, StringComparer.OrdinalIgnoreCase)).ToList();
-            if (members.Count == 0)
+            List<string> domainMembers = LocalGroups().GetValueOrDefault(identityValue) ?? new List<string>();
+            if (members.Count == 0 && domainMembers.Count == 0)
             {
                 return null;
             }
             var group = new GroupPrincipal(context) { Name = identityValue };
             members.ForEach(account => group.Members.Add(new UserPrincipal(context) { Name = account.User }));
+            domainMembers.ForEach(name => group.Members.Add(new GroupPrincipal(PrincipalContext.DomainOfMembers) { Name = name }));
             return group;
         }
 
-        /// <summary>Adds the group to users.txt for each local account among the members.</summary>
+        /// <summary>
+        /// Adds the group to users.txt for each local account among the members, and the domain groups among
+        /// them to the group in localgroups.json.
+        /// </summary>
         public void Save()
         {
             lock (HostState.Lock)
             {
+                Dictionary<string, List<string>> localGroups = LocalGroups();
+                List<string> domainMembers = localGroups.GetValueOrDefault(Name) ?? new List<string>();
+                domainMembers.AddRange(Members.Where(m => m is GroupPrincipal && m.ContextType == ContextType.Domain).Select(m => m.Name)
+                    .Where(name => !domainMembers.Contains(name, StringComparer.OrdinalIgnoreCase)).ToList());
+                if (domainMembers.Count > 0)
+                {
+                    localGroups[Name] = domainMembers;
+                    HostState.WriteJson(HostState.PathOf("localgroups.json"), localGroups);
+                }
+
                 string path = HostState.PathOf("users.txt");
                 string[] lines = HostState.ReadLines(path);
                 for (int i = 0; i < lines.Length; i++)
@@ -129,6 +163,11 @@ namespace System.DirectoryServices.AccountManagement
                 }
                 System.IO.File.WriteAllLines(path, lines);
             }
+        }
+
+        private static Dictionary<string, List<string>> LocalGroups()
+        {
+            return new Dictionary<string, List<string>>(HostState.ReadJson<Dictionary<string, List<string>>>(HostState.PathOf("localgroups.json")), StringComparer.OrdinalIgnoreCase);
         }
 
         private static IEnumerable<LogonAccount> LocalAccounts()
@@ -194,19 +233,33 @@ namespace System.DirectoryServices.AccountManagement
             _queryFilter = queryFilter;
         }
 
-        /// <summary>The local groups the users.txt accounts belong to, when the filter is a group.</summary>
+        /// <summary>The groups of the filter's context when the filter is a group: the domain's, or the local ones the users.txt accounts belong to.</summary>
         public PrincipalSearchResult<Principal> FindAll()
         {
-            IEnumerable<string> groups = _queryFilter is GroupPrincipal
-                ? HostState.ReadLines(HostState.PathOf("users.txt")).Where(line => !line.StartsWith("#"))
+            IEnumerable<string> groups = !(_queryFilter is GroupPrincipal) ? Enumerable.Empty<string>()
+                : _queryFilter.ContextType != ContextType.Machine ? Domain.Read()?.Groups ?? new List<string>()
+                : HostState.ReadLines(HostState.PathOf("users.txt")).Where(line => !line.StartsWith("#"))
                     .SelectMany(line => line.Split('\t').Skip(2).Take(1)).SelectMany(list => list.Split(','))
-                    .Select(group => group.Trim()).Where(group => group.Length > 0).Distinct(StringComparer.OrdinalIgnoreCase)
-                : Enumerable.Empty<string>();
+                    .Select(group => group.Trim()).Where(group => group.Length > 0).Distinct(StringComparer.OrdinalIgnoreCase);
             return new PrincipalSearchResult<Principal>(groups.Select(group => GroupPrincipal.FindByIdentity(_queryFilter.Context, IdentityType.Name, group)).Where(group => group != null));
         }
 
         public void Dispose()
         {
+        }
+    }
+
+    /// <summary>The domain of domain.json.</summary>
+    internal sealed class Domain
+    {
+        public string Name { get; set; }
+
+        public List<string> Groups { get; set; }
+
+        /// <summary>Null when this host reaches no domain.</summary>
+        public static Domain Read()
+        {
+            return System.IO.File.Exists(HostState.PathOf("domain.json")) ? HostState.ReadJson<Domain>(HostState.PathOf("domain.json")) : null;
         }
     }
 }

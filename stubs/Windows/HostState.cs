@@ -17,7 +17,7 @@ using System.Threading;
 
 namespace WindowsHost
 {
-    internal static class HostState
+    public static class HostState
     {
         public static readonly object Lock = new object();
 

@@ -125,7 +125,7 @@ namespace Microsoft.Win32
                 switch (value.ValueKind)
                 {
                     case JsonValueKind.String: return value.GetString();
-                    case JsonValueKind.Number: return value.TryGetInt32(out int dword) ? dword : value.GetInt64();
+                    case JsonValueKind.Number: return value.TryGetInt32(out int dword) ? (object)dword : value.GetInt64();
                     case JsonValueKind.Array: return value.EnumerateArray().Select(item => item.GetString()).ToArray();
                     default: return null;
                 }

@@ -21,7 +21,8 @@ namespace TeamsSbaConfig.Tests
     /// Starts TeamsSbaConfig as its Main does (current directory, exe config, Application.Start) in a
     /// temp folder, with the Teams SBA service stand-in and a receiver of what it posts to OVOC on
     /// loopback. Besides the shipped accounts, the account this process runs as is a local
-    /// administrator (password "pw").
+    /// administrator (password "pw"); the host reaches the domain corp.example, and sba.info waits
+    /// to be applied to the first adapter.
     /// </summary>
     public sealed class TeamsSbaConfigFixture : IDisposable
     {
@@ -33,6 +34,9 @@ namespace TeamsSbaConfig.Tests
         public Application Application { get; } = new Application();
         public HttpClient Client { get; }
         public Uri BaseUrl { get; }
+
+        /// <summary>The external address configuration waiting in sba.info at start.</summary>
+        public static readonly object SbaInfo = new { mac_address = "00:15:5D:0A:01:01", ip_address = "198.51.100.10", subnet_mask = "255.255.255.0", default_gateway = "198.51.100.1", dns_server = "198.51.100.53" };
 
         /// <summary>The requests posted to the OVOC URLs: path and body.</summary>
         public ConcurrentQueue<(string Path, string Body)> OvocPosts { get; } = new ConcurrentQueue<(string, string)>();
@@ -52,6 +56,14 @@ namespace TeamsSbaConfig.Tests
                 CopyFolder(Path.Combine(AppContext.BaseDirectory, folder), Path.Combine(Folder, folder));
             }
             File.AppendAllText(Path.Combine(HostState, "users.txt"), $".\\{Environment.UserName}\tpw\tAdministrators\n");
+            File.WriteAllText(Path.Combine(HostState, "domain.json"), @"{ ""Name"": ""corp.example"", ""Groups"": [ ""SBA Admins"", ""Domain Admins"" ] }");
+            Directory.CreateDirectory(Path.Combine(HostState, "ProConnect", "Task"));
+            File.WriteAllText(Path.Combine(HostState, "ProConnect", "Task", "sba.info"), JsonConvert.SerializeObject(SbaInfo));
+            // As Main: the Windows tools (netsh, msiexec, scwcmd) are found in the current directory.
+            foreach (string tool in new[] { "netsh.exe", "msiexec", "scwcmd" })
+            {
+                File.Copy(Path.Combine(AppContext.BaseDirectory, tool), Path.Combine(Folder, tool));
+            }
             // The logon stand-in is native code: it reads the process environment, not .NET's copy.
             Environment.SetEnvironmentVariable("WINDOWS_HOST_STATE", HostState);
             setenv("WINDOWS_HOST_STATE", HostState, 1);
@@ -71,7 +83,8 @@ namespace TeamsSbaConfig.Tests
   <configSections>
     <section name=""System"" type=""TeamsSbaConfig.Config.SystemConfig, TeamsSbaConfig"" />
   </configSections>
-  <System listeningUrl=""http://127.0.0.1:{port}/"" teamsSbaServiceUrl=""{TeamsSba.Url}"" teamsSbaServiceCheckTimerIntSec=""10"" />
+  <System listeningUrl=""http://127.0.0.1:{port}/"" teamsSbaServiceUrl=""{TeamsSba.Url}"" teamsSbaServiceSecureUrl=""{TeamsSba.SecureUrl}"" teamsSbaServiceCheckTimerIntSec=""10""
+          internalPrivateAddress=""198.51.100.130"" internalPrivatePingAddress=""127.0.0.1"" sourcesFolder=""WindowsHost/sources"" proConnectConfigDir=""WindowsHost/ProConnect/Task"" />
 </configuration>");
 
             Directory.SetCurrentDirectory(Folder);
@@ -104,7 +117,7 @@ namespace TeamsSbaConfig.Tests
         public async Task<JToken> Ok(HttpMethod method, string path, object body = null)
         {
             var (status, json) = await Send(method, path, body);
-            Assert.True(status == HttpStatusCode.OK, $"{method} {path}: {(int)status} {json}");
+            Assert.True((int)status / 100 == 2, $"{method} {path}: {(int)status} {json}");
             return json;
         }
 

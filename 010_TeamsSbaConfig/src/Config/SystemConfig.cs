@@ -33,6 +33,8 @@ namespace TeamsSbaConfig.Config
         private const string s_useCertWhiteList = "useCertWhiteList";
         private const string s_teamsSbaServiceUrl = "teamsSbaServiceUrl";
         private const string s_teamsSbaServiceSecureUrl = "teamsSbaServiceSecureUrl";
+        private const string s_sourcesFolder = "sourcesFolder";
+        private const string s_proConnectConfigDir = "proConnectConfigDir";
 
         [ConfigurationProperty(s_listeningUrl, IsRequired = false, DefaultValue = "http://127.0.0.1:7777/")]
         public string listeningUrl
@@ -170,6 +172,26 @@ namespace TeamsSbaConfig.Config
         {
             get { return (string)this[s_teamsSbaServiceSecureUrl]; }
             set { this[s_teamsSbaServiceSecureUrl] = value; }
+        }
+
+        /// <summary>
+        /// The setup sources: SQL Server setup, and the setup packages in its Setup folder.
+        /// </summary>
+        [ConfigurationProperty(s_sourcesFolder, IsRequired = false, DefaultValue = @"C:\sources")]
+        public string sourcesFolder
+        {
+            get { return (string)this[s_sourcesFolder]; }
+            set { this[s_sourcesFolder] = value; }
+        }
+
+        /// <summary>
+        /// Where the external IP configuration file (sba.info) is looked for first.
+        /// </summary>
+        [ConfigurationProperty(s_proConnectConfigDir, IsRequired = false, DefaultValue = @"D:\ProConnect\Task")]
+        public string proConnectConfigDir
+        {
+            get { return (string)this[s_proConnectConfigDir]; }
+            set { this[s_proConnectConfigDir] = value; }
         }
 
         /// <summary>

@@ -42,7 +42,7 @@ namespace TeamsSbaConfig.Controllers
         [Route("caCert"), HttpPost]
         public Task GetCaCertificate(CaCertificateRequest req)
         {
-            CERTCLILib.CCertRequest objCert = (CERTCLILib.CCertRequest)Activator.CreateInstance(Type.GetTypeFromCLSID(new Guid("98AFF3F0-5524-11D0-8812-00A0C903B83C")));
+            CERTCLILib.CCertRequest objCert = new CERTCLILib.CCertRequest();
             var enc = 0;
             if (req.IncludeChain)
             {
@@ -59,7 +59,7 @@ namespace TeamsSbaConfig.Controllers
         public Task<CertificateSignResponse> SignCertificateRequest(CertificateSignRequest req)
         {
             // sign the CSR
-            CERTCLILib.CCertRequest objCert = (CERTCLILib.CCertRequest)Activator.CreateInstance(Type.GetTypeFromCLSID(new Guid("98AFF3F0-5524-11D0-8812-00A0C903B83C")));
+            CERTCLILib.CCertRequest objCert = new CERTCLILib.CCertRequest();
 
             // attributes
             string attributes = "CertificateTemplate:WebServer"; // this is OK for all certificates we sign since we need only enhanced key usage
@@ -166,7 +166,7 @@ namespace TeamsSbaConfig.Controllers
                     string.Format("Pending certificate request '{0}' not found", requestId)));
             }
 
-            CERTCLILib.CCertRequest objCert = (CERTCLILib.CCertRequest)Activator.CreateInstance(Type.GetTypeFromCLSID(new Guid("98AFF3F0-5524-11D0-8812-00A0C903B83C")));
+            CERTCLILib.CCertRequest objCert = new CERTCLILib.CCertRequest();
             
             int ret = objCert.RetrievePending(info.RequestId, info.CA);
 
@@ -188,13 +188,12 @@ namespace TeamsSbaConfig.Controllers
 
                 var certificate = objCert.GetCertificate(enc);
                 File.WriteAllText(req.OutputFullPath, certificate);
-
-                deleteMeta = false;
             }
             else if (ret == CR_DISP_UNDER_SUBMISSION)
             {
                 response.CertificateSignResult = CertificateSignResult.UnderSubmission;
                 response.PendingRequestId = requestId;
+                deleteMeta = false;
                 PendingCertsManager.AddPendingInfo(new CertificatePendingInfoResponse()
                 {
                     RequestId = requestId,

@@ -61,7 +61,7 @@ namespace TeamsSbaConfig.Controllers
         [Route("ca")]
         public Task<CertificateAuthoritiesResponse> GetCertificateAuthorities()
         {
-            CERTCLILib.CCertConfig objCertConfig = (CERTCLILib.CCertConfig)Activator.CreateInstance(Type.GetTypeFromCLSID(new Guid("372FCE38-4324-11D0-8810-00A0C903B83C")));
+            CERTCLILib.CCertConfig objCertConfig = new CERTCLILib.CCertConfig();
             int iConfig = objCertConfig.Reset(0);
 
             if (iConfig <= 0)

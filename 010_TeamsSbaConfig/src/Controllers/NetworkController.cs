@@ -153,7 +153,7 @@ namespace TeamsSbaConfig.Controllers
             string objectPath =
                 $"Win32_NetworkAdapterConfiguration.Index='{Index}'";
             InvokeUint32ReturnMethod(ManagementPath.DefaultPath.Path, objectPath, "EnableStatic",
-                addressRequest.IpAddresses, addressRequest.IpSubnets);
+                new object[] { addressRequest.IpAddresses, addressRequest.IpSubnets });
 
             return Task.FromResult(true);
         }

@@ -12,8 +12,8 @@ using System.Threading.Tasks;
 using System.Web.Http;
 using Microsoft.Deployment.WindowsInstaller;
 using TeamsSbaConfig.Common;
+using TeamsSbaConfig.Config;
 using TeamsSbaConfig.NativeWin32;
-using TeamsSbaConfig.NativeWin32.ServiceManagement;
 using TeamsSbaConfig.Model.Requests;
 using TeamsSbaConfig.Model.Responses;
 using TeamsSbaConfig.Util;
@@ -26,9 +26,9 @@ namespace TeamsSbaConfig.Controllers
 		public const string RtcLocalDbInstanceName = "RTCLOCAL";
 		public const string LyncLocalDbInstanceName = "LYNCLOCAL";
 
-		public const string MsiSourceDir = @"C:\sources\Setup";
+		public static readonly string MsiSourceDir = Path.Combine(AppConfig.Instance.SystemConfig.sourcesFolder, "Setup");
 
-		public const string SqlSetupExe = @"C:\sources\SQLEXPR_x64.EXE";
+		public static readonly string SqlSetupExe = Path.Combine(AppConfig.Instance.SystemConfig.sourcesFolder, "SQLEXPR_x64.EXE");
 
 		public const string OcsCoreMsi = "ocscore.msi";
 		public const string ServerMsi = "Server.msi";

@@ -5,7 +5,8 @@ using System.Threading.Tasks;
 namespace TeamsSbaConfig.NativeWin32
 {
     /// <summary>
-    /// Starts command line tools (scwcmd, netsh) under the account this service runs as.
+    /// Starts command line tools (scwcmd, netsh, msiexec, batch files) under the account this service
+    /// runs as.
     /// </summary>
     internal static class CreateProcessAsUserMethods
     {

@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using FluentValidation;
 using NLog;
+using TeamsSbaConfig.Config;
 using TeamsSbaConfig.Model.Requests;
 using TeamsSbaConfig.Model.Requests.Validators;
 using TeamsSbaConfig.NativeWin32;
@@ -18,7 +19,7 @@ namespace TeamsSbaConfig.Util
     {
         private static readonly Logger log = LogManager.GetCurrentClassLogger();
 
-        public const string ProConnectConfigDir = @"D:\ProConnect\Task";
+        public static readonly string ProConnectConfigDir = AppConfig.Instance.SystemConfig.proConnectConfigDir;
         public const string ProConnectConfigFile = "sba.info";
 
         /// <summary>

@@ -1,7 +1,6 @@
 using System;
 using NLog;
 using TeamsSbaConfig.Controllers;
-using TeamsSbaConfig.Logging;
 using TeamsSbaConfig.PowerShellHosting;
 
 namespace TeamsSbaConfig.Util

@@ -1,8 +1,8 @@
 # Stand-in for the Windows host's common environment script that TeamsSbaConfig runs before each of its
 # scripts: what they share. This host's state as the scripts change it (remote desktop, PowerShell remoting,
-# domain, topology, databases, certificates) is sba.json in the Windows host state folder (WINDOWS_HOST_STATE,
-# else WindowsHost beside the program), beside the stand-ins' services.json, perfcounters.json, wmi/, and
-# certificates/LocalMachine/My/.
+# domain, topology, databases, certificates, internal network) is sba.json in the Windows host state folder
+# (WINDOWS_HOST_STATE, else WindowsHost beside the program), beside the stand-ins' services.json, perfcounters.json,
+# wmi/ (the network adapters among them), and certificates/LocalMachine/My/.
 $script:HostStateFolder = if ($env:WINDOWS_HOST_STATE) { $env:WINDOWS_HOST_STATE } else { Join-Path ([AppContext]::BaseDirectory) 'WindowsHost' }
 
 # The state as a hashtable (empty when there is none yet).
@@ -42,6 +42,65 @@ function Set-HostServiceStatus([string[]]$Name, [string]$Status) {
     $services = @(Get-Content $path -Raw | ConvertFrom-Json)
     $services | Where-Object { $_.ServiceName -in $Name } | ForEach-Object { $_.Status = $Status }
     ConvertTo-Json -InputObject $services -Depth 5 | Set-Content $path
+}
+
+# The physical network adapters of the WMI stand-in (wmi/Win32_NetworkAdapter.json), in index order.
+function Get-HostAdapter {
+    $path = Join-Path $script:HostStateFolder 'wmi/Win32_NetworkAdapter.json'
+    if (Test-Path $path) { @(Get-Content $path -Raw | ConvertFrom-Json) | Where-Object { $_.PhysicalAdapter } | Sort-Object { [int]$_.Index } }
+}
+
+# The roles of the host's network adapters (as the virtual edition maps them): the first adapter is external, the
+# others internal; DisplayName is the name of the role (External, Internal, Internal 2, ...).
+function Get-HostAdapterRole {
+    $adapters = @(Get-HostAdapter)
+    $internal = 0
+    foreach ($adapter in $adapters) {
+        $external = $adapter -eq $adapters[0]
+        if (-not $external) { $internal++ }
+        [pscustomobject]@{
+            Hardware        = 'Virtual'
+            AdapterType     = if ($external) { 'External' } else { 'Internal' }
+            Index           = [int]$adapter.Index
+            Name            = $adapter.Name
+            NetConnectionID = $adapter.NetConnectionID
+            DisplayName     = if ($external) { 'External' } elseif ($internal -eq 1) { 'Internal' } else { "Internal $internal" }
+            VlanID          = $null
+        }
+    }
+}
+
+# The internal private network: the IPv4 address and netmask of the internal adapter (the first internal one) in
+# the WMI stand-in, with the VLAN and ping address kept in sba.json (InternalPrivateNetwork).
+function Get-InternalNetwork {
+    $adapter = Get-HostAdapterRole | Where-Object { $_.AdapterType -eq 'Internal' } | Select-Object -First 1
+    if (-not $adapter) {
+        Write-Error 'No internal network adapter found'
+        return
+    }
+    $path = Join-Path $script:HostStateFolder 'wmi/Win32_NetworkAdapterConfiguration.json'
+    $configuration = @(Get-Content $path -Raw | ConvertFrom-Json) | Where-Object { [int]$_.Index -eq $adapter.Index }
+    $addresses = @($configuration.IPAddress | Where-Object { $_ })
+    $first = 0
+    while ($first -lt $addresses.Count -and $addresses[$first] -like '*:*') { $first++ }
+    $saved = (Get-SbaState).InternalPrivateNetwork
+    [pscustomobject]@{
+        Index               = $adapter.Index
+        IpAddress           = if ($first -lt $addresses.Count) { $addresses[$first] } else { $null }
+        IpNetmask           = if ($first -lt $addresses.Count) { @($configuration.IPSubnet)[$first] } else { $null }
+        VlanId              = if ($saved) { [int]$saved.VlanId } else { 0 }
+        PingIpAddress       = if ($saved) { $saved.PingIpAddress } else { $null }
+        LogicalAdapterName  = $adapter.NetConnectionID
+        PhysicalAdapterName = $adapter.Name
+    }
+}
+
+# Runs $Change on the instances of a class of the WMI stand-in (wmi/<Class>.json) and writes them back.
+function Update-HostWmi([string]$Class, [scriptblock]$Change) {
+    $path = Join-Path $script:HostStateFolder "wmi/$Class.json"
+    $instances = @(Get-Content $path -Raw | ConvertFrom-Json)
+    & $Change $instances
+    ConvertTo-Json -InputObject $instances -Depth 5 | Set-Content $path
 }
 
 # Writes a small .html report of what a script did to the path the request gave.

@@ -27,6 +27,15 @@ namespace TeamsSbaConfig.Model.Responses
         public string MicrosoftTeamsVersion { get; set; }
     }
 
+    /// <summary>
+    /// An msiexec run that was started, with the package and the log it writes.
+    /// </summary>
+    public class MsiInstallProcessStatusResponse : ProcessStatusResponse
+    {
+        public string MsiFullPath { get; set; }
+        public string InstallLog { get; set; }
+    }
+
     public class TimeZonesResponse
     {
         public IEnumerable<TimezoneInfoResponse> AvailableTimezones { get; set; }
