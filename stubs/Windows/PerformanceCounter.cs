@@ -90,11 +90,6 @@ namespace System.Diagnostics
         {
             return CounterRecord.ReadAll().Any(c => string.Equals(c.Category, categoryName, StringComparison.OrdinalIgnoreCase));
         }
-
-        public static bool CounterExists(string counterName, string categoryName)
-        {
-            return CounterRecord.OfCategory(categoryName).Any(c => string.Equals(c.Counter, counterName, StringComparison.OrdinalIgnoreCase));
-        }
     }
 
     internal sealed class CounterRecord

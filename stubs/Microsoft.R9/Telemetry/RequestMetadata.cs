@@ -21,10 +21,5 @@ namespace Microsoft.R9.Extensions.Telemetry
         {
             request.Options.Set(_key, metadata);
         }
-
-        public static RequestMetadata GetRequestMetadata(this HttpRequestMessage request)
-        {
-            return request.Options.TryGetValue(_key, out RequestMetadata metadata) ? metadata : null;
-        }
     }
 }

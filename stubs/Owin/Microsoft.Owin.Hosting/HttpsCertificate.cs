@@ -8,27 +8,20 @@ using System.Security.Cryptography.X509Certificates;
 namespace Microsoft.Owin.Hosting
 {
     /// <summary>
-    /// Finds the HTTPS server certificate: <c>StartOptions.Settings["certificatePath"]</c> (+ "certificatePassword"),
-    /// else the file named by OWIN_HTTPS_CERTIFICATE (+ OWIN_HTTPS_CERTIFICATE_PASSWORD), else a self-signed
+    /// Finds the HTTPS server certificate: the file named by OWIN_HTTPS_CERTIFICATE
+    /// (+ OWIN_HTTPS_CERTIFICATE_PASSWORD), else a self-signed
     /// certificate made once per process. Files may be PKCS#12 (PFX) or PEM with the private key.
     /// </summary>
     internal static class HttpsCertificate
     {
-        public const string PathSetting = "certificatePath";
-        public const string PasswordSetting = "certificatePassword";
         public const string PathVariable = "OWIN_HTTPS_CERTIFICATE";
         public const string PasswordVariable = "OWIN_HTTPS_CERTIFICATE_PASSWORD";
 
         private static readonly Lazy<X509Certificate2> _selfSigned = new Lazy<X509Certificate2>(CreateSelfSigned);
 
-        public static X509Certificate2 Find(StartOptions options)
+        public static X509Certificate2 Find()
         {
-            if (options.Settings.TryGetValue(PathSetting, out string path) && !string.IsNullOrEmpty(path))
-            {
-                options.Settings.TryGetValue(PasswordSetting, out string password);
-                return Load(path, password);
-            }
-            path = Environment.GetEnvironmentVariable(PathVariable);
+            string path = Environment.GetEnvironmentVariable(PathVariable);
             if (!string.IsNullOrEmpty(path))
             {
                 return Load(path, Environment.GetEnvironmentVariable(PasswordVariable));

@@ -1,6 +1,5 @@
 // Stand-in for Microsoft.Owin.Hosting.WebApp (Katana self-host): WebApp.Start serves the OWIN pipeline on Kestrel.
 using System;
-using System.Reflection;
 using Owin;
 
 namespace Microsoft.Owin.Hosting
@@ -26,31 +25,6 @@ namespace Microsoft.Owin.Hosting
                 throw new ArgumentNullException(nameof(startup));
             }
             return WebAppServer.Start(options, startup);
-        }
-
-        /// <summary>As <see cref="Start(string, Action{IAppBuilder})"/>, with a class whose <c>void Configuration(IAppBuilder)</c> builds the pipeline.</summary>
-        public static IDisposable Start<TStartup>(string url)
-        {
-            return Start<TStartup>(new StartOptions(url));
-        }
-
-        /// <summary>As <see cref="Start(StartOptions, Action{IAppBuilder})"/>, with a class whose <c>void Configuration(IAppBuilder)</c> builds the pipeline.</summary>
-        public static IDisposable Start<TStartup>(StartOptions options)
-        {
-            MethodInfo configuration = typeof(TStartup).GetMethod("Configuration", BindingFlags.Instance | BindingFlags.Static | BindingFlags.Public, null, new[] { typeof(IAppBuilder) }, null)
-                ?? throw new MissingMethodException(typeof(TStartup).FullName, "Configuration(IAppBuilder)");
-            return Start(options, app =>
-            {
-                object instance = configuration.IsStatic ? null : Activator.CreateInstance(typeof(TStartup));
-                try
-                {
-                    configuration.Invoke(instance, new object[] { app });
-                }
-                catch (TargetInvocationException ex) when (ex.InnerException != null)
-                {
-                    System.Runtime.ExceptionServices.ExceptionDispatchInfo.Capture(ex.InnerException).Throw();
-                }
-            });
         }
     }
 }

@@ -65,9 +65,7 @@ namespace Microsoft.Owin.Hosting
 
         internal static WebAppServer Start(StartOptions options, Action<IAppBuilder> startup)
         {
-            List<Binding> bindings = Binding.Plan(options.Urls.Count > 0
-                ? options.Urls
-                : new[] { "http://+:" + (options.Port ?? 5000).ToString(CultureInfo.InvariantCulture) + "/" });
+            List<Binding> bindings = Binding.Plan(options.Urls);
 
             var appDisposing = new CancellationTokenSource();
             var builder = new AppBuilder();
@@ -80,7 +78,7 @@ namespace Microsoft.Owin.Hosting
             {
                 startup(builder);
                 var appFunc = (AppFunc)builder.Build(typeof(AppFunc));
-                X509Certificate2 certificate = bindings.Any(b => b.Https) ? HttpsCertificate.Find(options) : null;
+                X509Certificate2 certificate = bindings.Any(b => b.Https) ? HttpsCertificate.Find() : null;
 
                 WebApplicationBuilder web = WebApplication.CreateSlimBuilder(new WebApplicationOptions
                 {

@@ -22,12 +22,9 @@ namespace Microsoft.Owin.Security.Infrastructure
     /// <summary>Asks for a token for a ticket that is being issued.</summary>
     public class AuthenticationTokenCreateContext
     {
-        private readonly ISecureDataFormat<AuthenticationTicket> _format;
-
-        public AuthenticationTokenCreateContext(IOwinContext context, ISecureDataFormat<AuthenticationTicket> format, AuthenticationTicket ticket)
+        public AuthenticationTokenCreateContext(IOwinContext context, AuthenticationTicket ticket)
         {
             OwinContext = context ?? throw new ArgumentNullException(nameof(context));
-            _format = format ?? throw new ArgumentNullException(nameof(format));
             Ticket = ticket ?? throw new ArgumentNullException(nameof(ticket));
         }
 
@@ -42,23 +39,14 @@ namespace Microsoft.Owin.Security.Infrastructure
         {
             Token = tokenValue ?? throw new ArgumentNullException(nameof(tokenValue));
         }
-
-        /// <summary>The ticket as protected text (the format of the token kind), for providers whose token is the ticket itself.</summary>
-        public string SerializeTicket()
-        {
-            return _format.Protect(Ticket);
-        }
     }
 
     /// <summary>Asks for the ticket behind a token that a client presented.</summary>
     public class AuthenticationTokenReceiveContext
     {
-        private readonly ISecureDataFormat<AuthenticationTicket> _format;
-
-        public AuthenticationTokenReceiveContext(IOwinContext context, ISecureDataFormat<AuthenticationTicket> format, string token)
+        public AuthenticationTokenReceiveContext(IOwinContext context, string token)
         {
             OwinContext = context ?? throw new ArgumentNullException(nameof(context));
-            _format = format ?? throw new ArgumentNullException(nameof(format));
             Token = token;
         }
 
@@ -72,12 +60,6 @@ namespace Microsoft.Owin.Security.Infrastructure
         public void SetTicket(AuthenticationTicket ticket)
         {
             Ticket = ticket ?? throw new ArgumentNullException(nameof(ticket));
-        }
-
-        /// <summary>Sets the ticket read from text made by <see cref="AuthenticationTokenCreateContext.SerializeTicket"/> (none when it is not such text).</summary>
-        public void DeserializeTicket(string protectedData)
-        {
-            Ticket = _format.Unprotect(protectedData);
         }
     }
 }

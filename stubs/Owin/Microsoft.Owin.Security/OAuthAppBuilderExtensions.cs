@@ -11,15 +11,13 @@ namespace Owin
     public static class OAuthAppBuilderExtensions
     {
         private static readonly string[] AccessTokenPurposes = { "Owin.OAuth", "AccessToken" };
-        private static readonly string[] RefreshTokenPurposes = { "Owin.OAuth", "RefreshToken" };
 
         /// <summary>Adds the token endpoint; a format left unset is the app's own (see <see cref="AppBuilderDataProtectionExtensions.CreateDataProtector"/>).</summary>
         public static IAppBuilder UseOAuthAuthorizationServer(this IAppBuilder app, OAuthAuthorizationServerOptions options)
         {
             CheckArguments(app, options);
             return app.Use(typeof(OAuthAuthorizationServerMiddleware), options,
-                options.AccessTokenFormat ?? new TicketDataFormat(app.CreateDataProtector(AccessTokenPurposes)),
-                options.RefreshTokenFormat ?? new TicketDataFormat(app.CreateDataProtector(RefreshTokenPurposes)));
+                options.AccessTokenFormat ?? new TicketDataFormat(app.CreateDataProtector(AccessTokenPurposes)));
         }
 
         /// <summary>Adds bearer authentication; without an AccessTokenFormat it reads the tokens of this app's token endpoint.</summary>

@@ -20,16 +20,14 @@ namespace Microsoft.Owin.Security.OAuth
         private readonly OAuthAuthorizationServerOptions _options;
         private readonly OAuthAuthorizationServerProvider _provider;
         private readonly ISecureDataFormat<AuthenticationTicket> _accessTokenFormat;
-        private readonly ISecureDataFormat<AuthenticationTicket> _refreshTokenFormat;
 
         public OAuthAuthorizationServerMiddleware(OwinMiddleware next, OAuthAuthorizationServerOptions options,
-            ISecureDataFormat<AuthenticationTicket> accessTokenFormat, ISecureDataFormat<AuthenticationTicket> refreshTokenFormat)
+            ISecureDataFormat<AuthenticationTicket> accessTokenFormat)
             : base(next)
         {
             _options = options;
             _provider = options.Provider ?? new OAuthAuthorizationServerProvider();
             _accessTokenFormat = accessTokenFormat;
-            _refreshTokenFormat = refreshTokenFormat;
         }
 
         public override Task Invoke(IOwinContext context)
@@ -114,7 +112,7 @@ namespace Microsoft.Owin.Security.OAuth
             {
                 return null;
             }
-            var receiveContext = new AuthenticationTokenReceiveContext(context, _refreshTokenFormat, token);
+            var receiveContext = new AuthenticationTokenReceiveContext(context, token);
             await _options.RefreshTokenProvider.ReceiveAsync(receiveContext).ConfigureAwait(false);
             AuthenticationTicket ticket = receiveContext.Ticket;
             if (ticket == null || (ticket.Properties.ExpiresUtc.HasValue && ticket.Properties.ExpiresUtc.Value <= DateTimeOffset.UtcNow))
@@ -136,7 +134,7 @@ namespace Microsoft.Owin.Security.OAuth
             var ticket = new AuthenticationTicket(granted.Identity, properties);
             string accessToken = _accessTokenFormat.Protect(ticket);
 
-            var createContext = new AuthenticationTokenCreateContext(context, _refreshTokenFormat, ticket);
+            var createContext = new AuthenticationTokenCreateContext(context, ticket);
             if (_options.RefreshTokenProvider != null)
             {
                 await _options.RefreshTokenProvider.CreateAsync(createContext).ConfigureAwait(false);

@@ -38,9 +38,6 @@ namespace Microsoft.Owin.Security.OAuth
 
         /// <summary>Makes access tokens; when not set, the app's own format, which the app's bearer authentication reads.</summary>
         public ISecureDataFormat<AuthenticationTicket> AccessTokenFormat { get; set; }
-
-        /// <summary>What AuthenticationTokenCreateContext.SerializeTicket uses; the app's own format when not set.</summary>
-        public ISecureDataFormat<AuthenticationTicket> RefreshTokenFormat { get; set; }
     }
 
     /// <summary>Settings of bearer authentication (UseOAuthBearerAuthentication).</summary>

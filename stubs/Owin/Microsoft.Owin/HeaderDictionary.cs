@@ -3,7 +3,6 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
-using System.Text;
 
 namespace Microsoft.Owin
 {
@@ -12,9 +11,6 @@ namespace Microsoft.Owin
     {
         /// <summary>Gets the values joined with commas (null when absent); sets a single value (null removes).</summary>
         new string this[string key] { get; set; }
-
-        /// <summary>Values split at commas that are not inside quotes.</summary>
-        IList<string> GetCommaSeparatedValues(string key);
 
         /// <summary>Adds a value after the existing ones.</summary>
         void Append(string key, string value);
@@ -86,38 +82,6 @@ namespace Microsoft.Owin
         public IList<string> GetValues(string key)
         {
             return _store.TryGetValue(key, out string[] values) ? values : null;
-        }
-
-        public IList<string> GetCommaSeparatedValues(string key)
-        {
-            IList<string> values = GetValues(key);
-            if (values == null)
-            {
-                return null;
-            }
-            var result = new List<string>();
-            foreach (string value in values)
-            {
-                var current = new StringBuilder();
-                bool quoted = false;
-                foreach (char c in value ?? string.Empty)
-                {
-                    if (c == '"')
-                    {
-                        quoted = !quoted;
-                    }
-                    if (c == ',' && !quoted)
-                    {
-                        AddTrimmed(result, current);
-                    }
-                    else
-                    {
-                        current.Append(c);
-                    }
-                }
-                AddTrimmed(result, current);
-            }
-            return result;
         }
 
         public void Append(string key, string value)
@@ -211,16 +175,6 @@ namespace Microsoft.Owin
         IEnumerator IEnumerable.GetEnumerator()
         {
             return GetEnumerator();
-        }
-
-        private static void AddTrimmed(List<string> result, StringBuilder current)
-        {
-            string item = current.ToString().Trim();
-            if (item.Length > 0)
-            {
-                result.Add(item);
-            }
-            current.Clear();
         }
     }
 }

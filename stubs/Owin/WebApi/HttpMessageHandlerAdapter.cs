@@ -75,8 +75,6 @@ namespace System.Web.Http.Owin
                 }
             }
 
-            request.Properties[OwinHttpRequestMessageExtensions.EnvironmentKey] = context.Environment;
-            request.Properties[OwinHttpRequestMessageExtensions.ContextKey] = context;
             HttpConfiguration configuration = _server.Configuration;
             bool isLocal = context.Get<bool>("server.IsLocal");
             request.SetRequestContext(new OwinHttpRequestContext(context)
