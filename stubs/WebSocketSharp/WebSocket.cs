@@ -18,7 +18,8 @@ namespace WebSocketSharp
     /// One connection: Connect opens it and raises OnOpen before returning, or raises OnError and
     /// OnClose when it fails. Messages are read on a pool thread, which raises OnMessage and, when the
     /// server closes or the connection drops, OnClose. Close closes it and raises OnClose before
-    /// returning. OnClose is raised once.
+    /// returning. OnClose is raised once. An exception thrown by an OnOpen, OnMessage or OnClose
+    /// handler is caught and reported through OnError.
     /// </summary>
     public class WebSocket
     {
@@ -130,7 +131,14 @@ namespace WebSocketSharp
             }
             ResponseCustomHeaders = received;
 
-            OnOpen?.Invoke(this, EventArgs.Empty);
+            try
+            {
+                OnOpen?.Invoke(this, EventArgs.Empty);
+            }
+            catch (Exception ex)
+            {
+                RaiseError("An exception has occurred during the OnOpen event: " + ex.Message, ex);
+            }
             ClientWebSocket socket = _socket;
             _receiving = Task.Run(() => Receive(socket));
         }
@@ -250,7 +258,14 @@ namespace WebSocketSharp
         {
             if (Interlocked.Exchange(ref _closeRaised, 1) == 0)
             {
-                OnClose?.Invoke(this, new CloseEventArgs(reason));
+                try
+                {
+                    OnClose?.Invoke(this, new CloseEventArgs(reason));
+                }
+                catch (Exception ex)
+                {
+                    RaiseError("An exception has occurred during the OnClose event: " + ex.Message, ex);
+                }
             }
         }
     }

@@ -87,6 +87,42 @@ namespace OvocConnector.Tests
             Assert.Equal(HttpStatusCode.BadRequest, await ConnectorFixture.Post(_fixture.Connector, "api/ovocPublicInfo", null));
         }
 
+        [Fact]
+        public async Task AnEmptyPublicIpPostedWhileReconnectingIsLoggedAndTheRightOneConnectsAgain()
+        {
+            string log = Path.Combine(AppContext.BaseDirectory, "logs", "PublicOvocConnectorService.log");
+            long logStart = new FileInfo(log).Length;
+            string password = _fixture.Ovoc.Password;
+
+            // A wrong password: the connector keeps retrying the refused connection.
+            Assert.Equal(HttpStatusCode.OK, await ConnectorFixture.Post(_fixture.Connector, "api/ovocPublicInfo",
+                new { PublicIP = _fixture.Ovoc.HostAndPort, WsUserName = _fixture.Ovoc.User, WsPassword = "wrong", SerialNumber = ConnectorFixture.Serial }));
+            Assert.True(await ConnectorFixture.WaitFor(() => Task.FromResult(LogSince(log, logStart).Contains("Connect fail try="))));
+
+            // The next retry can't make a url of it: the error is logged and the connector runs on.
+            Assert.Equal(HttpStatusCode.OK, await ConnectorFixture.Post(_fixture.Connector, "api/ovocPublicInfo",
+                new { PublicIP = "", WsUserName = _fixture.Ovoc.User, WsPassword = "wrong", SerialNumber = ConnectorFixture.Serial }));
+            Assert.True(await ConnectorFixture.WaitFor(() => Task.FromResult(LogSince(log, logStart).Contains("Invalid URI"))));
+            await ConnectorFixture.Get(_fixture.Connector, "api/status/ping");
+
+            Assert.Equal(HttpStatusCode.OK, await ConnectorFixture.Post(_fixture.Connector, "api/ovocPublicInfo",
+                new { PublicIP = _fixture.Ovoc.HostAndPort, WsUserName = _fixture.Ovoc.User, WsPassword = password, SerialNumber = ConnectorFixture.Serial }));
+            Assert.True(await ConnectorFixture.WaitFor(TunnelAnswers), "no tunnel after the right public OVOC");
+            Assert.Equal(_fixture.AssignedIp(), (string)(await ConnectorFixture.Get(_fixture.Connector, "api/status/assignedIp"))["IpAddress"]);
+        }
+
+        /// <summary>
+        /// What the connector logged after start (from the start when the log was rolled over).
+        /// </summary>
+        private static string LogSince(string log, long start)
+        {
+            using (FileStream stream = new FileStream(log, FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete))
+            {
+                stream.Seek(start <= stream.Length ? start : 0, SeekOrigin.Begin);
+                return new StreamReader(stream).ReadToEnd();
+            }
+        }
+
         /// <summary>
         /// Whether a ping to the OVOC's tunnel address gets its reply through the tunnel.
         /// </summary>
