@@ -53,8 +53,9 @@ namespace TeamsSbaConfig.Tests
 
             string sbaInfo = Path.Combine(_sba.HostState, "ProConnect", "Task", "sba.info");
             Assert.True(File.Exists(sbaInfo + ".DONE") && !File.Exists(sbaInfo));
-            Assert.Contains("netsh interface ip set address External static 198.51.100.10 255.255.255.0 198.51.100.1",
-                File.ReadAllLines(Path.Combine(_sba.HostState, "netsh.log")));
+            string[] netsh = File.ReadAllLines(Path.Combine(_sba.HostState, "netsh.log"));
+            Assert.Contains("netsh interface ip set address External static 198.51.100.10 255.255.255.0 198.51.100.1", netsh);
+            Assert.Contains("netsh interface ip set dns External static 198.51.100.53", netsh);
 
             JToken internalNetwork = (await _sba.Ok(Get, "api/internalPrivateNetwork"))["Result"];
             Assert.Equal(new[] { "198.51.100.130", "255.255.255.0", "4021", "Internal" },

@@ -34,7 +34,8 @@ namespace TeamsSbaConfig.NativeWin32
             {
                 ProcessKey = Guid.NewGuid().ToString(),
                 ProcessId = process.Id,
-                StartTime = process.StartTime
+                // Taken here, not read from the process: a quick tool may have exited already.
+                StartTime = DateTime.Now
             };
         }
 
