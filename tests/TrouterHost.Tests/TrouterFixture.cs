@@ -9,14 +9,15 @@ using System.Text;
 using System.Threading.Tasks;
 using Microsoft.Extensions.Logging;
 using Newtonsoft.Json.Linq;
+using Stubs.UserActivity;
 using Xunit;
 
 namespace TrouterHost.Tests
 {
     /// <summary>
     /// Starts the Trouter as TrouterHost's Main does, from the shipped trouterhost.json with ports
-    /// of this run, certificates and secrets made in a temp folder, and the activity service
-    /// stand-in on loopback.
+    /// of this run, certificates and secrets made in a temp folder, and the user activity service
+    /// stand-in (stubs/UserActivityService) on loopback.
     /// </summary>
     public sealed class TrouterFixture : IAsyncLifetime
     {
@@ -27,7 +28,7 @@ namespace TrouterHost.Tests
         public int PortSsl { get; } = FreePort();
         public int PortMtls { get; } = FreePort();
         public int ForwarderPort { get; } = FreePort();
-        public ActivityServiceStandIn ActivityService { get; } = new ActivityServiceStandIn();
+        public UserActivityService ActivityService { get; } = new UserActivityService();
         public X509Certificate2 ClientCertificate { get; private set; }
         public TrouterHostApp App { get; private set; }
         public ILoggerFactory LoggerFactory { get; } = Microsoft.Extensions.Logging.LoggerFactory.Create(b => b.SetMinimumLevel(LogLevel.Warning));
@@ -59,7 +60,7 @@ namespace TrouterHost.Tests
             };
             File.WriteAllText(Path.Combine(Folder, "local", "secrets.json"), secrets.ToString());
 
-            await ActivityService.StartAsync();
+            ActivityService.Start();
             JObject settings = JObject.Parse(File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "trouterhost.json")));
             settings["Trouter"]["Port"] = Port;
             settings["Trouter"]["PortSsl"] = PortSsl;
@@ -115,7 +116,7 @@ namespace TrouterHost.Tests
             {
                 await App.StopAsync();
             }
-            await ActivityService.DisposeAsync();
+            ActivityService.Dispose();
             Http?.Dispose();
             Backend?.Dispose();
             LoggerFactory.Dispose();

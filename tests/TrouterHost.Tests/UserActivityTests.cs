@@ -1,6 +1,8 @@
 using System;
+using System.Text.Json.Nodes;
 using System.Threading.Tasks;
 using Newtonsoft.Json.Linq;
+using Stubs.UserActivity;
 using Xunit;
 
 namespace TrouterHost.Tests
@@ -16,24 +18,38 @@ namespace TrouterHost.Tests
         }
 
         [Fact]
-        public async Task ClientActivityReachesTheActivityServiceThroughTheForwarder()
+        public async Task ClientActivityAndItsDisconnectionReachTheActivityServiceThroughTheForwarder()
         {
             var (client, _) = await _trouter.ConnectAsync("live:busy-user", epid: "busy-ep");
+            EndpointActivity kept;
             await using (client)
             {
                 await client.SendAsync("5:4+::" + new JObject { ["name"] = "user.activity", ["args"] = new JArray(new JObject { ["state"] = "active" }) }.ToString(Newtonsoft.Json.Formatting.None));
                 client.WaitFor("6:::4", TimeSpan.FromSeconds(10));
 
-                (string Method, string Path, string Body) report;
-                do
-                {
-                    Assert.True(_trouter.ActivityService.Requests.TryTake(out report, TimeSpan.FromSeconds(10)));
-                }
-                while (!report.Path.Contains("/endpoints/busy-ep/"));
-                Assert.Equal("PUT", report.Method);
-                Assert.EndsWith("/activity", report.Path);
-                Assert.Equal("active", (string)JObject.Parse(report.Body)["state"]);
+                kept = await Eventually(() => _trouter.ActivityService.Endpoint("live:busy-user", "busy-ep"));
+                Assert.NotNull(kept);
+                Assert.Equal("active", kept.State);
+                Assert.Null(kept.DisconnectionHint);
             }
+
+            // The disconnect is hinted for the state it had.
+            JsonObject hint = await Eventually(() => kept.DisconnectionHint);
+            Assert.NotNull(hint);
+            Assert.Equal(kept.Activity["stateTimestamp"].GetValue<long>(), hint["stateTimestamp"].GetValue<long>());
+        }
+
+        /// <summary>
+        /// What read gives once it is not null, waiting up to 20 s for it.
+        /// </summary>
+        private static async Task<T> Eventually<T>(Func<T> read) where T : class
+        {
+            DateTime end = DateTime.UtcNow.AddSeconds(20);
+            while (read() == null && DateTime.UtcNow < end)
+            {
+                await Task.Delay(100);
+            }
+            return read();
         }
     }
 }
