@@ -6,6 +6,8 @@ using System.Collections.Concurrent;
 using System.IO;
 using System.Linq;
 using System.Net;
+using System.Reflection;
+using System.Threading;
 using System.Threading.Tasks;
 using Xunit;
 
@@ -103,6 +105,9 @@ namespace OvocConnector.Tests
             Assert.Equal(HttpStatusCode.OK, await ConnectorFixture.Post(_fixture.Connector, "api/ovocPublicInfo",
                 new { PublicIP = "", WsUserName = _fixture.Ovoc.User, WsPassword = "wrong", SerialNumber = ConnectorFixture.Serial }));
             Assert.True(await ConnectorFixture.WaitFor(() => Task.FromResult(LogSince(log, logStart).Contains("Invalid URI"))));
+            // A POST while the connecting thread is still ending would leave the connecting to it.
+            Thread connecting = (Thread)typeof(ConnectorService).GetField("_connecting", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(_fixture.Service);
+            Assert.True(connecting.Join(TimeSpan.FromSeconds(30)));
             await ConnectorFixture.Get(_fixture.Connector, "api/status/ping");
 
             Assert.Equal(HttpStatusCode.OK, await ConnectorFixture.Post(_fixture.Connector, "api/ovocPublicInfo",
