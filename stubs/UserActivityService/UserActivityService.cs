@@ -85,8 +85,5 @@ namespace Stubs.UserActivity
         public JsonObject Activity { get; internal set; }
 
         public JsonObject DisconnectionHint { get; internal set; }
-
-        /// <summary>The state of the last activity report, e.g. "active".</summary>
-        public string State => (string)Activity?["state"];
     }
 }

@@ -29,7 +29,7 @@ namespace TrouterHost.Tests
 
                 kept = await Eventually(() => _trouter.ActivityService.Endpoint("live:busy-user", "busy-ep"));
                 Assert.NotNull(kept);
-                Assert.Equal("active", kept.State);
+                Assert.Equal("active", kept.Activity["state"].GetValue<string>());
                 Assert.Null(kept.DisconnectionHint);
             }
 
