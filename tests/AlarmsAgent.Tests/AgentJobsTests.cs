@@ -137,7 +137,7 @@ namespace AlarmsAgent.Tests
         public async Task PastHoursScanPostsTheWorstLevelWhenItChanges()
         {
             EventLog.WriteEntry("TestSys", "driver error", EventLogEntryType.Error, 11);
-            Assert.True(await AgentFixture.WaitFor(() => _agent.Manager.Posted("/api/alarms/eventLog/pastHours/").Any(b => Is(b["Severity"], ESeverityType.Warning))));
+            Assert.True(await AgentFixture.WaitFor(() => _agent.Manager.Posted("/api/alarms/eventLog/pastHours/").Any(b => Is(b["Severity"], ESeverityType.Major))));
 
             File.AppendAllText(Path.Combine(_agent.HostState, "eventlogs", "System.jsonl"),
                 $"{{\"Index\":100,\"InstanceId\":41,\"Level\":1,\"EntryType\":\"Error\",\"Source\":\"Kernel-Power\",\"Message\":\"critical\",\"TimeGenerated\":\"{DateTimeOffset.Now:o}\"}}\n");

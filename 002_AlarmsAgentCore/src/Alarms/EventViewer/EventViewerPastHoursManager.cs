@@ -27,10 +27,11 @@ namespace AlarmsAgent.Core.Alarms.EventViewer
         /// </summary>
         private Dictionary<byte, ESeverityType> _severityLevelPairs = new Dictionary<byte, ESeverityType>()
         {
-            // see enum EventLogEntryType
-            { 1, ESeverityType.red },    // Error
-            { 2, ESeverityType.orange }, // Warning
-            { 3, ESeverityType.green },  // not care about it
+            // see enum StandardEventLevel
+            { 1, ESeverityType.red },    // Critical
+            { 2, ESeverityType.red },    // Error
+            { 3, ESeverityType.orange }, // Warning
+            { 4, ESeverityType.green },  // not care about it
         };
         /// <summary>
         /// Set to 1 through Interlocked while a check runs, so overlapping timer ticks skip instead
