@@ -74,7 +74,7 @@ namespace AlarmsAgent.Core.RestClient
 
                 if (!string.IsNullOrEmpty(fixedParamsQueryString))
                 {
-                    _apiKeyQueryString += fixedParamsQueryString; ;
+                    _apiKeyQueryString += (string.IsNullOrEmpty(_apiKeyQueryString) ? "" : "&") + fixedParamsQueryString; ;
                 }
 
                 WebRequestHandler handler = new WebRequestHandler();
@@ -119,7 +119,11 @@ namespace AlarmsAgent.Core.RestClient
                     }
                 }
 
-                fixedParamsQueryString = fixedParams.ToString();
+                var parts = new System.Collections.Generic.List<string>();
+                foreach (string key in fixedParams.AllKeys)
+                    foreach (string value in fixedParams.GetValues(key))
+                        parts.Add(Uri.EscapeDataString(key) + "=" + Uri.EscapeDataString(value));
+                fixedParamsQueryString = string.Join("&", parts);
             }
 
             return fixedParamsQueryString;
@@ -132,9 +136,9 @@ namespace AlarmsAgent.Core.RestClient
 
             if (!string.IsNullOrEmpty(fixedParamsQueryString))
             {
-                // Fixed parameters are concatenated directly after the base query string with no
-                // separator between them.
-                apiUri = relativeUri + "?" + _apiKeyQueryString + fixedParamsQueryString;
+                // Fixed parameters are appended after the base query string, separated by an
+                // ampersand when the base query string is present.
+                apiUri = relativeUri + "?" + _apiKeyQueryString + (string.IsNullOrEmpty(_apiKeyQueryString) ? "" : "&") + fixedParamsQueryString;
             }
             else if (!string.IsNullOrEmpty(_apiKeyQueryString))
             {
