@@ -18,7 +18,7 @@ namespace AlarmsAgent.Core.RestServer.Controllers
     {
         private static Logger log = LogManager.GetCurrentClassLogger();
         private Controller _controller;
-        private int _taskAlreadyRunning;
+        private static int _taskAlreadyRunning;
 
         public EventLogsController(Controller controller)
         {
