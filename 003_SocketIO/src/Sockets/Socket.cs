@@ -252,10 +252,13 @@ namespace SocketIO.Sockets
             {
                 LogContext logCtx = new LogContext(this);
 
-                if (State == SocketState.Disconnecting)
+                if (State == SocketState.Disconnecting || State == SocketState.Disconnected || State == SocketState.Terminated)
                 {
                     logCtx.AddInfo("Disconnecting transport {0}", transport.Type);
                     _socketManager.Logger.LogWarning(logCtx.SetEventType("Socket.OnTransportConnected() called while disconnecting"));
+                    transport.OnConnected = null;
+                    transport.OnConnectTimedOut = null;
+                    transport.Disconnect();
 
                     // FWIW Task.Run everywhere doesn't prevent deadlock.
                     Task.Run(() => connectionDone.TrySetException(new InvalidOperationException(logCtx.ToString())));
