@@ -39,7 +39,13 @@ namespace TrouterLibrary.Forwarder
                 while (!_cancellationToken.IsCancellationRequested)
                 {
                     await Task.Delay(_checkDelay, _cancellationToken).ConfigureAwait(false);
-                    await CheckRedisesAsync().ConfigureAwait(false);
+                    try
+                    {
+                        await CheckRedisesAsync().ConfigureAwait(false);
+                    }
+                    catch (Exception)
+                    {
+                    }
                 }
             }
             catch (Exception)
