@@ -26,8 +26,8 @@ namespace TrouterLibrary.Forwarder.UserActivity
         private readonly Func<IOwinContext, Task<bool>> _backchannelCertValidator;
 
         /// <summary>
-        /// Leaves the validator null. A /useractivity request through this constructor would then
-        /// fail when the validator is invoked.
+        /// Leaves the validator null. A /useractivity request through this constructor is then
+        /// rejected as unauthorized.
         /// </summary>
         public UserActivityMiddleware(OwinMiddleware next,
             IUserActivityProcessor userActivityProcessor,
@@ -56,7 +56,8 @@ namespace TrouterLibrary.Forwarder.UserActivity
             {
                 // Certificate validation comes before the processor check, so unauthenticated
                 // callers get 401 rather than learning whether processing is available.
-                if (!(await _backchannelCertValidator(context).ConfigureAwait(false)))
+                if (_backchannelCertValidator == null ||
+                    !(await _backchannelCertValidator(context).ConfigureAwait(false)))
                 {
                     context.Response.StatusCode = (int)HttpStatusCode.Unauthorized;
                     return;
