@@ -13,7 +13,7 @@ namespace TrouterLibrary.Trouter.Model
         /// ServerInitiatedDisconnectReasonExtensions, so reordering or renumbering them changes the
         /// reported names.
         /// </summary>
-        [DataMember]
+        [EnumMember]
         None = 0,
 
         /// <summary>
@@ -21,19 +21,19 @@ namespace TrouterLibrary.Trouter.Model
         /// client in favor of the newly connecting client. Depending on how long this client has been connected
         /// it may still have an open socket connection to its consumer.
         /// </summary>
-        [DataMember]
+        [EnumMember]
         Duplicate = 1,
 
         /// <summary>
         /// The client's connection has expired due to being connected for its max connection duration.
         /// </summary>
-        [DataMember]
+        [EnumMember]
         Expired = 2,
 
         /// <summary>
         /// Trouter is being gracefully shut down externally.
         /// </summary>
-        [DataMember]
+        [EnumMember]
         ShutDown = 3,
 
         /// <summary>
@@ -41,21 +41,21 @@ namespace TrouterLibrary.Trouter.Model
         /// to close all clients at the moment it has observed that.  This is done in response
         /// to the count of healthy nodes going to 0.
         /// </summary>
-        [DataMember]
+        [EnumMember]
         VMPause = 4,
 
         /// <summary>
         /// An external administrative has has requested the client to disconnect via our incoming HTTP API.
         /// This can be done if a Trouter instance is being drained for example.
         /// </summary>
-        [DataMember]
+        [EnumMember]
         AdminRequest = 5,
 
         /// <summary>
         /// Trouter had been notified that the consumer's service token that had previously been issued is
         /// now revoked and it is required to terminate any active connections.
         /// </summary>
-        [DataMember]
+        [EnumMember]
         AuthRevoked = 6
     }
 }
