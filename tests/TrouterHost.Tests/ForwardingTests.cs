@@ -48,6 +48,23 @@ namespace TrouterHost.Tests
         }
 
         [Fact]
+        public async Task ClientToClientRequestWithATokenThatFailsIsUnauthorized()
+        {
+            var (client, allocation) = await _trouter.ConnectAsync("live:c2c-user");
+            await using (client)
+            {
+                var request = new HttpRequestMessage(HttpMethod.Post, _trouter.TrouterUrl + "/v4/f/" + (string)allocation["id"] + "/messages")
+                {
+                    Content = new StringContent("hello"),
+                };
+                request.Headers.Add("X-Skypetoken", "not-a-token");
+                using HttpResponseMessage response = await _trouter.Http.SendAsync(request);
+
+                Assert.Equal(HttpStatusCode.Unauthorized, response.StatusCode);
+            }
+        }
+
+        [Fact]
         public async Task AsyncRequestIsAcceptedAndThenDelivered()
         {
             var (client, allocation) = await _trouter.ConnectAsync("live:async-user");

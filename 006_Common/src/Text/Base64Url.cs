@@ -7,9 +7,10 @@ namespace Common.Text
     /// </summary>
     public static class Base64Url
     {
+        /// <summary>Null gives null, as Sha256Creator gives for a null text.</summary>
         public static string Encode(byte[] data)
         {
-            return Encode(data, 0, data.Length);
+            return data == null ? null : Encode(data, 0, data.Length);
         }
 
         public static string Encode(byte[] data, int offset, int count)

@@ -465,6 +465,10 @@ namespace TrouterLibrary.Trouter.Services
                     // throttling; username is not returned for any failure here.
                     status = (HttpStatusCode)429;
                 }
+                else if (status == HttpStatusCode.OK)
+                {
+                    status = HttpStatusCode.Unauthorized;
+                }
                 return (status, null);
             }
         }
