@@ -81,9 +81,9 @@ namespace TrouterLibrary.Trouter.Throttlers
                 _lastMemCheck = DateTime.UtcNow;
 
                 double minMemBytes = _config.MinPhysicalMemoryInMegaBytes * 1024L * 1024;
-                // The recovery margin raises the bar, e.g. 512 MB with factor 0.2 needs 614.4 MB
+                // The recovery margin raises the bar, e.g. 512 MB with factor 0.8 needs 614.4 MB
                 // available.
-                if (applyRecoveryResourceMargin) minMemBytes *= 1 + _config.ResourceRecoveryMarginFactor;
+                if (applyRecoveryResourceMargin) minMemBytes *= 2 - _config.ResourceRecoveryMarginFactor;
 
                 double availMemBytes;
                 if (_containerDataTracker != null)
