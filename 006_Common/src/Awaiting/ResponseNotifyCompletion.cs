@@ -45,7 +45,7 @@ namespace Common.Awaiting
         {
             // The continuation is written before the completion flag is read; with the reverse
             // order in SetResultOrException, one side always sees the other.
-            Volatile.Write(ref _continuation, continuation);
+            Interlocked.Exchange(ref _continuation, continuation);
             if (_isCompleted)
             {
                 // The exchange makes sure the continuation runs only once when OnCompleted races
