@@ -12,10 +12,20 @@ namespace Common.Awaiting
     public class ResponseNotifyCompletionDictionary<TKey, TResponse>
     {
         private readonly ConcurrentDictionary<TKey, ResponseNotifyCompletion<TResponse>> _notifiers; 
+        private readonly ConcurrentDictionary<ResponseNotifyCompletion<TResponse>, CancellationTokenRegistration> _registrations;
 
         public ResponseNotifyCompletionDictionary()
         {
             _notifiers = new ConcurrentDictionary<TKey, ResponseNotifyCompletion<TResponse>>();
+            _registrations = new ConcurrentDictionary<ResponseNotifyCompletion<TResponse>, CancellationTokenRegistration>();
+        }
+
+        private void ReleaseRegistration(ResponseNotifyCompletion<TResponse> notifier)
+        {
+            if (_registrations.TryRemove(notifier, out var reg))
+            {
+                reg.Dispose();
+            }
         }
 
         public int Count
@@ -38,8 +48,14 @@ namespace Common.Awaiting
                         // tokenReg is captured by the closure; if the callback runs inline during
                         // Register it is still default, so disposing it does nothing.
                         tokenReg.Dispose();
+                        ReleaseRegistration(newNotifier);
                         newNotifier.SetException(new OperationCanceledException(cancellation));
                     });
+                    _registrations[newNotifier] = tokenReg;
+                    if (!_notifiers.TryGetValue(key, out var current) || !ReferenceEquals(current, newNotifier))
+                    {
+                        ReleaseRegistration(newNotifier);
+                    }
                 }
 
                 // Checked again after Register to cover cancellation that arrives between the
@@ -48,6 +64,7 @@ namespace Common.Awaiting
                 {
                     _notifiers.TryRemove(key, out _);
                     tokenReg.Dispose();
+                    ReleaseRegistration(newNotifier);
                     newNotifier.SetException(new OperationCanceledException(cancellation));
                 }
 
@@ -65,12 +82,22 @@ namespace Common.Awaiting
         {
             // Removing the key first means a late response after cancellation or a duplicate
             // response returns false.
-            return _notifiers.TryRemove(key, out var notifier) && notifier.SetResult(response, details);
+            if (!_notifiers.TryRemove(key, out var notifier))
+            {
+                return false;
+            }
+            ReleaseRegistration(notifier);
+            return notifier.SetResult(response, details);
         }
 
         public bool TrySetException(TKey key, Exception exception)
         {
-            return _notifiers.TryRemove(key, out var notifier) && notifier.SetException(exception);
+            if (!_notifiers.TryRemove(key, out var notifier))
+            {
+                return false;
+            }
+            ReleaseRegistration(notifier);
+            return notifier.SetException(exception);
 
         }
     }
