@@ -58,8 +58,9 @@ namespace Common.DataStructures
                 }
                 else
                 {
-                    // The match restarts without re-checking the current byte, so overlapping
-                    // patterns can be missed. For example "aab" is not found in "aaab".
+                    // The scan resumes one byte after the start of the partial match, so
+                    // overlapping patterns are found. For example "aab" is found in "aaab".
+                    i -= overlayIndex;
                     overlayIndex = 0;
                 }
             }
