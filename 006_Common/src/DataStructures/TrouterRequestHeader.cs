@@ -1,5 +1,6 @@
 using Newtonsoft.Json;
 using System;
+using System.Globalization;
 using System.Text;
 
 namespace Common.DataStructures
@@ -47,13 +48,13 @@ namespace Common.DataStructures
             // Empty input or "{}" produces an object holding only the sequence number.
             if (string.IsNullOrWhiteSpace(trouterRequestHeaderJson) || trouterRequestHeaderJson.Equals("{}", StringComparison.Ordinal))
             {
-                return $"{{\"{SequenceNumberJsonName}\":{sequenceNumber}}}";
+                return $"{{\"{SequenceNumberJsonName}\":{sequenceNumber.ToString(CultureInfo.InvariantCulture)}}}";
             }
 
             StringBuilder stringBuilder = new StringBuilder(trouterRequestHeaderJson);
             // Inserts before the last character, so the input must end with its closing brace; an
             // existing "seq" key would be duplicated.
-            stringBuilder.Insert(trouterRequestHeaderJson.Length - 1, $",\"{SequenceNumberJsonName}\":{sequenceNumber}");
+            stringBuilder.Insert(trouterRequestHeaderJson.Length - 1, $",\"{SequenceNumberJsonName}\":{sequenceNumber.ToString(CultureInfo.InvariantCulture)}");
             return stringBuilder.ToString();
         }
 
