@@ -26,9 +26,9 @@ namespace Common.HealthProbe
         public BusyInstanceChecker(IOptionsMonitor<ICommonConfiguration> commonConfigurationMonitor, IEnvironmentInfo environmentInfo)
         {
             // Set configuration
-            _busyInstancesStr = commonConfigurationMonitor.CurrentValue.BusyInstances;
+            _busyInstancesStr = commonConfigurationMonitor.CurrentValue.BusyInstances ?? string.Empty;
             // Parsed once here and then only when the string changes. A null string at startup
-            // makes Split throw.
+            // is treated as empty.
             _busyInstancesSet = ParseBusyInstances(_busyInstancesStr);
 
             _environmentInfo = environmentInfo;
