@@ -4,6 +4,7 @@ namespace Common.Json
     using System.Collections.Generic;
     using System.ComponentModel;
     using System.Dynamic;
+    using System.Globalization;
     using System.Reflection;
     using System.Runtime.CompilerServices;
     using System.Text;
@@ -46,12 +47,15 @@ namespace Common.Json
                 return defaultVal;
 
             // A stored null yields default(T) for reference and non-primitive types rather than
-            // defaultVal. For primitives it reaches Convert.ChangeType, which cannot turn null
-            // into a value type.
+            // defaultVal. For primitives it yields defaultVal, since null cannot become a
+            // value type.
             if (val is null && !typeof(T).IsPrimitive)
             {
                 return default;
             }
+
+            if (val is null)
+                return defaultVal;
 
             // DynamicCast is invoked by reflection because T is only known at run time here. The
             // (dynamic) cast routes through TryConvert on the nested object.
@@ -116,8 +120,11 @@ namespace Common.Json
                     .Invoke(null, new object[] { obj });
             }
 
-            // Unlike the keyed getter, a stored null is passed straight to Convert.ChangeType
-            // here.
+            // As in the keyed getter, a stored null yields defaultVal for primitives and
+            // default(T) otherwise.
+            if (val is null)
+                return typeof(T).IsPrimitive ? defaultVal : default;
+
             return (T?)Convert.ChangeType(val, typeof(T));
         }
 
@@ -353,7 +360,7 @@ namespace Common.Json
                             }
                             else
                             {
-                                prop.SetValue(obj, Convert.ChangeType(val, prop.PropertyType));
+                                prop.SetValue(obj, Convert.ChangeType(val, Nullable.GetUnderlyingType(prop.PropertyType) ?? prop.PropertyType));
                             }
                         }
                     }
@@ -384,13 +391,13 @@ namespace Common.Json
         }
 
         /// <summary>
-        /// Any object with a non-zero array length is written as an array and its named members are
+        /// Any object with a non-zero array length, or built from an array, is written as an array and its named members are
         /// dropped, so the parser's "length" entry never appears in the output.
         /// </summary>
         private void Serialize(StringBuilder s)
         {
-            // An empty parsed array has a length of 0 and is written as {}.
-            if (_arrayLength > 0)
+            // An empty parsed array has a length of 0 and is written as [].
+            if (_arrayLength > 0 || _isArray)
             {
                 // array
                 s.Append('[');
@@ -399,8 +406,8 @@ namespace Common.Json
                     if (i > 0)
                         s.Append(',');
 
-                    // Assumes every index below the length was set, otherwise the lookup throws.
-                    object? val = _numbered[i];
+                    // An index below the length that was never set is written as null.
+                    _numbered.TryGetValue(i, out object? val);
                     if (val is JsonObject obj)
                         obj.Serialize(s);
                     else
@@ -436,8 +443,8 @@ namespace Common.Json
         }
 
         /// <summary>
-        /// Only bool, int, long, float, double, string and char are written. Any other type, such
-        /// as decimal or short, appends nothing and leaves an invalid "key": sequence.
+        /// Only bool, int, long, float, double, decimal, short, byte, string and char are written. Any
+        /// other type appends nothing and leaves an invalid "key": sequence.
         /// </summary>
         private static void SerializePrimitive(StringBuilder s, object? o)
         {
@@ -454,11 +461,10 @@ namespace Common.Json
             {
                 s.Append((bool)o ? "true" : "false");
             }
-            else if (t == typeof(int) || t == typeof(long) || t == typeof(float) || t == typeof(double))
+            else if (t == typeof(int) || t == typeof(long) || t == typeof(float) || t == typeof(double) || t == typeof(decimal) || t == typeof(short) || t == typeof(byte))
             {
-                // Uses the current culture's number formatting, so a comma decimal separator would
-                // produce invalid JSON for doubles.
-                s.Append(o);
+                // Uses invariant number formatting, so the decimal separator is always a dot.
+                s.Append(Convert.ToString(o, CultureInfo.InvariantCulture));
             }
             else if (t == typeof(string))
             {
