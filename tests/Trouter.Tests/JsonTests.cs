@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using System.Globalization;
 using Common.Json;
 using Xunit;
 
@@ -25,6 +26,22 @@ namespace Trouter.Tests
 
             Assert.Equal(json, parsed.ToString());
             Assert.Equal(json, JsonParser.Serialize(parsed));
+        }
+
+        [Fact]
+        public void ParseThenWrite_KeepsEmptyArraysAndDecimalPointsUnderACommaCulture()
+        {
+            const string json = "{\"a\":[],\"b\":1.5}";
+            CultureInfo saved = CultureInfo.CurrentCulture;
+            CultureInfo.CurrentCulture = new CultureInfo("de-DE");
+            try
+            {
+                Assert.Equal(json, JsonParser.Parse(json).ToString());
+            }
+            finally
+            {
+                CultureInfo.CurrentCulture = saved;
+            }
         }
 
         [Fact]

@@ -3,6 +3,7 @@ namespace Common.Json
     using System;
     using System.Collections;
     using System.Collections.Generic;
+    using System.Globalization;
     using System.Reflection;
     using System.Runtime.CompilerServices;
     using System.Text;
@@ -160,7 +161,12 @@ namespace Common.Json
                     if (string.IsNullOrEmpty(str))
                         val = null;
                     else if (c)
-                        val = Convert.ToInt64(str);
+                    {
+                        if (!long.TryParse(str, NumberStyles.Integer, CultureInfo.InvariantCulture, out long l))
+                            return null;
+
+                        val = l;
+                    }
                     else if (str.Equals("true", StringComparison.OrdinalIgnoreCase))
                         val = true;
                     else if (str.Equals("false", StringComparison.OrdinalIgnoreCase))
@@ -169,9 +175,8 @@ namespace Common.Json
                         val = null;
                     else
                     {
-                        // Culture-sensitive parse, so "1.5" may fail under cultures that use a
-                        // comma decimal separator.
-                        if (!double.TryParse(str, out double d))
+                        // Culture-invariant parse, so "1.5" is read the same under every culture.
+                        if (!double.TryParse(str, NumberStyles.Float, CultureInfo.InvariantCulture, out double d))
                             return null;
 
                         val = d;
@@ -192,7 +197,10 @@ namespace Common.Json
                 // Without a comma the item list ends. The bracket type is checked below, so
                 // "{...]" falls through to null.
                 if (json[cursor] != ',')
+                {
+                    ++i;
                     break; // now we see either '}' or ']' and we are done
+                }
 
                 ++cursor;
                 ++i;
@@ -212,9 +220,9 @@ namespace Common.Json
 
             if (isArray && json[cursor] == ']')
             {
-                // Records the item count as a named "length" entry. For "[1,2]" i is 1, so length
-                // is 2, but an empty array "[]" also gets 1.
-                obj.Set("length", i + 1);
+                // Records the item count as a named "length" entry. For "[1,2]" i is 2, and for an
+                // empty array "[]" it is 0.
+                obj.Set("length", i);
                 ++cursor; // skip the closing bracket
 
                 // after parsing at the base level...
@@ -327,10 +335,25 @@ namespace Common.Json
             {
                 json.Append((bool)obj ? "true" : "false");
             }
-            else if (type == typeof(int) || type == typeof(long) || type == typeof(float) || type == typeof(double))
+            else if (type == typeof(int) || type == typeof(long) || type == typeof(float) || type == typeof(double) ||
+                     type == typeof(decimal) || type == typeof(short) || type == typeof(byte) || type == typeof(sbyte) ||
+                     type == typeof(ushort) || type == typeof(uint) || type == typeof(ulong))
             {
-                // Culture-dependent formatting, as in JsonObject.SerializePrimitive.
-                json.Append(obj.ToString());
+                // Culture-invariant formatting; non-finite values are written as null.
+                if ((obj is double dbl && !double.IsFinite(dbl)) || (obj is float flt && !float.IsFinite(flt)))
+                    json.Append("null");
+                else
+                    json.Append(Convert.ToString(obj, CultureInfo.InvariantCulture));
+            }
+            else if (type.IsEnum)
+            {
+                json.Append(Convert.ToString(Convert.ChangeType(obj, Enum.GetUnderlyingType(type)), CultureInfo.InvariantCulture));
+            }
+            else if (type == typeof(DateTime))
+            {
+                json.Append('"');
+                json.Append(((DateTime)obj).ToString("o", CultureInfo.InvariantCulture));
+                json.Append('"');
             }
             else if (type == typeof(string))
             {
@@ -367,11 +390,13 @@ namespace Common.Json
                 var first = true;
                 json.Append('{');
 
-                // Every public instance property is read, including indexers, which throw here
-                // because GetValue is called without index arguments. Cyclic references recurse
-                // without limit.
+                // Every public instance property is read, except indexers, which are skipped.
+                // Cyclic references recurse without limit.
                 foreach (PropertyInfo prop in type.GetProperties())
                 {
+                    if (prop.GetIndexParameters().Length > 0)
+                        continue;
+
                     if (!first)
                         json.Append(',');
 
