@@ -190,8 +190,7 @@ namespace Common.Outbound
 
             private void SendRawTelemetry(long durationInMs, string method, string host, int port, string status)
             {
-                // Records the current in-flight count rather than durationInMs.
-                _outboundHttpRequestRawMetric.Record(_activeConnections, method, host, port.ToString("D", CultureInfo.InvariantCulture), status);
+                _outboundHttpRequestRawMetric.Record(durationInMs, method, host, port.ToString("D", CultureInfo.InvariantCulture), status);
             }
         }
 
