@@ -79,7 +79,7 @@ namespace Common.Owin
                         try
                         {
                             byte[] tiny = new byte[1];
-                            var couldReadTinyFromStream = await context.Request.Body.ReadAsync(tiny, 0, 1).ConfigureAwait(false);
+                            var couldReadTinyFromStream = await context.Request.Body.ReadAsync(tiny, 0, 1, cancellationToken).ConfigureAwait(false);
                             if (couldReadTinyFromStream <= 0)
                             {
                                 // The Content-Lenght was a lier
