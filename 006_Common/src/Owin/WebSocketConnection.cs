@@ -228,7 +228,7 @@ namespace Common.Owin
 
             WebSocketContext webSocketContext = (WebSocketContext)websocketEnv[typeof(WebSocketContext).FullName];
             WebSocket webSocket = webSocketContext.WebSocket;
-            var hlc = _context.Get<HttpListenerContext>(typeof(HttpListenerContext).FullName);
+            var hlc = _context?.Get<HttpListenerContext>(typeof(HttpListenerContext).FullName);
 
             Websocket = webSocket;
 
@@ -516,9 +516,9 @@ namespace Common.Owin
             else
             {
                 // The send semaphore is taken before cancelling, so cancellation waits for an
-                // in-flight send to finish or time out. Pending Send calls waiting on the
-                // semaphore are released by the cancelled token.
-                _sendSemaphore.WaitAsync().ContinueWith(async (_) =>
+                // in-flight send to finish or time out, for at most DetectDisconnectDeadlockAfter.
+                // Pending Send calls waiting on the semaphore are released by the cancelled token.
+                _sendSemaphore.WaitAsync(DetectDisconnectDeadlockAfter).ContinueWith(async (waitTask) =>
                 {
                     try
                     {
@@ -552,9 +552,12 @@ namespace Common.Owin
                     }
                     finally
                     {
-                        // The semaphore is always released here, so a Send that retries after this
+                        // The semaphore is released here if it was taken, so a Send that retries after this
                         // point fails fast on the cancelled token instead of hanging.
-                        _sendSemaphore.Release();
+                        if (waitTask.Result)
+                        {
+                            _sendSemaphore.Release();
+                        }
                     }
                 }, TaskContinuationOptions.OnlyOnRanToCompletion).ContinueAsynchronously(_logger);
             }
