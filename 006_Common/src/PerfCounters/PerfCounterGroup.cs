@@ -188,7 +188,8 @@ namespace Common.PerfCounters
                 bool recreate = false;
                 var pcc = new PerformanceCounterCategory(_categoryName);
                 pcc.ReadCategory();
-                var installed = pcc.GetCounters();
+                var instanceNames = pcc.GetInstanceNames();
+                var installed = instanceNames.Length > 0 ? pcc.GetCounters(instanceNames[0]) : pcc.GetCounters();
                 string messages = "";
                 if (installed.Length != _perfDefs.Count)
                 {
