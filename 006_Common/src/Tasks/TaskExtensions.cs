@@ -126,9 +126,10 @@ namespace Common.Tasks {
             // use Try* setters so a late completion after a timeout is silently ignored.
             var tcs = new TaskCompletionSource<T>();
 
-            // The source is never disposed in this method; it only serves to stop the timer once
+            // The source is disposed once the task ends; it also serves to stop the timer when
             // the task ends first.
             var cts = CreateCancellationTokenSource(cancellationToken);
+            var timeoutToken = cts.Token;
 
             // Cancel timeout on task completion
             task.ContinueWith(
@@ -136,6 +137,7 @@ namespace Common.Tasks {
                 {
                     // Canel timeout
                     cts.Cancel();
+                    cts.Dispose();
 
                     // Reading Result cannot block here because NotOnFaulted and NotOnCanceled
                     // restrict this to a task that ran to completion.
@@ -147,6 +149,7 @@ namespace Common.Tasks {
                 t =>
                 {
                     cts.Cancel();
+                    cts.Dispose();
 
                     // Unwraps the aggregate so awaiters see the original exception type; only the
                     // first inner exception is kept.
@@ -158,6 +161,7 @@ namespace Common.Tasks {
                 t =>
                 {
                     cts.Cancel();
+                    cts.Dispose();
 
                     // Cancellation of the wrapped task is passed through as cancellation, not as a
                     // timeout.
@@ -166,7 +170,7 @@ namespace Common.Tasks {
                 TaskContinuationOptions.NotOnRanToCompletion | TaskContinuationOptions.NotOnFaulted | TaskContinuationOptions.ExecuteSynchronously);
 
             // Report timeout
-            Task.Delay(timeout, cts.Token).ContinueWith(
+            Task.Delay(timeout, timeoutToken).ContinueWith(
                 _ => tcs.TrySetException(new TimeoutException((description ?? "Operation") + " timed out after " + timeout.TotalMilliseconds.ToString("#.00") + " ms")),
                 TaskContinuationOptions.NotOnCanceled | TaskContinuationOptions.ExecuteSynchronously);
 
@@ -203,6 +207,7 @@ namespace Common.Tasks {
             // Linked to the caller's token so cancelling it also stops the timeout from being
             // reported.
             var cts = CreateCancellationTokenSource(cancellationToken);
+            var timeoutToken = cts.Token;
 
             // Cancel timeout on task completion
             task.ContinueWith(
@@ -211,6 +216,7 @@ namespace Common.Tasks {
                     // Stopping the delay prevents the timeout continuation from running after the
                     // task has finished.
                     cts.Cancel();
+                    cts.Dispose();
 
                     tcs.TrySetResult(false);
                 },
@@ -220,6 +226,7 @@ namespace Common.Tasks {
                 t =>
                 {
                     cts.Cancel();
+                    cts.Dispose();
 
                     // Rethrows only the first inner exception to match what awaiting the task
                     // directly would surface.
@@ -231,6 +238,7 @@ namespace Common.Tasks {
                 t =>
                 {
                     cts.Cancel();
+                    cts.Dispose();
 
                     // A cancelled input yields a cancelled result, distinct from the
                     // TimeoutException path.
@@ -239,7 +247,7 @@ namespace Common.Tasks {
                 TaskContinuationOptions.NotOnRanToCompletion | TaskContinuationOptions.NotOnFaulted | TaskContinuationOptions.ExecuteSynchronously);
 
             // Report timeout
-            Task.Delay(timeout, cts.Token).ContinueWith(
+            Task.Delay(timeout, timeoutToken).ContinueWith(
                 _ => tcs.TrySetException(new TimeoutException(getDescription() + " timed out after " + timeout.TotalMilliseconds.ToString("#.00") + " ms")),
                 TaskContinuationOptions.NotOnCanceled | TaskContinuationOptions.ExecuteSynchronously);
 
