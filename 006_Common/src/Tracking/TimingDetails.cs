@@ -5,6 +5,7 @@ namespace Common.Tracking
     using System.Collections.Concurrent;
     using System.Collections.Generic;
     using System.Diagnostics;
+    using System.Globalization;
     using System.Linq;
     using System.Text;
     using System.Threading;
@@ -109,16 +110,15 @@ namespace Common.Tracking
                 }
                 isFirst = false;
                 sb.Append('"').Append(kv.Key).Append("\": "); // keys should never contain anything that requires escaping, keep it simple
-                // Uses current-culture formatting, so a culture with a comma decimal separator
-                // would produce invalid JSON.
-                sb.Append(kv.Value.TotalMilliseconds.ToString("0.###"));
+                // Uses invariant-culture formatting, so the decimal separator is always a period.
+                sb.Append(kv.Value.TotalMilliseconds.ToString("0.###", CultureInfo.InvariantCulture));
             }
 
             if (!isFirst)
             {
                 // "total" is the elapsed time at the last Record, not at the time of the call.
                 // With no events it prints "{}".
-                sb.Append(",\"total\": ").Append(TimeSpan.FromTicks(this._lastEventTicks).TotalMilliseconds.ToString("0.###"));
+                sb.Append(",\"total\": ").Append(TimeSpan.FromTicks(this._lastEventTicks).TotalMilliseconds.ToString("0.###", CultureInfo.InvariantCulture));
             }
             sb.Append('}');
 
