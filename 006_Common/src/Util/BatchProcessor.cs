@@ -35,7 +35,7 @@ namespace Common.Util
             // matches the one processing loop started below.
             this._channel = Channel.CreateBounded<T>(new BoundedChannelOptions(maxQueueSize)
             {
-                AllowSynchronousContinuations = true,
+                AllowSynchronousContinuations = false,
                 SingleReader = true,
                 SingleWriter = false,
                 FullMode = BoundedChannelFullMode.Wait,
