@@ -65,9 +65,9 @@ namespace Common.WebSocketTunnel
         {
             return config.AddressNodesByIpAddress
                 ?
-                      "^" + GetFirstLevelTunnelHostnamePattern(config, envInfo)
+                      "^" + GetFirstLevelTunnelHostnamePattern(config, envInfo) + "$"
                 :
-                      "^" + GetFirstLevelTunnelHostnamePattern(config, envInfo) + @"\." + Regex.Escape(config.CNameDomain);
+                      "^" + GetFirstLevelTunnelHostnamePattern(config, envInfo) + @"\." + Regex.Escape(config.CNameDomain) + "$";
         }
     }
 }
