@@ -293,7 +293,7 @@ namespace Common.WebSocketTunnel
             env["owin.RequestPath"] = Uri.UnescapeDataString(absolute.AbsolutePath);
             env["owin.RequestQueryString"] = string.IsNullOrEmpty(absolute.Query) ? string.Empty : absolute.Query.Substring(1);
 
-            var requestHeaders = new Dictionary<string, string[]>();
+            var requestHeaders = new Dictionary<string, string[]>(StringComparer.OrdinalIgnoreCase);
             foreach (KeyValuePair<string, string> request_requestHeader in request.RequestHeaders) { requestHeaders.Add(request_requestHeader.Key, new[] { request_requestHeader.Value }); }
             env["owin.RequestHeaders"] = new HeaderDictionary(requestHeaders);
 
