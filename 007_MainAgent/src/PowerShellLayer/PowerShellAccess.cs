@@ -92,13 +92,16 @@ namespace MainAgent.PowerShellLayer
                         //read result
 
                         var resultList = new List<Dictionary<string, object>>();
-                        // Assigned before invoking, so a failed run still returns an empty list
-                        // rather than null.
+                        // Assigned before invoking, so a run whose results cannot be read still
+                        // returns a list rather than null.
                         response.ResultProperties = resultList;
+
+                        // Awaited outside the try below, so any exception it throws reaches the caller.
+                        PSDataCollection<PSObject> invokeResults = await powershell.InvokeAsync();
 
                         try
                         {
-                            using (PSDataCollection<PSObject> psResults = await powershell.InvokeAsync())
+                            using (PSDataCollection<PSObject> psResults = invokeResults)
                             {
                                 //collect properties from each result
                                 foreach (PSObject psResult in psResults)
