@@ -83,6 +83,7 @@ namespace MainAgent.RestApiClient
                     log.Error("RestClient: Server responded with status code: {0} ", httpResponse.StatusCode);
                     statusCode = httpResponse.StatusCode;
                 }
+                webEx.Response?.Close();
             }
             catch (Exception ex)
             {

@@ -564,6 +564,7 @@ namespace TeamsSbaConfig.Monitor
                 {
                     log.Error("AlarmsManager:SendRestRequest Server responded with status code: {0} ", errResp.StatusCode);
                 }
+                wex.Response?.Close();
             }
             catch (Exception ex)
             {
