@@ -230,19 +230,19 @@ namespace MainAgent.ServerLogic
                 return;
             }                    
           
-            if (IsListFull(ServerLogicDefs.AdminFqdn))
+            if (IsListFull(trapData.Fqdn))
             {
                 lock (_syncLists)
                 {
-                    _suppressionLists[ServerLogicDefs.AdminFqdn].RemoveAt(0);
+                    _suppressionLists[trapData.Fqdn].RemoveAt(0);
                 }
             }
 
             lock (_syncLists)
             {
-                _suppressionLists[ServerLogicDefs.AdminFqdn].Add(new SuppressedEvent
+                _suppressionLists[trapData.Fqdn].Add(new SuppressedEvent
                 {
-                    Fqdn = ServerLogicDefs.AdminFqdn,
+                    Fqdn = trapData.Fqdn,
                     EventId = 0,
                     Name = trapData.Name,
                     SentTime = DateTime.Now
