@@ -506,9 +506,9 @@ namespace MainAgent.ServerLogic
                     //this is some kind of a fallback solution that is not perfect but at least we remove it to prevent blocking other id-matching.
                     if (isAlarm)
                     {
-                        // A clear is matched against AdminFqdn, while a new alarm below is stored
-                        // with OvocConnectorFqdn.
-                        AlarmsHandler.Instance.RemoveActiveAlarm(matchStr, ServerLogicDefs.AdminFqdn);
+                        // A clear is matched against OvocConnectorFqdn, the same host a new alarm
+                        // below is stored with.
+                        AlarmsHandler.Instance.RemoveActiveAlarm(matchStr, ServerLogicDefs.OvocConnectorFqdn);
                     }
                     else
                     {
