@@ -446,6 +446,8 @@ namespace MainAgent.ServerLogic
                                                             AlarmsHandler.Instance.GetUnreachableAlarmSeverity(),
                                                             SnmpDefs.ManEnvUnreachableAlarmTextSBC,
                                                             _sbcFQDN);
+                _hasAlarm = true;
+                return;
             }
 
             // Parse returned JSON from the response
@@ -551,6 +553,7 @@ namespace MainAgent.ServerLogic
                                                             AlarmsHandler.Instance.GetUnreachableAlarmSeverity(),
                                                             SnmpDefs.ManEnvUnreachableAlarmTextSBC,
                                                             _sbcFQDN);
+                _hasAlarm = true;
             }                
 
             // Parse returned JSON from the response
