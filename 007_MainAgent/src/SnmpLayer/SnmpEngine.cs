@@ -254,6 +254,11 @@ namespace MainAgent.SnmpLayer
 
             if (request.Version == SnmpVersion.Two)
             {
+                if (IsSnmpV3)
+                {
+                    log.Warn("SnmpLayer: Recieve a SNMP V2 message while V3 is in use");
+                    return;
+                }
                 if (request is SetMessage)
                 {
                     if (request.Community != _communityWrite)
