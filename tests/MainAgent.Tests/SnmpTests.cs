@@ -1,3 +1,4 @@
+using MainAgent.Config;
 using Newtonsoft.Json.Linq;
 using System;
 using System.Collections.Concurrent;
@@ -36,10 +37,10 @@ namespace MainAgent.Tests
             await Task.Delay(500);
         }
 
-        private Task RaiseAgentAlarm(string text, string severity)
+        private Task RaiseAgentAlarm(string text, string severity, string source = "E:")
         {
             return _main.Send(_main.Agents, HttpMethod.Post, "api/alarms/general/agent5.test",
-                new { General = new[] { new { Name = "acGaCompPcGenAlarm", Source = "E:", Text = text, Severity = severity, AlarmTime = DateTime.Now } } });
+                new { General = new[] { new { Name = "acGaCompPcGenAlarm", Source = source, Text = text, Severity = severity, AlarmTime = DateTime.Now } } });
         }
 
         private string Snmp(string tool, string args)
@@ -70,6 +71,39 @@ namespace MainAgent.Tests
 
             int keepAlives = ems.Traps.Count(t => t.Contains($"OID: {Enterprise}.3.1\t"));
             Assert.NotNull(await ems.WaitFor(t => t.Contains($"OID: {Enterprise}.3.1\t"), skip: keepAlives));
+        }
+
+        [Fact]
+        public async Task TheClearOfAnAlarmLeftOutOfTheFullActiveTableFreesNoRow()
+        {
+            using NetSnmp.TrapReceiver ems = new NetSnmp.TrapReceiver();
+            await UseEms(ems.Port);
+            await _main.Send(_main.Agents, HttpMethod.Post, "api/systemInfo", new { MachineFqdn = "agent5.test", IpAddresses = new[] { "10.0.0.6" }, ComponentType = "Virtual" });
+            int size = AppConfig.Instance.SystemConfig.activeAlarmSize;
+            try
+            {
+                // The first alarm fills the table; the second is sent but left out of it, and its
+                // clear removes no row, so the table is still full for the third.
+                string rows = Snmp("snmpwalk", $"-c public {{agent}} {Enterprise}.2.1.1.3");
+                AppConfig.Instance.SystemConfig.activeAlarmSize = rows.Split('\n').Count(l => l.StartsWith($"{Enterprise}.2.1.1.3.")) + 1;
+                foreach (var (text, severity, source) in new[] { ("full a", "Major", "A:"), ("full b", "Major", "B:"), ("full b", "Cleared", "B:"), ("full c", "Major", "C:") })
+                {
+                    int seen = ems.Traps.Count(t => t.Contains($"\"{text}\""));
+                    await RaiseAgentAlarm(text, severity, source);
+                    Assert.NotNull(await ems.WaitFor(t => t.Contains($"\"{text}\""), skip: seen));
+                }
+                // The history table is written after the active table, for every alarm trap.
+                Assert.True(await MainAgentFixture.WaitFor(() => Task.FromResult(Snmp("snmpwalk", $"-c public {{agent}} {Enterprise}.2.2").Contains("\"full c\""))));
+                string table = Snmp("snmpwalk", $"-c public {{agent}} {Enterprise}.2.1");
+                Assert.Contains("\"full a\"", table);
+                Assert.DoesNotContain("\"full c\"", table);
+            }
+            finally
+            {
+                AppConfig.Instance.SystemConfig.activeAlarmSize = size;
+                await RaiseAgentAlarm("full a", "Cleared", "A:");
+                await RaiseAgentAlarm("full c", "Cleared", "C:");
+            }
         }
 
         [Fact]

@@ -477,16 +477,22 @@ namespace MainAgent.SnmpLayer
                 snmpVar = new Variable(alarmActiveTableMibs[2], "0.0.0", tableIdx);
                 if (trapData.Severity == AlarmSeverity.Cleared)
                 {
-                    snmpAgent.Variables.Remove(snmpVar.Id);
-                    // The size counter changes only here, so a clear for an ID that is not in the
-                    // table still lowers the count, and re-raising an existing ID still raises it.
-                    _nActiveAlarmTableSize--;
+                    // The size counter changes only here, and only when a row is actually
+                    // removed or newly added.
+                    if (snmpAgent.Variables.Remove(snmpVar.Id))
+                    {
+                        _nActiveAlarmTableSize--;
+                    }
                 }
                 else
                 {
                     snmpVar.Value = new SimpleType.OctetString(trapMessage.Oid);
+                    bool isNewRow = !snmpAgent.Variables.Remove(snmpVar.Id);
                     snmpAgent.Variables[snmpVar.Id] = snmpVar;
-                    _nActiveAlarmTableSize++;
+                    if (isNewRow)
+                    {
+                        _nActiveAlarmTableSize++;
+                    }
                 }
             }
             catch (Exception ex)
