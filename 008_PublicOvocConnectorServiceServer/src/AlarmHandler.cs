@@ -51,8 +51,8 @@ namespace PublicOvocConnectorService.ServerLogic.Handler
 
         /// <summary>
         /// The first non-Cleared event for a type schedules a delayed send; later events in the
-        /// window only overwrite the pending severity. A Cleared event with nothing pending goes
-        /// out at once if it differs from the sent state.
+        /// window only overwrite the pending severity. A Cleared event goes out at once if it
+        /// differs from the sent state.
         /// </summary>
         public void AlarmEvent(object sender, AlarmEventArgs ev)
         {
@@ -72,17 +72,20 @@ namespace PublicOvocConnectorService.ServerLogic.Handler
                 else
                 {
                     // A Cleared event inside the window puts the pending slot back to Cleared, so
-                    // the delayed send drops out and nothing is reported for that burst.
+                    // the delayed send drops out; the clear is then handled below like any other.
+                    _pendingAlarms[(int)ev.Type] = ev.Severity;
                     if (ev.Severity == ESeverityType.Cleared)
                     {
                         _log.Info(string.Format("AlarmHandler: Alarm Event type = {0} clear pending list", ev.Type));
                     }
-                    _pendingAlarms[(int)ev.Type] = ev.Severity;
-                    return;
+                    else
+                    {
+                        return;
+                    }
                 }
 
-                // Reached only when nothing is pending and the event is Cleared or lower, so in
-                // practice this sends clears straight away.
+                // Reached only when the event is Cleared or lower, so in practice this sends
+                // clears straight away.
                 if (ev.Severity != _alarmStates[(int)ev.Type])
                 {
                     _log.Info(string.Format("AlarmHandler: Alarm Event type = {0} severity = {1}", ev.Type, ev.Severity));
@@ -102,7 +105,7 @@ namespace PublicOvocConnectorService.ServerLogic.Handler
         /// </summary>
         public async void AsynchSend(AlarmEventArgs ev)
         {
-            // Three second debounce window; a burst of Major then Cleared within it sends nothing.
+            // Three second debounce window; a burst of Major then Cleared within it sends no Major.
             await Task.Delay(3000);
             lock (_syncAlarms)
             {
@@ -116,12 +119,11 @@ namespace PublicOvocConnectorService.ServerLogic.Handler
 
                 if (pend != _alarmStates[(int)ev.Type])
                 {
-                    _log.Info(string.Format("AsynchSend: Alarm Event type = {0} severity = {1}", ev.Type, ev.Severity));
+                    _log.Info(string.Format("AsynchSend: Alarm Event type = {0} severity = {1}", ev.Type, pend));
 
-                    // The stored state and the payload come from ev, the event that opened the
-                    // window, while pend only decides whether to send; a later severity in the
-                    // window is not what gets reported.
-                    _alarmStates[(int)ev.Type] = ev.Severity;
+                    // The stored state and the reported severity come from pend, the latest
+                    // severity seen in the window; the other payload fields come from ev.
+                    _alarmStates[(int)ev.Type] = pend;
                     SendAlarm(ev);
                 }
                 else
@@ -150,7 +152,7 @@ namespace PublicOvocConnectorService.ServerLogic.Handler
             AdminAlarm al = _activeAlarms.SingleOrDefault(r => r.Source == ev.Type.ToString());
             if (al != null)
             {
-                if (ev.Severity == ESeverityType.Cleared)
+                if (_alarmStates[(int)ev.Type] == ESeverityType.Cleared)
                 {
                     _activeAlarms.Remove(al);
                 }
@@ -166,7 +168,7 @@ namespace PublicOvocConnectorService.ServerLogic.Handler
             }
 
             al.AlarmTime = DateTime.Now.ToString();
-            al.Severity = ev.Severity;
+            al.Severity = _alarmStates[(int)ev.Type];
             al.Text = ev.Txt;
             al.Component = ServerLogicDefs.OvocConnectorComponentName;
 

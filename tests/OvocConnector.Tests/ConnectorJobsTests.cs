@@ -1,5 +1,8 @@
 using Newtonsoft.Json.Linq;
+using PublicOvocConnectorService.Config;
+using PublicOvocConnectorService.Model.Rest;
 using PublicOvocConnectorService.ServerLogic;
+using PublicOvocConnectorService.ServerLogic.Handler;
 using Stubs.OvocServer;
 using System;
 using System.Collections.Concurrent;
@@ -114,6 +117,29 @@ namespace OvocConnector.Tests
                 new { PublicIP = _fixture.Ovoc.HostAndPort, WsUserName = _fixture.Ovoc.User, WsPassword = password, SerialNumber = ConnectorFixture.Serial }));
             Assert.True(await ConnectorFixture.WaitFor(TunnelAnswers), "no tunnel after the right public OVOC");
             Assert.Equal(_fixture.AssignedIp(), (string)(await ConnectorFixture.Get(_fixture.Connector, "api/status/assignedIp"))["IpAddress"]);
+        }
+
+        [Fact]
+        public async Task AClearAfterARepeatedMajorIsSent()
+        {
+            // This handler posts to a closed port, so MainAgent keeps what the service sent it.
+            string monitor = AppConfig.Instance.SystemConfig.monitorAgentUrl;
+            AppConfig.Instance.SystemConfig.monitorAgentUrl = $"http://127.0.0.1:{ConnectorFixture.FreePort()}/api/";
+            try
+            {
+                var alarms = new AlarmHandler();
+                alarms.AlarmEvent(this, new AlarmEventArgs(AlarmEventType.TunDevice, ESeverityType.Major, "tun down"));
+                Assert.True(await ConnectorFixture.WaitFor(() => Task.FromResult(alarms.GetActiveAlarms().Count == 1)));
+
+                // The same Major again opens a new debounce window, and the clear comes inside it.
+                alarms.AlarmEvent(this, new AlarmEventArgs(AlarmEventType.TunDevice, ESeverityType.Major, "tun down"));
+                alarms.AlarmEvent(this, new AlarmEventArgs(AlarmEventType.TunDevice, ESeverityType.Cleared, "tun up"));
+                Assert.Empty(alarms.GetActiveAlarms());
+            }
+            finally
+            {
+                AppConfig.Instance.SystemConfig.monitorAgentUrl = monitor;
+            }
         }
 
         /// <summary>
