@@ -49,8 +49,7 @@ namespace PublicOvocConnectorService.ServerLogic.Handler
         public static AutoResetEvent oAllStoppedEvent = new AutoResetEvent(false);
 
         /// <summary>
-        /// ++ on a volatile field is not atomic, and workers that stop together can lose a count
-        /// and leave StopDevice waiting.
+        /// ++ on a volatile field is not atomic, so workers raise the count with Interlocked.
         /// </summary>
         static volatile int _nStoppedThreads = 0;
 
@@ -134,7 +133,10 @@ namespace PublicOvocConnectorService.ServerLogic.Handler
                 Marshal.WriteInt32(status_ptr, 1);
                 // TAP control function 6 with a 4-byte status, where 1 means connected, per the
                 // comment above.
-                DeviceIoControl(p, TAP_CONTROL_CODE(6, METHOD_BUFFERED), status_ptr, 4, status_ptr, 4, out bytesReturned, IntPtr.Zero);
+                if (!DeviceIoControl(p, TAP_CONTROL_CODE(6, METHOD_BUFFERED), status_ptr, 4, status_ptr, 4, out bytesReturned, IntPtr.Zero))
+                {
+                    throw new IOException(string.Format("Set media status failed. Win32 error={0}", Marshal.GetLastWin32Error()));
+                }
 
                 /* set local ip address */
                 IntPtr network_ptr = Marshal.AllocHGlobal(12);
@@ -151,9 +153,15 @@ namespace PublicOvocConnectorService.ServerLogic.Handler
                 // this third value.
                 Marshal.WriteInt32(network_ptr, 8, 16777215);
 
-                DeviceIoControl(p, TAP_CONTROL_CODE(10, METHOD_BUFFERED), network_ptr, 12, network_ptr, 12, out bytesReturned, IntPtr.Zero);
+                if (!DeviceIoControl(p, TAP_CONTROL_CODE(10, METHOD_BUFFERED), network_ptr, 12, network_ptr, 12, out bytesReturned, IntPtr.Zero))
+                {
+                    throw new IOException(string.Format("Set IP configuration failed. Win32 error={0}", Marshal.GetLastWin32Error()));
+                }
 
-                SetLocalNetwork(localIP);
+                if (!SetLocalNetwork(localIP))
+                {
+                    throw new IOException("Setting the local network address failed");
+                }
 
                 AssignedIp = localIP;
                 Task.Run(() =>
@@ -234,8 +242,7 @@ namespace PublicOvocConnectorService.ServerLogic.Handler
                 {
                     _log.Info("TunDeviceHandler: DequeueJob thread {0} stoped", Thread.CurrentThread.ManagedThreadId);
                     oSignalQueueEvent.Set();
-                    _nStoppedThreads++;
-                    if (_nStoppedThreads >= ServerLogicDefs.NumOfTunProcessThreads)
+                    if (Interlocked.Increment(ref _nStoppedThreads) >= ServerLogicDefs.NumOfTunProcessThreads)
                     {
                         oAllStoppedEvent.Set();
                     }
@@ -288,8 +295,8 @@ namespace PublicOvocConnectorService.ServerLogic.Handler
         }
 
         /// <summary>
-        /// Write is made synchronous by waiting on _WaitObjectWrite; if EndWrite throws, the
-        /// callback never sets it and this call blocks.
+        /// Write is made synchronous by waiting on _WaitObjectWrite; the callback sets it whether
+        /// EndWrite succeeds or throws.
         /// </summary>
         public void PacketEvent(object sender, PacketEventArgs ev)
         {
@@ -363,6 +370,7 @@ namespace PublicOvocConnectorService.ServerLogic.Handler
             }
             catch (Exception ex)
             {
+                _WaitObjectWrite.Set();
                 PublishAlarmEvent(AlarmEventType.TunDevice, ESeverityType.Major, ServerLogicDefs.AlarmTunWriteErrTxt);
                 _log.Warn(String.Format("TunDeviceHandler: WriteDataCallback unable end write. Err={0}", ex.Message));
             }
@@ -382,13 +390,15 @@ namespace PublicOvocConnectorService.ServerLogic.Handler
             }
             catch (Exception ex)
             {
+                _BytesRead = 0;
+                _WaitObjectRead.Set();
                 PublishAlarmEvent(AlarmEventType.TunDevice, ESeverityType.Major, ServerLogicDefs.AlarmTunReadErrTxt);
                 _log.Warn(String.Format("TunDeviceHandler: ReadDataCallback unable end read. Err={0}", ex.Message));
             }
         }
 
         /// <summary>
-        /// A failure inside EndRead leaves the wait event unset and blocks this loop; a zero-byte
+        /// A failure inside EndRead is reported as a zero-byte read; a zero-byte
         /// read is skipped.
         /// </summary>
         static private void ReadDeviceJob(TunDeviceHandler handler)
