@@ -138,7 +138,8 @@ namespace PublicOvocConnectorService.ServerLogic.Handler
                     _log.Info("WebSocketHandler: StartConnection Un expected close -> Need to close Tun device first");
                     System.Console.WriteLine("Client side: Un expected close -> Need to close Tun device first");
                     PublishConfigEvent(ConfigEventType.CloseWebSocket, new Dictionary<string, string>());
-
+                    _isRunning = false;
+                    _doConnect = true;
                 }
 
                 if (_doConnect || _isRunning == true)
