@@ -109,8 +109,9 @@ namespace TeamsSbaConfig.Config
             }
             catch (Exception ex)
             {
-                // The error is logged and swallowed, so callers cannot tell that the save failed.
+                // The error is logged and rethrown, so callers can tell that the save failed.
                 log.Error(ex, "Configuration save error");
+                throw;
             }
         }
     }
