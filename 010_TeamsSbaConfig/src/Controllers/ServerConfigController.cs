@@ -877,6 +877,7 @@ namespace TeamsSbaConfig.Controllers
                 {
                     log.Info(@"Stopping SNMP service");
                     svcCtl.Stop();
+                    svcCtl.WaitForStatus(ServiceControllerStatus.Stopped, TimeSpan.FromSeconds(30));
                     log.Info(@"SNMP service stopped");
                     return true;
                 }
