@@ -23,7 +23,7 @@ namespace TeamsSbaConfig.Model.Requests.Validators
         public Ip4SetAddressRequestValidator()
         {
             RuleForEach(a => a.IpAddresses).ValidIp4Address();
-            RuleForEach(a => a.IpSubnets).ValidIp4Address();
+            RuleForEach(a => a.IpSubnets).ValidIp4Netmask();
         }
     }
 
