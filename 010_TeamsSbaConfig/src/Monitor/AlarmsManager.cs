@@ -310,7 +310,7 @@ namespace TeamsSbaConfig.Monitor
             if (alarmConfig.Type == AlarmType.Event)
             {
                 // Send an event, and don't change the state of the alarm
-                string eventText = string.Format(text, (textPlaceHolder != "") ? textPlaceHolder : value.ToString());
+                string eventText = string.Format(text, (textPlaceHolder != "") ? textPlaceHolder : Convert.ToString(value));
                 SendAlarm(alarmConfig.MibName, alarmConfig.Type, severity, eventText, alarmConfig.Source);
                 log.Info("AlarmsManager:HandleAlarm send event {0} with severity {1}", eAlarmType.ToString(), severity);
 
@@ -321,7 +321,7 @@ namespace TeamsSbaConfig.Monitor
                 if (severity != _alarmStates[(int)eAlarmType])
                 {
                     _alarmStates[(int)eAlarmType] = severity;
-                    string alarmText = string.Format(text, (textPlaceHolder != "") ? textPlaceHolder : value.ToString());
+                    string alarmText = string.Format(text, (textPlaceHolder != "") ? textPlaceHolder : Convert.ToString(value));
                     SendAlarm(alarmConfig.MibName, alarmConfig.Type, severity, alarmText, alarmConfig.Source);
                     log.Info("AlarmsManager:HandleAlarm send alarm {0} with severity {1}", eAlarmType.ToString(), severity);
                 }
