@@ -118,8 +118,9 @@ namespace TeamsSbaConfig.Util
                         if (extAdapterMapping != extAdapterMappings[0])
                         {
                             var tmp = extAdapterMappings[0];
-                            extAdapterMappings[0] = extAdapterMappings[1];
-                            extAdapterMappings[1] = tmp;
+                            var idx = Array.IndexOf(extAdapterMappings, extAdapterMapping);
+                            extAdapterMappings[0] = extAdapterMapping;
+                            extAdapterMappings[idx] = tmp;
                         }
                     }
 
