@@ -74,12 +74,12 @@ namespace TeamsSbaConfig.Util
                 log.Info("SelfSignedCertificateConfig: 'PrepareInuseCertThumbprint' used overrided clientCertificateThumbprints value '{0}'", newclientCertificateThumbprints);
             }
             // add certificates from TeamsSbaService configuration to list of certificates
-            else if (teamsSbaServiceCertInfo.clientCertificateThumbprints != null && teamsSbaServiceCertInfo.clientCertificateThumbprints.Length > 0)
+            else if (teamsSbaServiceCertInfo != null && teamsSbaServiceCertInfo.clientCertificateThumbprints != null && teamsSbaServiceCertInfo.clientCertificateThumbprints.Length > 0)
             {
                 certificates.AddRange(teamsSbaServiceCertInfo.clientCertificateThumbprints);
             }
 
-            string commonName = teamsSbaServiceCertInfo.serverCertificateCommonName;
+            string commonName = teamsSbaServiceCertInfo != null ? teamsSbaServiceCertInfo.serverCertificateCommonName : null;
 
             // if commonName specifed in request, use it as Common name
             if (newCommonName != null)
@@ -260,7 +260,7 @@ namespace TeamsSbaConfig.Util
         {
             var basic = GetTeamsSbaServiceCertInfo();
 
-            if (basic.clientCertificateThumbprints == null || basic.clientCertificateThumbprints.Length == 0)
+            if (basic == null || basic.clientCertificateThumbprints == null || basic.clientCertificateThumbprints.Length == 0)
             {
                 log.Info("SelfSignedCertificateConfig: 'GetTeamsSbaServiceThumbprint' Teams-SBA service has no ceritificate definitions");
                 return "";
