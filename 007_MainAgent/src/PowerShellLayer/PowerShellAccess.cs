@@ -155,11 +155,11 @@ namespace MainAgent.PowerShellLayer
                     string scriptText = await scriptReader.ReadToEndAsync();
 
                     //Set connection to remote host
-                    string microsoft = "http://schemas.microsoft.com/powershell/Microsoft.PowerShell";
+                    string shellUri = "http://schemas.microsoft.com/powershell/Microsoft.PowerShell";
                     
                     var credentials = PowerShellSettings.Instance.GetCredentials;
                     // Uses no SSL, the port from configuration and the "/wsman" application path.
-                    var connectionInfo = new WSManConnectionInfo(false, machineAddress, AppConfig.Instance.SystemConfig.powerShellPort, "/wsman", microsoft, credentials);
+                    var connectionInfo = new WSManConnectionInfo(false, machineAddress, AppConfig.Instance.SystemConfig.powerShellPort, "/wsman", shellUri, credentials);
 
                     using (Runspace runspace = RunspaceFactory.CreateRunspace(connectionInfo))
                     {

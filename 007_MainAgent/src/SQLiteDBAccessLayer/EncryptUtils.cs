@@ -26,7 +26,7 @@ namespace MainAgent.SQLiteDBAccessLayer
 
         public static string Decrypt(string data)
         {
-            var plainText = data.Replace(" ", "+");
+            var cipherText = data.Replace(" ", "+");
             TripleDESCryptoServiceProvider tripleDes = new TripleDESCryptoServiceProvider
             {
                 Key = UTF8Encoding.UTF8.GetBytes(_key),
@@ -35,7 +35,7 @@ namespace MainAgent.SQLiteDBAccessLayer
             };
 
             ICryptoTransform transform = tripleDes.CreateDecryptor();
-            byte[] bytes = Convert.FromBase64String(plainText);
+            byte[] bytes = Convert.FromBase64String(cipherText);
             byte[] results = transform.TransformFinalBlock(bytes, 0, bytes.Length);
             return UTF8Encoding.UTF8.GetString(results);
         }

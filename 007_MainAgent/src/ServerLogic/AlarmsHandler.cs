@@ -294,12 +294,12 @@ namespace MainAgent.ServerLogic
         {
             // Alarms raised without a component are filed under the admin fqdn, and that same key
             // is used when clearing them.
-            String ipStr = (component == null) ? ServerLogicDefs.AdminFqdn : component;
+            String fqdn = (component == null) ? ServerLogicDefs.AdminFqdn : component;
             if (severity == ESeverityType.Cleared)
             {
                 // For a clear, name acts as the Match key, matching the Match = name set below
                 // when the alarm was raised.
-                RemoveActiveAlarm(name, ipStr);
+                RemoveActiveAlarm(name, fqdn);
             }
             else
             {
@@ -342,7 +342,7 @@ namespace MainAgent.ServerLogic
                 trap.Type = EAlarmType.other;
                 trap.UniqID = -1;
                 trap.SourceId = -1;
-                trap.Fqdn = ipStr;
+                trap.Fqdn = fqdn;
                 trap.Match = name;
 
                 AddOrUpdateAlarm(trap);

@@ -462,9 +462,9 @@ namespace MainAgent.ServerLogic
                         }
                         try
                         {
-                            SystemInformation alarms = JsonConvert.DeserializeObject<SystemInformation>(response);
+                            SystemInformation sysInfo = JsonConvert.DeserializeObject<SystemInformation>(response);
                             // The second argument passed here is always null.
-                            SQLiteDBAccessLayer.DbUtilsWrapper.UpdateComponentInfo(alarms, null);
+                            SQLiteDBAccessLayer.DbUtilsWrapper.UpdateComponentInfo(sysInfo, null);
                         }
                         catch (Exception exp)
                         {

@@ -253,7 +253,7 @@ namespace MainAgent.ServerLogic
             {
                 // A transport failure raises the alarm but a bad body does not, since the service
                 // did answer.
-                ocAlarms = (AdminAlarms)JsonConvert.DeserializeObject<AdminAlarms>(respBody);
+                ocAlarms = JsonConvert.DeserializeObject<AdminAlarms>(respBody);
                 HandleOvocControllerAlarms(ocAlarms);
             }
             catch (Exception ex)
@@ -297,7 +297,7 @@ namespace MainAgent.ServerLogic
             OvocPublicInfo publicInfo = null;
             try
             {
-                publicInfo = (OvocPublicInfo)JsonConvert.DeserializeObject<OvocPublicInfo>(respBody);
+                publicInfo = JsonConvert.DeserializeObject<OvocPublicInfo>(respBody);
                 // Each setting is saved on its own, so one failed save does not stop the others;
                 // failures are only logged. A null publicInfo, as from an empty body, throws and
                 // lands in the catch.
@@ -376,7 +376,7 @@ namespace MainAgent.ServerLogic
 
             // Runs only after a successful request. Unlike the other readers, a parse failure here
             // is not caught and ends the task with an exception.
-            assignedipInfo = (OvocControllerIp)JsonConvert.DeserializeObject<OvocControllerIp>(respBody);
+            assignedipInfo = JsonConvert.DeserializeObject<OvocControllerIp>(respBody);
             HandleAssignedIp(assignedipInfo);
         }
 
@@ -465,7 +465,7 @@ namespace MainAgent.ServerLogic
 
             // Reached only after a successful request, so respBody came from the service. A body
             // that fails to parse throws out of the timer handler rather than raising the alarm.
-            pingInfo = (PingResponse)JsonConvert.DeserializeObject<PingResponse>(respBody);
+            pingInfo = JsonConvert.DeserializeObject<PingResponse>(respBody);
 
             if (_OvocConnectorServiceUpTime != DateTime.MinValue)
             {

@@ -253,13 +253,13 @@ namespace MainAgent.ServerLogic
 
             string uri = String.Format("http://{0}/api/v1/status", _sbcIP);
             string method = RestApiDefs.MethodGet;
-            string mediaType = null;
+            string body = null;
             string jsonContent = null;
 
             // Send HTTP GET request and wait for response
             try
             {
-                jsonContent = RestApiAccess.SendRestRequest(uri, method, mediaType, _credentials);
+                jsonContent = RestApiAccess.SendRestRequest(uri, method, body, _credentials);
             }
             catch (Exception ex)
             {
@@ -353,13 +353,13 @@ namespace MainAgent.ServerLogic
             // Compose request
             string uri = String.Format("http://{0}/api/v1/alarms/active/lastChange", _sbcIP);
             string method = RestApiDefs.MethodGet;
-            string mediaType = null;
+            string body = null;
             string jsonContent = null;
 
             // Send HTTP GET request and wait for response
             try
             {
-                jsonContent = RestApiAccess.SendRestRequest(uri, method, mediaType, _credentials);
+                jsonContent = RestApiAccess.SendRestRequest(uri, method, body, _credentials);
 
                 if (_hasAlarm == true)
                 {
@@ -423,13 +423,13 @@ namespace MainAgent.ServerLogic
             // Compose request
             string uri = String.Format("http://{0}/api/v1/alarms/active", _sbcIP);
             string method = RestApiDefs.MethodGet;
-            string mediaType = null;
+            string body = null;
             string jsonContent = null;
 
             // Send HTTP GET request and wait for response
             try
             {
-                jsonContent = RestApiAccess.SendRestRequest(uri, method, mediaType, _credentials);
+                jsonContent = RestApiAccess.SendRestRequest(uri, method, body, _credentials);
             }
             catch (Exception ex)
             {
@@ -539,13 +539,13 @@ namespace MainAgent.ServerLogic
             // Compose request
             string uri = String.Format("http://{0}/api/v1/alarms/active/{1}?oid=1", _sbcIP, alarmId);
             string method = RestApiDefs.MethodGet;
-            string mediaType = null;
+            string body = null;
             string jsonContent = null;
 
             // Send HTTP GET request and wait for response
             try
             {
-                jsonContent = RestApiAccess.SendRestRequest(uri, method, mediaType, _credentials);
+                jsonContent = RestApiAccess.SendRestRequest(uri, method, body, _credentials);
             }
             catch(Exception)
             {

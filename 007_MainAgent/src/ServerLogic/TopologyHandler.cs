@@ -142,13 +142,12 @@ namespace MainAgent.ServerLogic
         public static string DecryptValue(string value)
         {
             var bytes = Convert.FromBase64String(value);
-            using (var msi = new MemoryStream())
-            using (var mso = new MemoryStream(bytes))
-            using (var gs = new GZipStream(mso, CompressionMode.Decompress, true))
+            using (var output = new MemoryStream())
+            using (var input = new MemoryStream(bytes))
+            using (var gs = new GZipStream(input, CompressionMode.Decompress, true))
             {
-                gs.CopyTo(msi);
-                string result = Encoding.UTF8.GetString(msi.ToArray());
-                return result;
+                gs.CopyTo(output);
+                return Encoding.UTF8.GetString(output.ToArray());
             }
         }
 
@@ -156,13 +155,13 @@ namespace MainAgent.ServerLogic
         public static string EncryptValue(string value)
         {
             var bytes = Encoding.UTF8.GetBytes(value);
-            using (var msi = new MemoryStream())
+            using (var output = new MemoryStream())
             {
-                using (var gs = new GZipStream(msi, CompressionMode.Compress, true))
+                using (var gs = new GZipStream(output, CompressionMode.Compress, true))
                 {
                     gs.Write(bytes, 0, bytes.Length);
                 }
-                bytes = msi.ToArray();
+                bytes = output.ToArray();
                 return Convert.ToBase64String(bytes);
             }
         }

@@ -52,8 +52,7 @@ namespace MainAgent.SmtpLayer
                 emailTemplateFile = Path.Combine(ConfigFolder, EmailTemplateFileName);
                 using (StreamReader file = new StreamReader(emailTemplateFile))
                 {
-                    EmailConfig config = JsonConvert.DeserializeObject<EmailConfig>(file.ReadToEnd());
-                    EmailTemplate = config;
+                    EmailTemplate = JsonConvert.DeserializeObject<EmailConfig>(file.ReadToEnd());
                 }
                 log.Info("EmailMessageBuilder: ReadEmailTemplate succeed.");
             }

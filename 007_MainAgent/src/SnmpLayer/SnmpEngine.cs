@@ -218,7 +218,7 @@ namespace MainAgent.SnmpLayer
 
             string id = serialNumber + serialNumber;
             _snmpAgent.Security.AuthoritativeEngine.Id = Encoding.ASCII.GetBytes(id.Substring(0, 12));
-            IsSnmpV3 = emsSnmpSettings.SnmpProtocol.Equals("V3");
+            IsSnmpV3 = emsSnmpSettings.SnmpProtocol.Equals(SnmpDefs.Version3Key);
             if (!IsSnmpV3)
             {
                 log.Info("SnmpLayer: Using SNMP V2");

@@ -25,8 +25,7 @@ namespace AlarmsAgent.Core.Alarms.EventViewer
         {
             try
             {
-                IEnumerable<T> iEnumerable = configList;
-                InitDic(iEnumerable);
+                InitDic(configList);
             }
             catch (Exception ex) { log.Error(ex, "error in Init"); }
         }

@@ -341,12 +341,12 @@ namespace AlarmsAgent.Core.Alarms.Services
                 alarmsServicesService[] temp = Controller.AlarmsConfig.services.severityList;
                 if (temp != null)
                 {
-                    foreach (alarmsServicesService mode in temp)
+                    foreach (alarmsServicesService service in temp)
                     {
-                        string strType = mode.name;
-                        ESeverityType serverity = mode.severity;
-                        if (!string.IsNullOrEmpty(strType))
-                            this._servicesSeverity.Add(strType, serverity);
+                        string serviceName = service.name;
+                        ESeverityType severity = service.severity;
+                        if (!string.IsNullOrEmpty(serviceName))
+                            this._servicesSeverity.Add(serviceName, severity);
                     }
                     // The default is added only when severityList exists. Without it, unlisted
                     // services fall back to Good.

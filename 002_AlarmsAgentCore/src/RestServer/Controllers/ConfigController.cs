@@ -71,10 +71,10 @@ namespace AlarmsAgent.Core.RestServer.Controllers
             {
                 if (!string.IsNullOrEmpty(request.Name) && !string.IsNullOrEmpty(request.Value))
                 {
-                    AppConfig uit = AppConfig.Instance;
+                    AppConfig appConfig = AppConfig.Instance;
 
-                    uit.SystemConfig.SetSingleSystemConfigData(request.Name, request.Value);
-                    uit.Save();
+                    appConfig.SystemConfig.SetSingleSystemConfigData(request.Name, request.Value);
+                    appConfig.Save();
                 }
                 else
                 {
