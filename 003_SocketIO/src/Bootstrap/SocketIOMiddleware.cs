@@ -312,7 +312,7 @@ namespace SocketIO.Bootstrap
                 this._socketIOConfig.PerfCounters.BadRequestWebSocket();
 
                 LogContext sioLog = new LogContext(socket);
-                this._logger.LogWarning((sioLog.SetEventType("Transport already established for socket.")).ToString());
+                this._logger.LogWarning(sioLog.SetEventType("Transport already established for socket."));
 
                 this._socketIOConfig.SocketIOEvents.SendTransportSwitchAttemptOnSocket(
                     socket,
@@ -421,7 +421,7 @@ namespace SocketIO.Bootstrap
                     }
 
                     logCtx.AddInfo("Ex: {0}", ex);
-                    this._logger.LogInformation(logCtx.SetEventType("Failed to connect long poll " + requestType).ToString());
+                    this._logger.LogInformation(logCtx.SetEventType("Failed to connect long poll " + requestType));
 
                     await context.WriteAsyncStatusCode(errorCode).ConfigureAwait(continueOnCapturedContext: false);
 
@@ -434,7 +434,7 @@ namespace SocketIO.Bootstrap
                 this._socketIOConfig.PerfCounters.BadRequestLongPoll();
 
                 logCtx.AddInfo("Requested transport type: {0}", TransportType.XhrPolling);
-                this._logger.LogWarning(logCtx.SetEventType("Unexpected requested transport type in " + requestType + " long poll.").ToString());
+                this._logger.LogWarning(logCtx.SetEventType("Unexpected requested transport type in " + requestType + " long poll."));
 
                 await context.WriteAsyncStatusCode(HttpStatusCode.BadRequest).ConfigureAwait(continueOnCapturedContext: false);
                 return null;
@@ -447,7 +447,7 @@ namespace SocketIO.Bootstrap
                 this.AddDebugHeader(context.Response, "X-Trouter-Error-Reason", $"Unexpected socket state in {requestType} long poll - '{socket.State}'");
                 this._socketIOConfig.PerfCounters.BadRequestLongPoll();
 
-                this._logger.LogInformation(logCtx.SetEventType("Unexpected socket state in " + requestType + " long poll").ToString());
+                this._logger.LogInformation(logCtx.SetEventType("Unexpected socket state in " + requestType + " long poll"));
                 await context.WriteAsyncStatusCode(HttpStatusCode.BadRequest).ConfigureAwait(continueOnCapturedContext: false);
                 return null;
             }
@@ -488,7 +488,7 @@ namespace SocketIO.Bootstrap
                     this._socketIOConfig.PerfCounters.BadRequestLongPoll();
 
                     logCtx.AddInfo("Ex: {0}", ex);
-                    this._logger.LogInformation(logCtx.SetEventType("Failed to connect long poll").ToString());
+                    this._logger.LogInformation(logCtx.SetEventType("Failed to connect long poll"));
 
                     await context.WriteAsyncStatusCode(HttpStatusCode.BadRequest).ConfigureAwait(continueOnCapturedContext: false);
                     return;
@@ -516,7 +516,7 @@ namespace SocketIO.Bootstrap
             {
                 this._socketIOConfig.PerfCounters.BadRequestLongPoll();
 
-                this._logger.LogInformation(logCtx.SetEventType("Unexpected socket state in QuickConnect Handshake").ToString());
+                this._logger.LogInformation(logCtx.SetEventType("Unexpected socket state in QuickConnect Handshake"));
                 await context.WriteAsyncStatusCode(HttpStatusCode.BadRequest).ConfigureAwait(continueOnCapturedContext: false);
                 return;
             }
@@ -543,13 +543,13 @@ namespace SocketIO.Bootstrap
                 this._socketIOConfig.PerfCounters.BadRequestWebSocket();
 
                 logCtx.AddInfo("Method: {0}; current response status {1}; Ex: {2}", method, context.Response.StatusCode, ex);
-                this._logger.LogInformation(logCtx.SetEventType("Failed to upgrade websocket").ToString());
+                this._logger.LogInformation(logCtx.SetEventType("Failed to upgrade websocket"));
                 await context.WriteAsyncStatusCode(status).ConfigureAwait(continueOnCapturedContext: false);
             }
             catch (Exception ex1)
             {
                 logCtx.AddInfo("Status: {0}; Ex: {1}", status, ex1);
-                this._logger.LogInformation(logCtx.SetEventType("Response was likely submitted thus writing to it caused exception").ToString());
+                this._logger.LogInformation(logCtx.SetEventType("Response was likely submitted thus writing to it caused exception"));
             }
         }
     }

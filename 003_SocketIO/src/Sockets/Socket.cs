@@ -455,11 +455,11 @@ namespace SocketIO.Sockets
             {
                 if (OnMessage != null)
                 {
-                    // The offset of 4 skips the "3:::" prefix. For "3:::hi" the message is "hi".
+                    // The prefix length skips the "3:::" prefix. For "3:::hi" the message is "hi".
                     // Message parsing is deferred to the sequentializer, so OnMessage never runs
                     // concurrently with state changes, and it is dropped if the socket is no
                     // longer Connected by then.
-                    var msg = Encoding.UTF8.GetString(data.Array, data.Offset + 4, data.Count - 4);
+                    var msg = Encoding.UTF8.GetString(data.Array, data.Offset + _threeColonColonColon.Length, data.Count - _threeColonColonColon.Length);
 
                     _sequentializer.RunAction(() =>
                     {
@@ -905,8 +905,7 @@ namespace SocketIO.Sockets
             // Event ids come from a per-socket counter that starts at 1, so each notifier key
             // "SecretId:id" is unique for the life of the socket until the counter wraps.
             var eventID = Interlocked.Increment(ref _nextEventID);
-            var str = _socketManager.Tlsb.Get(128);
-            var notifierKey = str.Append(SecretId).Append(':').Append(eventID).ToString();
+            var notifierKey = _socketManager.Tlsb.Get(128).Append(SecretId).Append(':').Append(eventID).ToString();
             ResponseNotifyCompletion<IEventArguments> result = null;
             if (!_socketManager.EventNotifiers.TryCreate(
                     notifierKey,

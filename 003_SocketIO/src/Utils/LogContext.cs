@@ -54,10 +54,10 @@ namespace SocketIO.Utils
 		{ 
 			get
 			{
-				var sp = _formatArg4;
+				var format = _formatArg4;
 				// Without arguments the format is returned as is, so braces in a plain message do
 				// not make string.Format throw.
-				return string.IsNullOrWhiteSpace(sp) ? "" : (_paramsArg4 != null && _paramsArg4.Length > 0) ? string.Format(sp, _paramsArg4) : sp;
+				return string.IsNullOrWhiteSpace(format) ? "" : (_paramsArg4 != null && _paramsArg4.Length > 0) ? string.Format(format, _paramsArg4) : format;
 			} 
 		}
 		#endregion

@@ -25,8 +25,7 @@ namespace Common.Json
         public static bool IsValidJson(string? json, int maxDepth = 8)
         {
             var cursor = 0;
-            JsonObject? val = ParseInternal(json, ref cursor, 1, maxDepth);
-            return val != null;
+            return ParseInternal(json, ref cursor, 1, maxDepth) != null;
         }
 
         [MethodImpl(MethodImplOptions.AggressiveInlining)]
@@ -135,7 +134,7 @@ namespace Common.Json
                 {
                     // value
                     int end = cursor;
-                    var c = true;
+                    var isInteger = true;
                     // Scans a bare token up to a delimiter. A token is treated as an integer only
                     // if every char is a digit, with a single optional leading minus.
                     while (end < json.Length && json[end] != ',' && json[end] != '}' && json[end] != ']' && !char.IsWhiteSpace(json[end]))
@@ -145,7 +144,7 @@ namespace Common.Json
                         {
                             // if we see any character other than digits in first char, then it's not an integer
                             if (end > cursor || json[end] != '-')
-                                c = false;
+                                isInteger = false;
                         }
 
                         ++end;
@@ -160,7 +159,7 @@ namespace Common.Json
                     // An empty token, for example from "[1,,2]" or "{a:}", is stored as null.
                     if (string.IsNullOrEmpty(str))
                         val = null;
-                    else if (c)
+                    else if (isInteger)
                     {
                         if (!long.TryParse(str, NumberStyles.Integer, CultureInfo.InvariantCulture, out long l))
                             return null;

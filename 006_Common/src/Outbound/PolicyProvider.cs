@@ -78,7 +78,7 @@ namespace Common.Outbound
         /// </summary>
         private IAsyncPolicy<HttpResponseMessage> CreateCircuitBreaker(string host)
         {
-            var circuitBreaker = HandleTransientErrors()
+            return HandleTransientErrors()
                 .AdvancedCircuitBreakerAsync(_circuitBreakerConfiguration.FailureThreshold, _circuitBreakerConfiguration.SamplingDuration,
                 _circuitBreakerConfiguration.MinimumThroughput, _circuitBreakerConfiguration.DurationOfBreak,
                 onBreak: (result, duration) =>
@@ -89,7 +89,6 @@ namespace Common.Outbound
                 {
                     _logger?.LogInformation("Circuit breaker reset for {Host}", host);
                 });
-            return circuitBreaker;
         }
         
     }

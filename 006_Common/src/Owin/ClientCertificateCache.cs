@@ -49,11 +49,11 @@ namespace Common.Owin
             ulong? key = null;
             if (cacheMethod == ClientCertCacheMethod.ConnectionId && _connectionIdField != null)
             {
-                var context1 = context.Get<System.Net.HttpListenerContext>("System.Net.HttpListenerContext");
-                if (context1 != null)
+                var listenerContext = context.Get<System.Net.HttpListenerContext>("System.Net.HttpListenerContext");
+                if (listenerContext != null)
                 {
-                    var request1 = context1.Request;
-                    key = (ulong)(_connectionIdField.GetValue(request1));
+                    var listenerRequest = listenerContext.Request;
+                    key = (ulong)(_connectionIdField.GetValue(listenerRequest));
                 }
             }
 
@@ -65,10 +65,10 @@ namespace Common.Owin
             }
             else
             {
-                var request = context.Get<X509Certificate2>("ssl.ClientCertificate");
+                var clientCertificate = context.Get<X509Certificate2>("ssl.ClientCertificate");
                 var err = context.Get<Exception>("ssl.ClientCertificateErrors");
 
-                if (request == null)
+                if (clientCertificate == null)
                 {
                     result.ErrorMsg = "ssl.ClientCertificate is null";
                     if (err != null)
@@ -77,8 +77,8 @@ namespace Common.Owin
                     }
                     return result;
                 }
-                result.CName = request.GetNameInfo(X509NameType.SimpleName, false);
-                result.Thumbprint = request.Thumbprint;
+                result.CName = clientCertificate.GetNameInfo(X509NameType.SimpleName, false);
+                result.Thumbprint = clientCertificate.Thumbprint;
 
                 if (err != null)
                 {
@@ -86,7 +86,7 @@ namespace Common.Owin
                     return result;
                 }
 
-                if (!IsClientCertificate(request))
+                if (!IsClientCertificate(clientCertificate))
                 {
                     result.ErrorMsg = "Client Authentication key usage is not found";
                     return result;
@@ -94,7 +94,7 @@ namespace Common.Owin
 
                 try
                 {
-                    await throwingValidator(request).ConfigureAwait(false);
+                    await throwingValidator(clientCertificate).ConfigureAwait(false);
                     result.IsValid = true;
                 }
                 catch (Exception ex)

@@ -36,7 +36,7 @@ namespace Common.Owin
         {
             if (IsProbeCheck(context))
             {
-                var statusCode = (HttpStatusCode)(_healthProbe.IsReadyForSlbProbe() ? 200 : 503); // HttpStatusCode 200 OK, 503 ServiceUnavailable
+                var statusCode = _healthProbe.IsReadyForSlbProbe() ? HttpStatusCode.OK : HttpStatusCode.ServiceUnavailable;
                 context.DoNotCache();
                 return context.WriteAsyncStatusCode(statusCode, false);
             }

@@ -79,8 +79,8 @@ namespace Common.Owin
                         try
                         {
                             byte[] tiny = new byte[1];
-                            var couldReadTinyFromStream = await context.Request.Body.ReadAsync(tiny, 0, 1, cancellationToken).ConfigureAwait(false);
-                            if (couldReadTinyFromStream <= 0)
+                            var bytesRead = await context.Request.Body.ReadAsync(tiny, 0, 1, cancellationToken).ConfigureAwait(false);
+                            if (bytesRead <= 0)
                             {
                                 // The Content-Lenght was a lier
                                 seg = NonDisposableArraySegment<byte>.Empty;

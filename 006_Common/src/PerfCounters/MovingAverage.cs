@@ -58,9 +58,9 @@ namespace Common.PerfCounters
             if (_measurements.Length > 1)
             {
                 double value = 0;
-                foreach (double ticks in _measurements)
+                foreach (double measurement in _measurements)
                 {
-                    value += ticks;
+                    value += measurement;
                 }
                 return value / _measurements.Length;
             }

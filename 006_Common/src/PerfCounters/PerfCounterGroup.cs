@@ -255,13 +255,13 @@ namespace Common.PerfCounters
                 }
             }
 
-            var iwcd = new CounterCreationDataCollection();
+            var counterDefinitions = new CounterCreationDataCollection();
             foreach (var ctrDef in _perfDefs.Values)
             {
-                iwcd.Add(ctrDef);
+                counterDefinitions.Add(ctrDef);
                 _logger.LogInformation("Defining perf counter {_categoryName}\\{CounterName}", _categoryName, ctrDef.CounterName);
             }
-            PerformanceCounterCategory.Create(_categoryName, _categoryHelp, _categoryType, iwcd);
+            PerformanceCounterCategory.Create(_categoryName, _categoryHelp, _categoryType, counterDefinitions);
             var elapsed = sw.ElapsedMilliseconds;
 
             _logger.LogInformation($"Elapsed time to create category counters: {elapsed}");

@@ -159,9 +159,9 @@ namespace Common.WebSocketTunnel
             }
         }
 
-        private async Task<Boolean> TryReConnectAsync(IClientWebSocket reconnectedClient)
+        private async Task<Boolean> TryReConnectAsync(IClientWebSocket failedClient)
         {
-            Boolean reconnecting = reconnectedClient != null;
+            Boolean reconnecting = failedClient != null;
             if (ClosedCT.IsCancellationRequested)
             {
                 _logger.LogWarning("Tunnel {Id} to {TunnelTarget} connecting canceled. Reconnecting: {Reconnecting}", _guid, _target, reconnecting);
@@ -200,7 +200,7 @@ namespace Common.WebSocketTunnel
                     IClientWebSocket oldWs = await currentConnectedTask.ConfigureAwait(false);
                     // A completed socket that differs from the one that failed means someone else
                     // already reconnected after this caller read the slot, so that socket is kept.
-                    if (oldWs != reconnectedClient)
+                    if (oldWs != failedClient)
                     {
                         // some other thread succeeded in reconnecting. So reuse that connection.
                         _logger.LogInformation("Tunnel {Id} to {TunnelTarget} already reconnected", _guid, _target);

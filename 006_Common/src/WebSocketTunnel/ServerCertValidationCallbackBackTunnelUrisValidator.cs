@@ -51,9 +51,9 @@ namespace Common.WebSocketTunnel
                    IsHostnameValid(requestUri?.Host);
         }
 
-        private bool IsHostnameValid(string url)
+        private bool IsHostnameValid(string hostname)
         {
-            return url != null && _regex.IsMatch(url);
+            return hostname != null && _regex.IsMatch(hostname);
         }
 
         private static bool IsPathValid(string path)

@@ -151,9 +151,9 @@ namespace Common.WebSocketTunnel
 
         private async Task OnDataReceivedAsync(long tunnelRequestId, int forwarderRequestId, TrouterRequest request)
         {
-            var context2 = new Dictionary<string, object>(_environment);
-            ApplyPayloadToOwinEnvironment(request, context2);
-            var context = new OwinContext(context2);
+            var environment = new Dictionary<string, object>(_environment);
+            ApplyPayloadToOwinEnvironment(request, environment);
+            var context = new OwinContext(environment);
 
             // Restore the original host header for proper api-version discovery and such
             context.Request.Host = _host;

@@ -41,8 +41,7 @@ namespace Common.WebSocketTunnel
                 {
                     var lane = forwarderRequestId % Lanes;
                     var target = new TunnelTarget(uri.Scheme, uri.Host, uri.Port, lane, HandshakeHeaders, ClientCertificates);
-                    var result = await ClientTunnelConnectionManager.Manager.SendAsync(target, forwarderRequestId, request, _loggerFactory, cts.Token).ConfigureAwait(false);
-                    return result;
+                    return await ClientTunnelConnectionManager.Manager.SendAsync(target, forwarderRequestId, request, _loggerFactory, cts.Token).ConfigureAwait(false);
                 }
                 finally
                 {
