@@ -60,8 +60,7 @@ namespace TrouterLibrary.Forwarder
 
         protected async Task<bool> CheckRedisesAsync()
         {
-            bool lastCheckBroken = await _mappingGetter.IsAnyRedisPairBrokenAsync().ConfigureAwait(false);
-            _lastCheckBroken = lastCheckBroken;
+            _lastCheckBroken = await _mappingGetter.IsAnyRedisPairBrokenAsync().ConfigureAwait(false);
 
             return _lastCheckBroken;
         }

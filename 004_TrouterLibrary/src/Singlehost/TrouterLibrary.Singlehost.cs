@@ -628,7 +628,7 @@ namespace TrouterLibrary.Singlehost
         public Task<UserActivityUpsertResponse> UpsertUserActivity(UserActivityUpdate activity)
         {
             var result = UserActivityUpsertResults.None;
-            var updateRefusedDueData = false;
+            var stateTimestampAdvanced = false;
             var resActivityState = activity.ActivityState;
             var resStateTimestamp = activity.StateTimestamp;
             DateTimeOffset? lastSentTimestampOffset;
@@ -665,7 +665,7 @@ namespace TrouterLibrary.Singlehost
                     }
                     // Set when the stored state timestamp moves forward. It forces a new send
                     // below, even if the state string is the same.
-                    updateRefusedDueData = resStateTimestamp > oldValue.StateTimestamp;
+                    stateTimestampAdvanced = resStateTimestamp > oldValue.StateTimestamp;
                 }
                 else
                 {
@@ -686,7 +686,7 @@ namespace TrouterLibrary.Singlehost
             {
                 // When the state or connection changes, the last sending time is forgotten, so the
                 // update becomes due immediately.
-                if (updateRefusedDueData || result.IsSet(UserActivityUpsertResults.StateChange) || result.IsSet(UserActivityUpsertResults.ConnectionReestablished))
+                if (stateTimestampAdvanced || result.IsSet(UserActivityUpsertResults.StateChange) || result.IsSet(UserActivityUpsertResults.ConnectionReestablished))
                 {
                     _ = _sendings.Remove(activity.Key);
                 }

@@ -21,7 +21,7 @@ namespace TrouterLibrary.Singlehost
     [ExcludeFromCodeCoverage]
     internal sealed class TrouterRequestSender : IRequestSender
     {
-        private IForwarderRequestProcessor? _forwarderMiddleware;
+        private IForwarderRequestProcessor? _forwarderRequestProcessor;
         private IUserActivityProcessor? _userActivityProcessor;
         private readonly ITrouterConfiguration _config;
 
@@ -39,7 +39,7 @@ namespace TrouterLibrary.Singlehost
         {
             // SetForwarderRequestProcessor must run before the first send, or every call throws
             // here.
-            if (_forwarderMiddleware == null)
+            if (_forwarderRequestProcessor == null)
             {
                 throw new Exception("TrouterRequestSender is not configured properly - ForwarderMiddleware is not set");
             }
@@ -63,7 +63,7 @@ namespace TrouterLibrary.Singlehost
                 }
 
                 // The response is handed to the forwarder, and the caller always gets null.
-                _forwarderMiddleware.ProcessUnexpectedResponse(targetUri.PathAndQuery, response);
+                _forwarderRequestProcessor.ProcessUnexpectedResponse(targetUri.PathAndQuery, response);
                 return Task.FromResult<TrouterResponseContext?>(null);
             }
 
@@ -119,9 +119,9 @@ namespace TrouterLibrary.Singlehost
             };
         }
 
-        public void SetForwarderRequestProcessor(IForwarderRequestProcessor forwarderMiddleware)
+        public void SetForwarderRequestProcessor(IForwarderRequestProcessor forwarderRequestProcessor)
         {
-            _forwarderMiddleware = forwarderMiddleware;
+            _forwarderRequestProcessor = forwarderRequestProcessor;
         }
 
         public void SetUserActivityProcessor(IUserActivityProcessor? userActivityProcessor)

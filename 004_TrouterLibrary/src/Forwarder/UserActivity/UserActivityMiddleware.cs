@@ -91,7 +91,7 @@ namespace TrouterLibrary.Forwarder.UserActivity
 
                     case "/disconnection":
                         context.Response.StatusCode = (int)(await Process<UserActivityDisconnection>(context, cv,
-                                (update, productContext) => _userActivityProcessor.ProcessDisconnectionHint(update,
+                                (disconnection, productContext) => _userActivityProcessor.ProcessDisconnectionHint(disconnection,
                                     productContext, cv)
                             ).ConfigureAwait(false));
                         break;

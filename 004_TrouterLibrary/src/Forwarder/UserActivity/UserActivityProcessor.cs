@@ -195,19 +195,19 @@ namespace TrouterLibrary.Forwarder.UserActivity
                     }
                     else
                     {
-                        string headers = "<no details>";
+                        string errorBody = "<no details>";
                         if (response.Content != null)
                         {
-                            headers = await response.Content.ReadAsStringAsync().ConfigureAwait(false);
+                            errorBody = await response.Content.ReadAsStringAsync().ConfigureAwait(false);
                             // Only the first 100 characters of the error body are logged, to keep
                             // log lines short.
-                            if (headers.Length > 100)
+                            if (errorBody.Length > 100)
                             {
-                                headers = headers.Substring(0, 100);
+                                errorBody = errorBody.Substring(0, 100);
                             }
                         }
 
-                        _logger?.LogError($"{flow} Registrar ActivityService failed {response.StatusCode:D}: {response.ReasonPhrase} {headers} ({logCtx})");
+                        _logger?.LogError($"{flow} Registrar ActivityService failed {response.StatusCode:D}: {response.ReasonPhrase} {errorBody} ({logCtx})");
                         return false;
                     }
                 }

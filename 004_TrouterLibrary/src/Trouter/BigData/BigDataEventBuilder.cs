@@ -85,7 +85,7 @@ namespace TrouterLibrary.Trouter.BigData
             eventData.SetProperty("apiVersion", extension.ServiceVersion, PiiKind.None);
             eventData.SetProperty("connectionType", socket.TransportType.ToInvariantString(), PiiKind.None);
             // Rounded up to whole milliseconds, e.g. 1234.2 ms is logged as "1235".
-            eventData.SetProperty("serverDurationMs", DropFractionalPart(extension.ConnectionStopwatch.Elapsed.TotalMilliseconds), PiiKind.None);
+            eventData.SetProperty("serverDurationMs", RoundUpToInvariantString(extension.ConnectionStopwatch.Elapsed.TotalMilliseconds), PiiKind.None);
             eventData.SetProperty("clientCorrelationID", extension.ClientCorrelationID, PiiKind.None);
             eventData.SetProperty("connectionAttempt", extension.ConnectionAttempt, PiiKind.None);
             eventData.SetProperty("entryPointType", extension.EntryPointType, PiiKind.None);
@@ -150,7 +150,7 @@ namespace TrouterLibrary.Trouter.BigData
             eventData.SetProperty("connectionType", socket.TransportType.ToInvariantString(), PiiKind.None);
             eventData.SetProperty("serverInitiated", serverInitiated.ToString(), PiiKind.None);
             eventData.SetProperty("disconnectReason", disconnectReasonStr, PiiKind.None);
-            eventData.SetProperty("sessionLengthMs", DropFractionalPart(extension.ConnectionStopwatch.Elapsed.TotalMilliseconds), PiiKind.None);
+            eventData.SetProperty("sessionLengthMs", RoundUpToInvariantString(extension.ConnectionStopwatch.Elapsed.TotalMilliseconds), PiiKind.None);
             // Idle time runs from the later of the last received data or the connect time.
             // ConnectedTimestamp is divided by 1000 so that both values share the unit of
             // ToUnixTimestamp. With no traffic since connecting, this gives the time since
@@ -390,10 +390,10 @@ namespace TrouterLibrary.Trouter.BigData
         }
 
         /// <summary>
-        /// Despite its name, this rounds up instead of truncating, e.g. 9.01 becomes "10". It is
+        /// Rounds up instead of truncating, e.g. 9.01 becomes "10". It is
         /// formatted with the invariant culture, so no culture-specific separators appear.
         /// </summary>
-        private static string DropFractionalPart(double value)
+        private static string RoundUpToInvariantString(double value)
         {
             return Math.Ceiling(value).ToString(CultureInfo.InvariantCulture);
         }

@@ -150,15 +150,15 @@ namespace TrouterLibrary.Trouter.Core
             return SignatureValidationResult.InvalidSignature;
         }
 
-        private bool TryGenerateSignature(SignatureData sr, string scope, out byte[] signature)
+        private bool TryGenerateSignature(SignatureData sigData, string scope, out byte[] signature)
         {
             var byteSeparator = '\b';
 
             // HMAC instances are not thread-safe, so each call takes one out of the bag
             // exclusively and returns it afterwards.
-            if (!_hmacs.TryTake(sr.Issuer, out HMACSHA256 hmac))
+            if (!_hmacs.TryTake(sigData.Issuer, out HMACSHA256 hmac))
             {
-                if (!_signers.TryGetValue(sr.Issuer, out var signKey))
+                if (!_signers.TryGetValue(sigData.Issuer, out var signKey))
                 {
                     signature = null;
                     return false;
@@ -167,15 +167,15 @@ namespace TrouterLibrary.Trouter.Core
                 hmac = new HMACSHA256(UTF8Encoding.UTF8.GetBytes(signKey));
             }
 
-            var msgToSign = string.Join(byteSeparator.ToString(), GetPartsToSign(sr));
+            var msgToSign = string.Join(byteSeparator.ToString(), GetPartsToSign(sigData));
             // The scope is appended directly after the last part with no separator.
             signature = hmac.ComputeHash(Encoding.UTF8.GetBytes(msgToSign + scope));
 
             // At most 32 instances are pooled per issuer; extras made under load are disposed
             // instead of kept.
-            if (_hmacs.Count(sr.Issuer) < 32)
+            if (_hmacs.Count(sigData.Issuer) < 32)
             {
-                _hmacs.Add(sr.Issuer, hmac);
+                _hmacs.Add(sigData.Issuer, hmac);
             }
             else
             {
@@ -185,19 +185,19 @@ namespace TrouterLibrary.Trouter.Core
             return true;
         }
 
-        private static IEnumerable<string> GetPartsToSign(SignatureData sr)
+        private static IEnumerable<string> GetPartsToSign(SignatureData sigData)
         {
-            yield return sr.SignedResource;
-            yield return sr.SignedPermissions;
+            yield return sigData.SignedResource;
+            yield return sigData.SignedPermissions;
             // The start time is signed only when set, so a zero start produces the same message as
             // no start field.
-            if (sr.SignedStartUnixTimestamp > 0)
+            if (sigData.SignedStartUnixTimestamp > 0)
             {
-                yield return sr.SignedStartUnixTimestamp.ToString();
+                yield return sigData.SignedStartUnixTimestamp.ToString();
             }
 
-            yield return sr.SignedExpiryUnixTimestamp.ToString();
-            if (sr.SignedContinuousAccessEvaluation)
+            yield return sigData.SignedExpiryUnixTimestamp.ToString();
+            if (sigData.SignedContinuousAccessEvaluation)
             {
                 // must always come after SignedExpiry
                 yield return "scae";

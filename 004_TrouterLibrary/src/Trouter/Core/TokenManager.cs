@@ -225,8 +225,7 @@ namespace TrouterLibrary.Trouter.Core
 
                 // DayKey bytes
                 Buffer.BlockCopy(BitConverter.GetBytes(daysFromEpoch), 0, buffer, offset, _intSize);
-                // Two ushort sizes make 4 bytes, the same as the int day bytes just copied.
-                offset += _ushortSize + _ushortSize;
+                offset += _intSize;
 
                 // 0x20 = 256 bits / 8 bits = 32 bytes
                 buffer[offset] = 0x20;

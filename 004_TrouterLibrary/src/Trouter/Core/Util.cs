@@ -133,14 +133,13 @@ namespace TrouterLibrary.Trouter.Core
             var isRedirectNeeded = !string.IsNullOrWhiteSpace(redirectHost) && redirectRegex != null &&
                                    redirectRegex.IsMatch(userAgentHeader ?? string.Empty);
 
-            var tempRedirectHost = drainAllConnectionsHost;
             if (!isRedirectNeeded)
             {
                 if (drainConnectedBeforeTimestampMsec > DateTimeOffset.UtcNow.ToUnixTimeMilliseconds() &&
-                    !string.IsNullOrEmpty(tempRedirectHost))
+                    !string.IsNullOrEmpty(drainAllConnectionsHost))
                 {
                     isRedirectNeeded = true;
-                    redirectHost = $"https://{tempRedirectHost}";
+                    redirectHost = $"https://{drainAllConnectionsHost}";
                 }
             }
 

@@ -218,10 +218,10 @@ namespace TrouterLibrary.Trouter.PolicyController
                 return false;
             }
 
-            (string connectionId, byte[] sigTokenOid, _) = _tokenManager.ExtractId(validSignature.SignedResource);
-            // An empty oid is rejected so that an empty hash on both sides can never count as a
+            (string connectionId, byte[] signatureUsernameHash, _) = _tokenManager.ExtractId(validSignature.SignedResource);
+            // An empty hash is rejected so that an empty hash on both sides can never count as a
             // match.
-            if (sigTokenOid == null || socketExtension.UsernameHash == null || sigTokenOid.Length == 0)
+            if (signatureUsernameHash == null || socketExtension.UsernameHash == null || signatureUsernameHash.Length == 0)
             {
                 _logger.LogWarning("Username data is empty in socket or signature");
                 return false;
@@ -229,7 +229,7 @@ namespace TrouterLibrary.Trouter.PolicyController
 
             // A constant-time comparison keeps the time taken from revealing how many leading
             // bytes match.
-            if (!socketExtension.UsernameHash.SequenceConstTimeEqual(sigTokenOid))
+            if (!socketExtension.UsernameHash.SequenceConstTimeEqual(signatureUsernameHash))
             {
                 _logger.LogWarning("Identity in socket.Extension differs from identity in signature");
                 return false;

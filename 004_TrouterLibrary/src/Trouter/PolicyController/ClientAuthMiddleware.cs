@@ -158,18 +158,18 @@ namespace TrouterLibrary.Trouter.PolicyController
             context.Response.OnSendingHeaders(
                 state =>
                 {
-                    (IOwinResponse ro, var s) = ((IOwinResponse, string))state;
+                    (IOwinResponse response, var challengeHeader) = ((IOwinResponse, string))state;
 
-                    ro.StatusCode = 401;
+                    response.StatusCode = 401;
                     // If there was a claims challenge, we should also expose the WWW-Authenticate header
-                    var responseHeaders = ro.Headers;
+                    var responseHeaders = response.Headers;
                     // Any existing WWW-Authenticate value is removed so only the claims challenge
                     // is sent.
                     if (responseHeaders.TryGetValue("WWW-Authenticate", out _))
                     {
                         responseHeaders.Remove("WWW-Authenticate");
                     }
-                    responseHeaders.Append("WWW-Authenticate", s);
+                    responseHeaders.Append("WWW-Authenticate", challengeHeader);
 
                     // The expose header is added only if no existing comma-separated value already
                     // names WWW-Authenticate, ignoring case, to avoid duplicates. Values are

@@ -114,9 +114,9 @@ namespace TrouterLibrary.Trouter.Services
         
         void ConfigureLongPollDuration(ISocketProperties socket, IHandshakeRequest handshakeRequest, TimeSpan inactivityTimeout)
         {
-            var timeout = handshakeRequest.Query("pollIntervalSec");
+            var pollIntervalSec = handshakeRequest.Query("pollIntervalSec");
 
-            if (int.TryParse(timeout, out var pollDurationInSeconds) && (pollDurationInSeconds >= 0))
+            if (int.TryParse(pollIntervalSec, out var pollDurationInSeconds) && (pollDurationInSeconds >= 0))
             {
                 var pollDuration = TimeSpan.FromSeconds(pollDurationInSeconds);
                 pollDuration = TrouterDateTimeUtil.Min(pollDuration, inactivityTimeout.Subtract(_config.InactivityTimeoutMargin));   //max poll duration can be inactivity timeout

@@ -386,7 +386,7 @@ namespace TrouterLibrary.Trouter.Services
             {
                 _perfCounters.ForwardingRequestThrottled();
                 _logger.LogInformation(logCtx.SetEventType("Forward - request failed, Server: 429 Too Many Requests"));
-                return new UpstreamResponse(upRequest.RequestID, requestHeader).UpdateResponseWithStatusCode((HttpStatusCode)429,
+                return new UpstreamResponse(upRequest.RequestID, requestHeader).UpdateResponseWithStatusCode(HttpStatusCode.TooManyRequests,
                                                                                                              "429 Too Many Requests",
                                                                                                              ResponseGeneratedBy.Server);
             }
@@ -626,10 +626,7 @@ namespace TrouterLibrary.Trouter.Services
                 handshakeResult = new ServiceHandshakeResult(validationResult);
                 if (isQuickConnect && handshakeResult.IsValid)
                 {
-                    var (extractId, usernameHashResult, wrongNodeResult) = _tokenManager.ExtractId(signature.SignedResource);
-                    string connId = extractId;
-                    usernameHash = usernameHashResult;
-                    connectedToWrongNode = wrongNodeResult;
+                    (string connId, usernameHash, connectedToWrongNode) = _tokenManager.ExtractId(signature.SignedResource);
                     // A null id means the signed resource was not issued by a token manager that
                     // accepts it here. This is reported as WrongInstance.
                     if (connId == null)
@@ -817,10 +814,7 @@ namespace TrouterLibrary.Trouter.Services
             string connectionId = null;
             if (handshakeResult.IsValid)
             {
-                var (extractId, usernameHashResult, wrongNodeResult) = _tokenManager.ExtractId(signature?.SignedResource);
-                connectionId = extractId;
-                usernameHash = usernameHashResult;
-                connectedToWrongNode = wrongNodeResult;
+                (connectionId, usernameHash, connectedToWrongNode) = _tokenManager.ExtractId(signature?.SignedResource);
                 logCtx.ConnectionId = connectionId;
 
                 if (string.IsNullOrWhiteSpace(connectionId))
@@ -1119,10 +1113,6 @@ namespace TrouterLibrary.Trouter.Services
             }
 
             _logger.LogInformation("Created new Allocation / connection ConnectionId={cid}, ccid={ccid}", allocation.ConnectionId, allocation.ConnectedClientID);
-            LogContext logCtx = new LogContext();
-            logCtx.Version = Version;
-            logCtx.ConnectionId = allocation.ConnectionId;
-            logCtx.ConnectedClientId = allocation.ConnectedClientID;
             _allocationRequestMetric.Add(1, Version, nameof(AuthAndAllocate), "NewAllocation");
             return new AuthAndAllocateResult(SignNewAllocation(allocation, enforceCae));
         }
@@ -1491,7 +1481,7 @@ namespace TrouterLibrary.Trouter.Services
 
             RequestParameters requestParameters = new RequestParameters
             {
-                AfterSending = (httpStatusCode, attempt, totalAttemptCount) => _metrics.SendUnexpectedResponseMetric(wrapperRequest.RequestStopwatch.ElapsedMilliseconds, type.ToInvariantString())
+                AfterSending = (requestId, status, attemptNum) => _metrics.SendUnexpectedResponseMetric(wrapperRequest.RequestStopwatch.ElapsedMilliseconds, type.ToInvariantString())
             };
 
             await _requestSender.SendDirectlyAsync(forwarderUri,

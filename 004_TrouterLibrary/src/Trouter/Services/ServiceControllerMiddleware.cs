@@ -178,10 +178,10 @@ namespace TrouterLibrary.Trouter.Services
                 {
                     // Only these query values are logged on failure, to correlate the rejected
                     // client without logging its credentials.
-                    string ep = handshakeRequest.Query("epid");
-                    string ci = handshakeRequest.Query("cor_id");
-                    string cn = handshakeRequest.Query("con_num");
-                    _logger.LogInformation("Allocation failed with status code {StatusCode} (epid={epid}, cor_id={corid}, con_num={connum})", allocRes.StatusCode, ep, ci, cn);
+                    string epid = handshakeRequest.Query("epid");
+                    string corId = handshakeRequest.Query("cor_id");
+                    string conNum = handshakeRequest.Query("con_num");
+                    _logger.LogInformation("Allocation failed with status code {StatusCode} (epid={epid}, cor_id={corid}, con_num={connum})", allocRes.StatusCode, epid, corId, conNum);
                     _allocationRequestMetric.Add(1, _service.Version, "AuthAndAllocate", "Failed");
                     await context.WriteAsyncStatusCode(allocRes.StatusCode, logLtsvTitle: false).ConfigureAwait(continueOnCapturedContext: false);
                 }
@@ -371,8 +371,7 @@ namespace TrouterLibrary.Trouter.Services
 
                 if (reqCtx.TryValidateAndSetDeliveryParameters(_config, "Server"))
                 {
-                    (HttpStatusCode status, string name) = await AuthenticateClient2ClientRequest(context, reqCtx).ConfigureAwait(continueOnCapturedContext: false);
-                    username = name;
+                    (HttpStatusCode status, username) = await AuthenticateClient2ClientRequest(context, reqCtx).ConfigureAwait(continueOnCapturedContext: false);
 
                     if (status != HttpStatusCode.OK)
                     {
@@ -463,7 +462,7 @@ namespace TrouterLibrary.Trouter.Services
                     _logger.LogInformation($"{reqCtx.LogPrefix()} Client2client request from user '{usernameHashBase64}' hits throttling limit");
                     // A Forbidden from the policy controller is reported to the caller as 429
                     // throttling; username is not returned for any failure here.
-                    status = (HttpStatusCode)429;
+                    status = HttpStatusCode.TooManyRequests;
                 }
                 else if (status == HttpStatusCode.OK)
                 {
@@ -487,10 +486,10 @@ namespace TrouterLibrary.Trouter.Services
 
         private async Task<HttpStatusCode> ConnectionIdBelongsToSameUser(byte[] usernameHash, string connectionId)
         {
-            byte[] exhost = await _conMappingUpdater.GetUsernameHashByConnectionIdAsync(connectionId, new SendGetMappingTelemetry(_metrics.GetUsernameByConnectionIdMetric)).ConfigureAwait(continueOnCapturedContext: false);
+            byte[] ownerUsernameHash = await _conMappingUpdater.GetUsernameHashByConnectionIdAsync(connectionId, new SendGetMappingTelemetry(_metrics.GetUsernameByConnectionIdMetric)).ConfigureAwait(continueOnCapturedContext: false);
 
             // connection is unknown
-            if (exhost == null)
+            if (ownerUsernameHash == null)
             {
                 // Unknown connections give 404, distinct from the 401 given when the connection
                 // belongs to another user.
@@ -498,9 +497,9 @@ namespace TrouterLibrary.Trouter.Services
             }
             // not same user
             if (usernameHash == null ||
-                !usernameHash.SequenceConstTimeEqual(exhost))
+                !usernameHash.SequenceConstTimeEqual(ownerUsernameHash))
             {
-                _logger.LogInformation("Client2client request is from user '" + Base64Url.Encode(usernameHash) + "' to user '" + Base64Url.Encode(exhost) + "'");
+                _logger.LogInformation("Client2client request is from user '" + Base64Url.Encode(usernameHash) + "' to user '" + Base64Url.Encode(ownerUsernameHash) + "'");
                 return HttpStatusCode.Unauthorized;
             }
             return HttpStatusCode.OK;

@@ -19,7 +19,7 @@ namespace TrouterLibrary.Trouter.UserActivity
     /// </summary>
     public class UserActivityCnsClient : IUserActivityClient
     {
-        private const HttpStatusCode _permanentRedirectStatusCode = (HttpStatusCode)308;
+        private const HttpStatusCode _permanentRedirectStatusCode = HttpStatusCode.PermanentRedirect;
         private const int _bufferSize = 16;
         private const int _inactivityTimeout = 0;
 
@@ -128,7 +128,7 @@ namespace TrouterLibrary.Trouter.UserActivity
                 var (response, newCnsActivityUri) = await PostUpdateToCnsWithRedirectsHandling(cnsTimeout, cv).ConfigureAwait(false);
                 if (!response.IsSuccessStatusCode)
                 {
-                    if (response.StatusCode == (HttpStatusCode)429)
+                    if (response.StatusCode == HttpStatusCode.TooManyRequests)
                     {
                         if (response.Headers.RetryAfter?.Date != null)
                         {

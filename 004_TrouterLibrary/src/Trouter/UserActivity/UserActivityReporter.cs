@@ -68,10 +68,10 @@ namespace TrouterLibrary.Trouter.UserActivity
 
             var logger = loggerFactory.CreateLogger(nameof(UserActivityReporter));
 
-            var epoch = currentDateTime.ToUnixTimeMilliseconds();
+            var connectionCreatedAt = currentDateTime.ToUnixTimeMilliseconds();
             // Example: a connection created at 1700000000000 ms on instance "i1" gets TCID
             // "1700000000000_i1".
-            var tcid = $"{epoch:D}_{instanceId}";
+            var tcid = $"{connectionCreatedAt:D}_{instanceId}";
             var logCtx = $"EPID={endpointId}, CID={connectionId}, TCID={tcid}";
 
             IUserActivityClient[] allClients;
@@ -92,7 +92,7 @@ namespace TrouterLibrary.Trouter.UserActivity
                 clientInfo,
                 forwarderClientFilter,
                 tcid,
-                epoch);
+                connectionCreatedAt);
             // The notification client is added only when a base URI is configured; otherwise only
             // the forwarder is targeted.
             if (string.IsNullOrEmpty(configuration.CnsBaseUri))
