@@ -105,8 +105,7 @@ namespace PublicOvocConnectorService.ServerLogic.Handler
 
                 PublishAlarmEvent(AlarmEventType.WebSocket, ESeverityType.Cleared, ServerLogicDefs.AlarmWsReadSuccTxt);
 
-                Byte[] data = e.RawData;
-                PublishPacketEvent(HandlerEventType.WebSocketRead, data);
+                PublishPacketEvent(HandlerEventType.WebSocketRead, e.RawData);
             };
 
             _webSocketClient.OnError += (sender, e) =>

@@ -44,15 +44,15 @@ namespace TeamsSbaConfig.Config
             PropertyInfo[] configurableProperites = GetType().GetProperties();
             foreach (var property in configurableProperites)
             {
-                var customAttributeList = Attribute.GetCustomAttribute(
+                var validatorAttribute = Attribute.GetCustomAttribute(
                     property, typeof(ConfigurationValidatorAttribute))
                     as ConfigurationValidatorAttribute;
 
-                if (customAttributeList != null)
+                if (validatorAttribute != null)
                 {
                     // Add throws on a duplicate name, for instance when a property hides a base
                     // property with the same name.
-                    _validatorsDict.Add(property.Name, customAttributeList.ValidatorInstance);
+                    _validatorsDict.Add(property.Name, validatorAttribute.ValidatorInstance);
                 }
             }
         }
@@ -171,8 +171,8 @@ namespace TeamsSbaConfig.Config
             PropertyInfo pInfo = GetType().GetProperty(propertyName);
             if (pInfo != null)
             {
-                var customAttributeList = Attribute.GetCustomAttribute(pInfo, typeof(ConfigurationPropertyAttribute)) as ConfigurationPropertyAttribute;
-                if (customAttributeList != null) return customAttributeList.DefaultValue;
+                var propertyAttribute = Attribute.GetCustomAttribute(pInfo, typeof(ConfigurationPropertyAttribute)) as ConfigurationPropertyAttribute;
+                if (propertyAttribute != null) return propertyAttribute.DefaultValue;
             }
             return null;
         }

@@ -43,7 +43,7 @@ namespace TeamsSbaConfig.Controllers
         public Task GetCaCertificate(CaCertificateRequest req)
         {
             CERTCLILib.CCertRequest objCert = new CERTCLILib.CCertRequest();
-            var enc = 0;
+            var enc = CR_OUT_BASE64HEADER;
             if (req.IncludeChain)
             {
                 enc |= CR_OUT_CHAIN;
@@ -69,7 +69,7 @@ namespace TeamsSbaConfig.Controllers
             }
 
             // submit the request
-            var ret = objCert.Submit(0, req.CSR, attributes, req.CA);
+            var ret = objCert.Submit(CR_IN_BASE64HEADER, req.CSR, attributes, req.CA);
             
             var response = new CertificateSignResponse()
             {
@@ -82,7 +82,7 @@ namespace TeamsSbaConfig.Controllers
                 response.CertificateSignResult = CertificateSignResult.Issued;
                 // get the signed certificate
 
-                int enc = 0;
+                int enc = CR_OUT_BASE64HEADER;
                 if (req.IncludeChain)
                 {
                     enc |= CR_OUT_CHAIN;
@@ -180,7 +180,7 @@ namespace TeamsSbaConfig.Controllers
             if (ret == CR_DISP_ISSUED)
             {
                 response.CertificateSignResult = CertificateSignResult.Issued;
-                int enc = 0;
+                int enc = CR_OUT_BASE64HEADER;
                 if (req.IncludeChain)
                 {
                     enc |= CR_OUT_CHAIN;

@@ -49,8 +49,7 @@ namespace TeamsSbaConfig.Controllers
                 {"Type", "Default"},
             };
 
-            var result = this.GetScriptSingleResponseWithReport<GetCertificateResponse>(@".\Get-CsCertificate-Wrapper.ps1", reportReq.Report, parameters);
-            return result;
+            return this.GetScriptSingleResponseWithReport<GetCertificateResponse>(@".\Get-CsCertificate-Wrapper.ps1", reportReq.Report, parameters);
 
         }
 
@@ -95,8 +94,7 @@ namespace TeamsSbaConfig.Controllers
         [HttpGet, Route("sipDomains")]
         public Task<ScriptMultiResponse<SipDomainsResponse>> GetSipDomains()
         {
-            var result = this.GetScriptMultiResponse<SipDomainsResponse>(@"Get-CsSipDomain-Wrapper.ps1", null);
-            return result;
+            return this.GetScriptMultiResponse<SipDomainsResponse>(@"Get-CsSipDomain-Wrapper.ps1", null);
         }
 
         /// <summary>
@@ -121,8 +119,7 @@ namespace TeamsSbaConfig.Controllers
                     string.Join(",", certReq.ExtraDomains));
             }
 
-            var result = this.GetScriptSingleResponseWithReport<CertificateNewResponse>(@".\Request-CsCertificate-Wrapper.ps1", certReq.Report, parameters);
-            return result;
+            return this.GetScriptSingleResponseWithReport<CertificateNewResponse>(@".\Request-CsCertificate-Wrapper.ps1", certReq.Report, parameters);
 
         }
 
@@ -137,8 +134,7 @@ namespace TeamsSbaConfig.Controllers
             var parameters = new Dictionary<string, object>();
             PowerShellHost.MapRequestToPsParams(req, parameters);            
 
-            var result = this.GetScriptPrimitiveOrString<string>(@".\Request-NewSeltsignedCertificate-Wrapper.ps1", parameters);
-            return result;
+            return this.GetScriptPrimitiveOrString<string>(@".\Request-NewSeltsignedCertificate-Wrapper.ps1", parameters);
         }
 
         /// <summary>
@@ -152,8 +148,7 @@ namespace TeamsSbaConfig.Controllers
             var parameters = new Dictionary<string, object>();
             PowerShellHost.MapRequestToPsParams(req, parameters);
 
-            var result = this.GetScriptPrimitiveOrString<string>(@".\Generate-Csr-Request.ps1", parameters);
-            return result;
+            return this.GetScriptPrimitiveOrString<string>(@".\Generate-Csr-Request.ps1", parameters);
         }
 
         /// <summary>
@@ -170,9 +165,7 @@ namespace TeamsSbaConfig.Controllers
                 {"List", true},                
             };
 
-            var result =
-                this.GetScriptMultiResponseWithReport<CertificatePendingInfoResponse>(@".\Request-CsCertificate-Wrapper.ps1", reportReq.Report, parameters);
-            return result;
+            return this.GetScriptMultiResponseWithReport<CertificatePendingInfoResponse>(@".\Request-CsCertificate-Wrapper.ps1", reportReq.Report, parameters);
         }
 
         /// <summary>
@@ -206,8 +199,7 @@ namespace TeamsSbaConfig.Controllers
                 {"Clear", true},
             };
 
-            var result = GetScriptResponseNoResultWithReport(@".\Request-CsCertificate-Wrapper.ps1", reportReq.Report, parameters);
-            return result;
+            return GetScriptResponseNoResultWithReport(@".\Request-CsCertificate-Wrapper.ps1", reportReq.Report, parameters);
         }
 
         /// <summary>
@@ -237,7 +229,7 @@ namespace TeamsSbaConfig.Controllers
         [HttpGet, Route("localStore")]
         public Task<IEnumerable<CertificateStoreDetailsResponse>> GetLocalStoreCertificates()
         {
-            // QFE to guarantee we only show certs for our machin
+            // Only certificates whose simple name is this machine's FQDN are listed.
             IPHostEntry host = Dns.GetHostEntry("localhost");
             if (host == null || string.IsNullOrEmpty(host.HostName))
             {
@@ -254,7 +246,7 @@ namespace TeamsSbaConfig.Controllers
 
                 foreach (X509Certificate2 cert in store.Certificates)
                 {
-                    // QFE to guarantee we only show certs for our machin
+                    // Only certificates whose simple name is this machine's FQDN are listed.
                     string simpleName = cert.GetNameInfo(X509NameType.SimpleName, false);
                     if (myFQDN.Equals(simpleName, StringComparison.OrdinalIgnoreCase))
                     {

@@ -185,7 +185,7 @@ namespace TeamsSbaConfig.Controllers
 
             foreach (var addressAndSubnet in addressesAndSubnets)
             {
-                string netshArgs = $"interface ipv6 set address \"{nic.Name}\" {addressAndSubnet.Address.ToString()}/{addressAndSubnet.SubnetString.ToString()}";
+                string netshArgs = $"interface ipv6 set address \"{nic.Name}\" {addressAndSubnet.Address.ToString()}/{addressAndSubnet.SubnetString}";
                 await RunNetshCommand(netshArgs);
             }
 
@@ -220,11 +220,11 @@ namespace TeamsSbaConfig.Controllers
             var nic = GetNetworkInterface(index);
             var manualIp6Addresses = GetManualIp6Addresses(nic);
 
-            IPInterfaceProperties options;
+            IPInterfaceProperties properties;
 
-            options = nic.GetIPProperties();
+            properties = nic.GetIPProperties();
 
-            var ip6Gateways = CleanIp6PercentSign(options.GatewayAddresses.Select(g => g.Address));
+            var ip6Gateways = CleanIp6PercentSign(properties.GatewayAddresses.Select(g => g.Address));
 
             foreach (var address in manualIp6Addresses)
             {
@@ -707,12 +707,12 @@ namespace TeamsSbaConfig.Controllers
                     throw new InvalidOperationException($"Cannot parse IP address '{a}");
                 }
 
-                var numberOfColons = a.Split(new char[] { '.' }).Length;
-                if (addressFamily == System.Net.Sockets.AddressFamily.InterNetwork && numberOfColons == 4)
+                var dotPartCount = a.Split(new char[] { '.' }).Length;
+                if (addressFamily == System.Net.Sockets.AddressFamily.InterNetwork && dotPartCount == 4)
                 {
                     retVal.Add(a);
                 }
-                else if (addressFamily == System.Net.Sockets.AddressFamily.InterNetworkV6 && numberOfColons != 4)
+                else if (addressFamily == System.Net.Sockets.AddressFamily.InterNetworkV6 && dotPartCount != 4)
                 {
                     retVal.Add(a);
                 }
@@ -761,12 +761,10 @@ namespace TeamsSbaConfig.Controllers
 
         private IEnumerable<IPAddress> GetManualIp6Addresses(NetworkInterface nic)
         {
-            var prolog = nic.GetIPProperties();
-            var ip6Addresses = prolog.UnicastAddresses
+            var properties = nic.GetIPProperties();
+            return properties.UnicastAddresses
                 .Where(a => a.Address.AddressFamily == System.Net.Sockets.AddressFamily.InterNetworkV6 && a.SuffixOrigin == SuffixOrigin.Manual)
                 .Select(a => a.Address);
-
-            return ip6Addresses;
         }
 
         private async Task RunNetshCommand(string netshArgs)
@@ -795,8 +793,7 @@ namespace TeamsSbaConfig.Controllers
         // In short: remove the percent sign and the suffix following it.
         private IEnumerable<IPAddress> CleanIp6PercentSign(IEnumerable<IPAddress> ip6Address)
         {
-            var retVal = ip6Address.Where(a => a.AddressFamily == System.Net.Sockets.AddressFamily.InterNetworkV6).Select(a => a.ToString().Split(new char[] { '%' })[0]).Select(a => IPAddress.Parse(a));
-            return retVal;
+            return ip6Address.Where(a => a.AddressFamily == System.Net.Sockets.AddressFamily.InterNetworkV6).Select(a => a.ToString().Split(new char[] { '%' })[0]).Select(a => IPAddress.Parse(a));
         }
     }
 }

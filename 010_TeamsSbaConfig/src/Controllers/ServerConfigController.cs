@@ -538,8 +538,8 @@ namespace TeamsSbaConfig.Controllers
             foreach (var range in ranges)
             {
                 var tokens = range.Split('/');
-                int slashCount = tokens.Length;
-                switch (slashCount)
+                int partCount = tokens.Length;
+                switch (partCount)
                 {
                     case 1:
                         if (ipAddress == range)

@@ -53,8 +53,7 @@ namespace TeamsSbaConfig.Controllers
                 throw new HttpResponseException(Request.CreateErrorResponse(
                     HttpStatusCode.ServiceUnavailable, responseData));
             }
-            var request = JsonConvert.DeserializeObject<TeamsSbaServiceBasicRequest>(getResponse);
-            return request;
+            return JsonConvert.DeserializeObject<TeamsSbaServiceBasicRequest>(getResponse);
         }
 
         [HttpPut, Route("basic")]
@@ -95,8 +94,7 @@ namespace TeamsSbaConfig.Controllers
                 throw new HttpResponseException(Request.CreateErrorResponse(
                     HttpStatusCode.ServiceUnavailable, responseData));
             }
-            var request = JsonConvert.DeserializeObject<TeamsSbaServiceGeneralRequest>(getResponse);
-            return request;
+            return JsonConvert.DeserializeObject<TeamsSbaServiceGeneralRequest>(getResponse);
         }
 
         [HttpPut, Route("general")]
@@ -142,8 +140,7 @@ namespace TeamsSbaConfig.Controllers
                 log.Error("TeamsSbaServiceController: 'GetLogger' {0}.", responseData);
                 throw new HttpResponseException(Request.CreateErrorResponse(HttpStatusCode.ServiceUnavailable, responseData));
             }
-            TeamsSbaServiceLogger request = (JsonConvert.DeserializeObject<TeamsSbaServiceGeneralRequest>(getResponse)).logger;
-            return request;
+            return JsonConvert.DeserializeObject<TeamsSbaServiceGeneralRequest>(getResponse).logger;
         }
 
         [HttpPut, Route("logger")]
@@ -186,8 +183,7 @@ namespace TeamsSbaConfig.Controllers
                 throw new HttpResponseException(Request.CreateErrorResponse(
                     HttpStatusCode.ServiceUnavailable, responseData));
             }
-            var response = JsonConvert.DeserializeObject<TeamsSbaServiceStateResponse>(getResponse);
-            return response;
+            return JsonConvert.DeserializeObject<TeamsSbaServiceStateResponse>(getResponse);
         }
 
         [HttpGet, Route("registrations")]
@@ -201,8 +197,7 @@ namespace TeamsSbaConfig.Controllers
                 log.Error("TeamsSbaServiceController: 'GetRegistrations' No {0}.", responseData);
                 throw new HttpResponseException(Request.CreateErrorResponse(
                     HttpStatusCode.ServiceUnavailable, responseData));            }
-            var response = JsonConvert.DeserializeObject<TeamsSbaServiceRegistrationResponse>(getResponse);
-            return response;
+            return JsonConvert.DeserializeObject<TeamsSbaServiceRegistrationResponse>(getResponse);
         }
 
         [HttpGet, Route("users")]

@@ -377,7 +377,7 @@ namespace TeamsSbaConfig.Monitor
                             continue;
                         }
                         bFound = true;
-                        if (newAlarm.Severity == 0)
+                        if (newAlarm.Severity == ESeverityType.Cleared)
                         {
                             // Breaking straight after Remove keeps the foreach from reading a
                             // changed list.
@@ -392,7 +392,7 @@ namespace TeamsSbaConfig.Monitor
 
                 if (!bFound)
                 {
-                    if (newAlarm.Severity == 0)
+                    if (newAlarm.Severity == ESeverityType.Cleared)
                     {
                         //we need to reset an existing alarm state !!!
                         log.Error("AlarmsManager: UpdateActiveAlarmsList alarm {0} {1} cleared arrived for missing alarm.", newAlarm.Name, newAlarm.Source);

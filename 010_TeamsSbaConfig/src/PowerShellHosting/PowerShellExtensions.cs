@@ -24,8 +24,7 @@ namespace TeamsSbaConfig.PowerShellHosting
         {
             // FromAsync calls EndInvoke on completion, so a pipeline failure surfaces as a faulted
             // task.
-            var task = Task<PSDataCollection<PSObject>>.Factory.FromAsync(powerShell.BeginInvoke<T>, powerShell.EndInvoke, input, settings, null);
-            return task;
+            return Task<PSDataCollection<PSObject>>.Factory.FromAsync(powerShell.BeginInvoke<T>, powerShell.EndInvoke, input, settings, null);
         }
     }
 
