@@ -205,7 +205,7 @@ namespace Dart.Snmp
                 Ber.Octets(auth ? new byte[12] : null), Ber.Octets(salt)
             };
             byte[] usm = Ber.Seq(Ber.Sequence, usmParts);
-            byte[] version = Ber.Int(3);
+            byte[] version = Ber.Int((int)SnmpVersion.Three);
             int msgId = m.Security.MsgId != 0 ? m.Security.MsgId : m.RequestId & 0x7FFFFFFF;
             byte[] global = Ber.Seq(Ber.Sequence, Ber.Int(msgId), Ber.Int(65507), Ber.Octets(new[] { flags }), Ber.Int(3));
             byte[] usmOctets = Ber.Octets(usm);

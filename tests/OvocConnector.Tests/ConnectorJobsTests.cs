@@ -57,7 +57,7 @@ namespace OvocConnector.Tests
             _fixture.Ovoc.Drop();
             try
             {
-                Assert.True(await ConnectorFixture.WaitFor(async () => (await ConnectorAlarms()).Any(a => (string)a["Source"] == "WebSocket" && (int)a["Severity"] == 4)));
+                Assert.True(await ConnectorFixture.WaitFor(async () => (await ConnectorAlarms()).Any(a => (string)a["Source"] == "WebSocket" && (int)a["Severity"] == (int)ESeverityType.Major)));
                 Assert.True(await ConnectorFixture.WaitFor(async () => (await _fixture.MainAgent.Alarms()).Any(IsWebSocketAlarm)));
             }
             finally

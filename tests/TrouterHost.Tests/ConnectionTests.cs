@@ -66,8 +66,8 @@ namespace TrouterHost.Tests
             request.Headers.Add("X-Skypetoken", "not-a-token");
             Assert.Equal(HttpStatusCode.Unauthorized, (await _trouter.Http.SendAsync(request)).StatusCode);
 
-            var expired = new HttpRequestMessage(HttpMethod.Post, _trouter.TrouterUrl + "/v4/a?epid=ep1");
-            Assert.Equal(HttpStatusCode.Unauthorized, (await _trouter.Http.SendAsync(expired)).StatusCode);
+            var withoutToken = new HttpRequestMessage(HttpMethod.Post, _trouter.TrouterUrl + "/v4/a?epid=ep1");
+            Assert.Equal(HttpStatusCode.Unauthorized, (await _trouter.Http.SendAsync(withoutToken)).StatusCode);
         }
     }
 }
