@@ -48,12 +48,12 @@ namespace AlarmsAgent.Core.Alarms.EventViewer
                     // predicate for the query to parse.
                     string level = _eventLogManager.ConfigHandler.LevelsHandler.GetLevelQuery();
 
-                    string simpleQuery1 = $"<QueryList><Query Id=\"0\" Path=\"{_eventLog.Log}\">"
+                    string queryList = $"<QueryList><Query Id=\"0\" Path=\"{_eventLog.Log}\">"
                          + $"<Select Path=\"{_eventLog.Log}\">"
                          + $"*[System[{level} and (EventRecordID>{id})]]"
                          + "</Select></Query></QueryList>";
 
-                    using (EventLogReader elReader = new EventLogReader((new EventLogQuery(_eventLog.Log, PathType.LogName, simpleQuery1))))
+                    using (EventLogReader elReader = new EventLogReader((new EventLogQuery(_eventLog.Log, PathType.LogName, queryList))))
                     {
                         int records = 0;
                         // One extra event is read past the limit so HasMore can tell a full batch

@@ -232,11 +232,11 @@ namespace AlarmsAgent.Core.Alarms.EventViewer
                 // pastHours is converted to milliseconds for timediff, e.g. 24 hours gives
                 // 86400000.
                 long timeDiff = Controller.AlarmsConfig.eventViewerPastHours.pastHours * 60L * 60L * 1000L;
-                string simpleQuery1 = $"<QueryList><Query Id=\"0\" Path=\"{eventLog.Log}\">"
+                string queryList = $"<QueryList><Query Id=\"0\" Path=\"{eventLog.Log}\">"
                      + $"<Select Path=\"{eventLog.Log}\">"
                      + $"*[System[{level} and TimeCreated[timediff(@SystemTime) &lt;= {timeDiff}]]]"
                      + "</Select></Query></QueryList>";
-                using (EventLogReader elReader = new EventLogReader((new EventLogQuery(eventLog.Log, PathType.LogName, simpleQuery1))))
+                using (EventLogReader elReader = new EventLogReader((new EventLogQuery(eventLog.Log, PathType.LogName, queryList))))
                 {
                     while (true)
                     {
