@@ -220,7 +220,7 @@ namespace MainAgent.Tests
             _port = port;
             HostState = Path.Combine(folder, "WindowsHost");
             DirectoryInfo output = new DirectoryInfo(AppContext.BaseDirectory);
-            string agentOutput = Path.Combine(output.Parent.Parent.Parent.Parent.Parent.FullName, "002_AlarmsAgentCore", "bin", output.Parent.Name, output.Name);
+            string agentOutput = Path.Combine(output.Parent.Parent.Parent.Parent.Parent.FullName, "AlarmsAgent.Core", "bin", output.Parent.Name, output.Name);
             MainAgentFixture.CopyFolder(agentOutput, folder);
 
             File.WriteAllText(Path.Combine(folder, "AlarmsAgent.dll.config"), $@"<?xml version=""1.0"" encoding=""utf-8""?>

@@ -208,7 +208,7 @@ namespace OvocConnector.Tests
         {
             _folder = folder;
             DirectoryInfo output = new DirectoryInfo(AppContext.BaseDirectory);
-            string mainAgentOutput = Path.Combine(output.Parent.Parent.Parent.Parent.Parent.FullName, "007_MainAgent", "bin", output.Parent.Name, output.Name);
+            string mainAgentOutput = Path.Combine(output.Parent.Parent.Parent.Parent.Parent.FullName, "MainAgent", "bin", output.Parent.Name, output.Name);
             ConnectorFixture.CopyFolder(mainAgentOutput, folder);
             File.Delete(Path.Combine(folder, "MainAgent.db"));
 
