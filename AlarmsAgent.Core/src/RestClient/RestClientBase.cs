@@ -109,7 +109,8 @@ namespace AlarmsAgent.Core.RestClient
 
             if (parameters != null && parameters.Length > 0)
             {
-                NameValueCollection fixedParams = new NameValueCollection();
+                // ParseQueryString gives a collection whose ToString writes the query string.
+                NameValueCollection fixedParams = System.Web.HttpUtility.ParseQueryString(string.Empty);
 
                 foreach (NameValueUnit param in parameters)
                 {
@@ -119,11 +120,7 @@ namespace AlarmsAgent.Core.RestClient
                     }
                 }
 
-                var parts = new System.Collections.Generic.List<string>();
-                foreach (string key in fixedParams.AllKeys)
-                    foreach (string value in fixedParams.GetValues(key))
-                        parts.Add(Uri.EscapeDataString(key) + "=" + Uri.EscapeDataString(value));
-                fixedParamsQueryString = string.Join("&", parts);
+                fixedParamsQueryString = fixedParams.ToString();
             }
 
             return fixedParamsQueryString;
