@@ -1,7 +1,10 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
+using System.IO.Compression;
 using System.Net;
 using System.Net.Http;
+using System.Text;
 using System.Threading.Tasks;
 using Newtonsoft.Json.Linq;
 using Xunit;
@@ -45,6 +48,33 @@ namespace TrouterHost.Tests
 
             await client.SendAsync("5:3+::{\"name\":\"ping\"}");
             Assert.Contains("pong", client.WaitFor("6:::3", Wait));
+        }
+
+        [Fact]
+        public async Task AGzipPostIsInflatedAndOneThatInflatesPastTheBodyLimitIsRefused()
+        {
+            JObject allocation = await _trouter.AllocateAsync("live:gzip-user");
+            await using var client = new SocketIoClient(_trouter.Http, _trouter.TrouterUrl);
+            string sid = await client.HandshakeAsync(SocketIoClient.ConnectQuery(allocation));
+            client.StartPolling("/socket.io/1/xhr-polling/" + sid);
+            client.WaitFor("1::", Wait);
+
+            Task<HttpResponseMessage> PostGzipAsync(byte[] body)
+            {
+                var compressed = new MemoryStream();
+                using (var gzip = new GZipStream(compressed, CompressionMode.Compress, leaveOpen: true))
+                {
+                    gzip.Write(body);
+                }
+                var content = new ByteArrayContent(compressed.ToArray());
+                content.Headers.ContentEncoding.Add("gzip");
+                return _trouter.Http.PostAsync(_trouter.TrouterUrl + "/socket.io/1/xhr-polling/" + sid, content);
+            }
+
+            using HttpResponseMessage ping = await PostGzipAsync(Encoding.UTF8.GetBytes("5:4+::{\"name\":\"ping\"}"));
+            Assert.Contains("pong", client.WaitFor("6:::4", Wait));
+            using HttpResponseMessage tooLarge = await PostGzipAsync(new byte[2 * 1024 * 1024]);
+            Assert.Equal(HttpStatusCode.RequestEntityTooLarge, tooLarge.StatusCode);
         }
 
         [Theory]

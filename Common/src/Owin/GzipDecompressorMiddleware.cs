@@ -6,6 +6,7 @@ using System;
 using System.IO;
 using System.IO.Compression;
 using System.Threading.Tasks;
+using Common.DataStructures;
 using Common.Pooling;
 using Microsoft.Owin;
 
@@ -45,6 +46,7 @@ using Microsoft.Owin;
             }
 
             Exception? exc = null;
+            bool withinLimit = false;
 
             IDisposableArraySegment<byte>? decompressedSeg = null;
 
@@ -55,7 +57,8 @@ using Microsoft.Owin;
             {
                 try
                 {
-                    await stream.WriteAsync(gzip, Int32.MaxValue).ConfigureAwait(false);
+                    // Inflated at most to the largest body a Trouter request carries.
+                    withinLimit = await stream.WriteAsync(gzip, TrouterRequest._MaxBodyLength).ConfigureAwait(false);
 
                     decompressedSeg = stream.DetachBuffer();
                 }
@@ -68,6 +71,13 @@ using Microsoft.Owin;
             if (exc != null)
             {
                 await context.WriteAsyncStatusCode(HttpStatusCode.BadRequest, false).ConfigureAwait(false);
+                return;
+            }
+
+            if (!withinLimit)
+            {
+                decompressedSeg.Dispose();
+                await context.WriteAsyncStatusCode(HttpStatusCode.RequestEntityTooLarge, false).ConfigureAwait(false);
                 return;
             }
 
