@@ -2,7 +2,10 @@ using System;
 using System.Net;
 using System.Net.Http;
 using System.Threading.Tasks;
+using Common.MessageStore;
 using Newtonsoft.Json.Linq;
+using SocketIO.Sockets;
+using TrouterLibrary.Trouter.Services;
 using Xunit;
 
 namespace TrouterHost.Tests
@@ -61,6 +64,43 @@ namespace TrouterHost.Tests
             Assert.Single(indicators);
             await client.SendAsync("5:9+::" + new JObject { ["name"] = "trouter.processed_message_loss", ["args"] = new JArray(new JObject { ["droppedIndicators"] = indicators }) }.ToString(Newtonsoft.Json.Formatting.None));
             client.WaitFor("6:::9", Wait);
+        }
+
+        [Fact]
+        public async Task ASecondStartReplacesTheRetriesSoTheDisconnectCancelsThem()
+        {
+            var processor = new UnfinishedStoreProcessor();
+            var timer = new MessageStoreTimer(processor, _trouter.LoggerFactory);
+            await timer.StartProcessAsyncAndScheduleNRetries(null, "con-1");
+            await timer.StartProcessAsyncAndScheduleNRetries(null, "con-1");
+
+            await timer.CancelRetriesAndClearObservationFlags("con-1");
+            // The first retry would come after one second.
+            await Task.Delay(TimeSpan.FromSeconds(2));
+            Assert.Equal(0, processor.Retries);
+        }
+
+        /// <summary>A store that always has more to deliver, so every pass asks for a retry.</summary>
+        private sealed class UnfinishedStoreProcessor : IMessageStoreProcessor
+        {
+            public int Retries;
+
+            public Task<bool> ProcessAsync(string connectionId, int iteration = 0)
+            {
+                if (iteration > 0)
+                {
+                    System.Threading.Interlocked.Increment(ref Retries);
+                }
+                return Task.FromResult(true);
+            }
+
+            public Task<bool> DeleteRequestAsync(string connectionId, int requestId, string flowTag, double sequenceNumber) => Task.FromResult(true);
+
+            public Task<bool> DeleteDroppedIndicatorsAsync(string connectionId, DroppedIndicator[] droppedIndicators) => Task.FromResult(true);
+
+            public Task<bool> ProcessDroppedIndicatorsAsync(ISocket s, string connectionId) => Task.FromResult(true);
+
+            public Task<bool> ClearQueueObservationFlagsAsync(string connectionId) => Task.FromResult(true);
         }
     }
 }

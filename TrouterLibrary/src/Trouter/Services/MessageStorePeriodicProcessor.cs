@@ -83,7 +83,13 @@ namespace TrouterLibrary.Trouter.Services
                 ConnectionId = connectionId
             }, _delays[0]);
 
-            _mapping.TryAdd(connectionId, id);
+            // A new start replaces the retries still held for the connection, so cancel stops the
+            // live timer.
+            _mapping.AddOrUpdate(connectionId, id, (_, replacedId) =>
+            {
+                _timer.Cancel(replacedId);
+                return id;
+            });
         }
 
         public async Task CancelRetriesAndClearObservationFlags(string connectionId)
