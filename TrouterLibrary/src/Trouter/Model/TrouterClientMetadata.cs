@@ -67,9 +67,10 @@ namespace TrouterLibrary.Trouter.Model
             var corId = GetRequestParam(queryStringCollection, "cor_id");
             var conNum = GetRequestParam(queryStringCollection, "con_num");
             var epid = GetRequestParam(queryStringCollection, "epid");
-            var tcHeaderString = GetRequestParam(queryStringCollection, "tc");
-            // A missing "tc" arrives as an empty string, so FromJsonString decides how empty input
-            // parses.
+            // The short key is read before the long one.
+            var tcHeaderString = queryStringCollection.Get("tc") ?? GetRequestParam(queryStringCollection, "trouter-client");
+            // When both keys are missing the value is an empty string, so FromJsonString decides
+            // how empty input parses.
             var clientTcHeader = TrouterClientHeader.FromJsonString(tcHeaderString);
 
             return (userAgent, corId, conNum, epid, clientTcHeader);
