@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
@@ -34,10 +35,10 @@ namespace MainAgent.ServerLogic
         private string _credentials;
         /// <summary>
         /// Reachability per agent fqdn: true means reachable, false means an unreachable alarm has
-        /// been sent. Timer callbacks run on pool threads and this dictionary is used without a
-        /// lock, so overlapping keep-alive ticks can touch it at the same time.
+        /// been sent. Timer callbacks run on pool threads, so overlapping keep-alive ticks can
+        /// touch it at the same time.
         /// </summary>
-        private Dictionary<string, bool> _components_status;
+        private ConcurrentDictionary<string, bool> _components_status;
         #endregion
 
         #region Properties
@@ -47,7 +48,7 @@ namespace MainAgent.ServerLogic
 
         public ClientAgentHandler()
         {
-            _components_status = new Dictionary<string, bool>();
+            _components_status = new ConcurrentDictionary<string, bool>();
         }
 
         public static ClientAgentHandler Instance
